@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using System.Web.Script.Serialization;
 
 namespace EvraBex
@@ -8,6 +11,17 @@ namespace EvraBex
     {
         public string Id, Name, Country, Host;
         public int Port = 51820, Api = 51821;
+        /// <summary>Строки таблицы соединений (netstat -ano) с адресом этого узла.</summary>
+        public IEnumerable<string> WarpLines()
+        {
+            try
+            {
+                var psi = new ProcessStartInfo("netstat.exe", "-ano") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
+                using (Process p = Process.Start(psi))
+                    return p.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Contains(" " + Host + ":")).ToList();
+            }
+            catch { return new string[0]; }
+        }
         /// <summary>
         /// The separator is left out when Country is empty.
         /// </summary>

@@ -37,7 +37,7 @@ namespace EvraBex
         {
             // A fresh list on each call, so results written by Measure stay with that caller's
             // copy.
-            return new List<DnsServer> {
+            var list = new List<DnsServer> {
                 new DnsServer { Name = "Cloudflare", Primary = "1.1.1.1", Secondary = "1.0.0.1" },
                 new DnsServer { Name = "Google", Primary = "8.8.8.8", Secondary = "8.8.4.4" },
                 new DnsServer { Name = "Quad9", Primary = "9.9.9.9", Secondary = "149.112.112.112" },
@@ -45,6 +45,11 @@ namespace EvraBex
                 new DnsServer { Name = "AdGuard", Primary = "94.140.14.14", Secondary = "94.140.15.15" },
                 new DnsServer { Name = "Яндекс", Primary = "77.88.8.8", Secondary = "77.88.8.1" },
                 new DnsServer { Name = "Comodo", Primary = "8.26.56.26", Secondary = "8.20.247.20" } };
+            // EVRABEX_DNS=a.b.c (проверочный прогон): i-й провайдер → a.b.c.(2i+1) · a.b.c.(2i+2), наружу ничего не уходит
+            string lo = Environment.GetEnvironmentVariable("EVRABEX_DNS");
+            if (!string.IsNullOrEmpty(lo)) for (int i = 0; i < list.Count; i++)
+                { list[i].Primary = lo + "." + (2 * i + 1); list[i].Secondary = lo + "." + (2 * i + 2); }
+            return list;
         }
 
         static readonly string[] Domains = { "epicgames.com", "steampowered.com", "google.com",
