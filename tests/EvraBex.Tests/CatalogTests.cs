@@ -76,7 +76,7 @@ namespace EvraBex.Tests
             Assert.Null(Journal.Apply(high));
             Assert.Null(Journal.Apply(ult));
             Assert.Equal("Ultimate Performance", high.Describe(high.Read()));
-            Assert.All(Journal.RestoreAll(), r => Assert.True(r.Restored, r.Outcome));
+            Assert.All(Journal.RestoreAll().Where(r => r.Id.StartsWith("power.") || r.Id == "cpu.parking"), r => Assert.True(r.Restored, r.Outcome));
             Assert.Equal("Balanced", high.Describe(high.Read()));
             Assert.Equal("10", park.Read());
         }

@@ -112,18 +112,18 @@ namespace EvraBex.Tests
         [Fact]
         public void DnsMeasureRanksAnsweredSlowAndSilentResolvers()
         {
-            string hosts = Path.Combine(Env.TempDir("dns"), "hosts");
+            string hosts = Path.Combine(Env.TempDir("dns"), "hosts"), lo = "127.0." + new Random().Next(2, 250) + ".";
             // Cloudflare .1 fast, Google .3 slow, Quad9 .5 silent, the rest .7–.13 in between
-            File.WriteAllText(hosts, "listen 127.0.2.1 2\nlisten 127.0.2.3 150\n" +
-                string.Join("", new[] { 7, 9, 11, 13 }.Select(i => "listen 127.0.2." + i + " 40\n")) +
+            File.WriteAllText(hosts, "listen " + lo + "1 2\nlisten " + lo + "3 150\n" +
+                string.Join("", new[] { 7, 9, 11, 13 }.Select(i => "listen " + lo + i + " 40\n")) +
                 "203.0.113.1 epicgames.com steampowered.com google.com discord.com\n");
-            Environment.SetEnvironmentVariable("EVRABEX_DNS", "127.0.2");
+            Environment.SetEnvironmentVariable("EVRABEX_DNS", lo.TrimEnd('.'));
             using (var dns = Start(Stub("dns/dns.py"), hosts, true))
                 try
                 {
                     Assert.Equal("ready", dns.StandardOutput.ReadLine());
                     var list = Dns2.Providers();
-                    Assert.Equal("127.0.2.5", list.Single(s => s.Name == "Quad9").Primary);
+                    Assert.Equal(lo + "5", list.Single(s => s.Name == "Quad9").Primary);
                     Dns2.Measure(list);
                     var rank = list.OrderBy(s => s.Ok ? s.Ms : 99999).ToList();
                     Assert.Equal("Cloudflare", rank[0].Name);
