@@ -82,6 +82,32 @@ namespace EvraBex {
             return fresh;
         }
 
+        // Учит адреса всех приложений библиотеки из перехвата и ставит их процессы под наблюдение.
+        // Вся библиотека (те же объекты), если появилась новая подсеть, иначе пустой список.
+        public static List<BoostApp> LearnAll(List<BoostApp> apps) {
+            bool fresh = false;
+            var all = new List<int>();
+            foreach (BoostApp a in apps) {
+                List<int> pids = a.Procs.Select(n => n + ".exe").Concat(new[] { a.Exe }).SelectMany(NetWatch.Pids).Distinct().ToList();
+                List<NetWatch.Dest> seen = NetWatch.Destinations(pids);
+                lock (a) fresh |= Learn(a, seen);
+                all.AddRange(pids);
+            }
+            NetWatch.Watch(all);
+            return fresh ? apps : new List<BoostApp>();
+        }
+
+        // Имена процессов по PID в конце строк таблицы соединений.
+        public static IEnumerable<string> ProcsIn(IEnumerable<string> lines) {
+            foreach (string l in lines) {
+                string name = null;
+                int pid;
+                if (int.TryParse(l.Trim().Split(' ').Last(), out pid))
+                    try { using (Process p = Process.GetProcessById(pid)) name = p.ProcessName.ToLowerInvariant() + ".exe"; } catch { }
+                if (name != null) yield return name;
+            }
+        }
+
         public static BoostApp FromExe(string path, string kind) {
             string name = Path.GetFileNameWithoutExtension(path);
             try {

@@ -88,7 +88,7 @@ partial class MainForm : Form
         sb.AppendLine("EvraBex 1.3.5 — отчёт " + DateTime.Now.ToString("dd.MM.yyyy HH:mm"));
         sb.AppendLine("ПК: " + SysInfo.Cpu + " · " + SysInfo.Gpu + " · ОЗУ " + SysInfo.Ram + " · " + SysInfo.Windows);
         sb.AppendLine("Игра: " + (game != null ? game.Name + " (" + game.Exe + ")" : "не выбрана") + " · " + (gamePid != 0 ? "запущена" : "не запущена"));
-        sb.AppendLine("Маршрут: прямое подключение");
+        sb.AppendLine("Маршрут: " + (bState == "on" && bActive != null && bActive.Node != null ? "через узел " + bActive.Node.Name : "прямое подключение"));
         sb.AppendLine();
         // AsEnumerable makes this bind to LINQ Reverse. List<T>.Reverse would reverse history in
         // place and return void. The loop takes the last 10 entries, newest first.

@@ -444,7 +444,7 @@ namespace EvraBex
             var e = Journal.Load().FirstOrDefault(x => x.Id == t.Id);
             string body = (t.Detail ?? t.Desc)
                 + "\n\nСейчас: " + (cur == null ? "не удалось прочитать" : t.Describe(cur))
-                + "\nWW Boost установит: " + (t.Target == null ? "—" : t.Describe(t.Target))
+                + "\nEvraBex установит: " + (t.Target == null ? "—" : t.Describe(t.Target))
                 + (e != null ? "\nИсходное (вернётся при откате): " + t.Describe(e.Original) : "")
                 + (t.Note != null ? "\nВступает в силу: " + t.Note : "")
                 + (t.NeedsAdmin ? "\nНужны права администратора." : "")

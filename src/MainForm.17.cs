@@ -246,7 +246,7 @@ namespace EvraBex
             if (need > 0 && !TweakAdmin)
             {
                 var d = new Dialog { Title = "Нужны права администратора",
-                    Text = need + " из " + list.Count + " настроек — системные: Windows разрешает менять их только от имени администратора.\n\nWW Boost перезапустится с правами администратора, создаст точку восстановления и применит всё сам. Всё записывается в журнал и возвращается одной кнопкой." };
+                    Text = need + " из " + list.Count + " настроек — системные: Windows разрешает менять их только от имени администратора.\n\nEvraBex перезапустится с правами администратора, создаст точку восстановления и применит всё сам. Всё записывается в журнал и возвращается одной кнопкой." };
                 d.Buttons.Add(Tuple.Create<string, int, Action>("Перезапустить и применить", 0, delegate { CloseModal();
                     RestartElevatedWith(sec == null ? "--apply-all" : "--apply-all " + sec); }));
                 d.Buttons.Add(Tuple.Create<string, int, Action>("Отмена", 1, CloseModal));
@@ -284,6 +284,7 @@ namespace EvraBex
                 BeginInvoke(new Action(delegate
                 {
                     applyBusy = false;
+                    RefreshTweaks();
                     // A run where every tweak was skipped, with none applied or failed, is
                     // reported as already applied.
                     Toast(ok1 == 0 && fail1 == 0 && skip1 > 0 ? "Всё уже было применено" : "Применено: " + ok1 + (skip1 > 0 ? " · без изменений: " + skip1 : "") + (fail1 > 0 ? " · с ошибкой: " + fail1 : ""), true);

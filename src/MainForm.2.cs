@@ -230,9 +230,9 @@ internal partial class MainForm : Form
         // Sums are taken from r.Copy() rather than from the object the worker keeps updating.
         NetRun s = r.Copy();
         int sent = s.Probes.Sum(p => p.Sent);
-        // Example: Count 40 gives 12 + 80 = 92 expected probes; 46 sent gives 0.5. Min caps
-        // overshoot at 1.
-        double want = 12 + Count * 2.0;
+        // Example: Count 40 gives 12 + 80 = 92 expected probes; 46 sent gives 0.5. Without a
+        // gateway only the 40 external probes go out. Min caps overshoot at 1.
+        double want = (s.Gateway != null && s.Gateway.Error == null ? 12 + Count : 0) + Count;
         return Math.Min(1, sent / want);
     }
 
@@ -554,13 +554,13 @@ internal partial class MainForm : Form
     }
 
     // ---- тосты поверх интерфейса страницы ----
-    public void Toast(string s, bool good)
+    public void Toast(string s, bool good, int ms = 4200)
     {
-        toastText = s; toastAt = DateTime.Now; toastGood = good;
+        toastText = s; toastAt = DateTime.Now; toastGood = good; toastMs = ms;
         Invalidate();
     }
-    // тост виден 4.2 с
-    private bool ToastVisible { get { return toastText != null && (DateTime.Now - toastAt).TotalSeconds < 4.2; } }
+    // тост виден ms (по умолчанию 4.2 с)
+    private bool ToastVisible { get { return toastText != null && (DateTime.Now - toastAt).TotalMilliseconds < toastMs; } }
     public void HideToast() { toastText = null; }
 
     // из фонового потока — в UI-поток, без падения при закрытом окне
@@ -597,7 +597,7 @@ internal partial class MainForm : Form
 
     // элемент, доступный мышью; Id нужно и для hover-подсветки.
     // При обрезке зона сдвигается на regDy и кликабельна только в видимой части
-    public void Reg(string id, RectangleF r, Action act)
+    public void Reg(string id, RectangleF r, Action act = null)
     {
         if (regClipOn)
         {

@@ -176,13 +176,13 @@ namespace EvraBex
                             + (days >= 0 ? " · осталось " + days + " " + Plural(days, "день", "дня", "дней") : "")
                         : "Бессрочный ключ",
                     Fx.Green, 0, null, false);
-                Row(g, offlineMode ? "Офлайн: сервер недоступен" : "Проверено сервером QUAVIRA Soft",
+                Row(g, offlineMode ? "Офлайн: сервер недоступен" : "Проверено сервером активации",
                     "Последняя проверка: " + LicenseClient.Date(session.LastOk) + (offlineMode ? " · без связи можно работать сутки" : ""),
                     offlineMode ? Fx.Amber : Fx.Muted2, 140, r => Button(g, "set:logout", r, "Сменить ключ", null, 3, true,
                         () =>
                         {
                             var dlg = new Dialog { Title = "Сменить ключ?",
-                                Text = "QUAVIRA Boost забудет текущий ключ на этом ПК и покажет окно активации. Привязка ключа к компьютеру на сервере останется — для переноса на другой ПК напишите продавцу." };
+                                Text = "EvraBex забудет текущий ключ на этом ПК и покажет окно активации. Привязка ключа к компьютеру на сервере останется — для переноса на другой ПК напишите продавцу." };
                             dlg.Buttons.Add(Tuple.Create("Сменить ключ", 0, (Action)(() => { CloseModal(); Logout(); })));
                             dlg.Buttons.Add(Tuple.Create("Отмена", 1, (Action)CloseModal));
                             ShowModal(dlg);
@@ -196,7 +196,7 @@ namespace EvraBex
 
             SectionStart(g, x, ref yl, w, "Оформление", 6);
             bool light = cfg.GetBool("ui.light", false);
-            Row(g, "Тема", light ? "Светлая" : "Тёмная — как в QUAVIRA Macro", Fx.Muted2, 190,
+            Row(g, "Тема", light ? "Светлая" : "Тёмная", Fx.Muted2, 190,
                 r => Segmented(g, "set:theme", r, new[] { "Тёмная", "Светлая" }, light ? 1 : 0, i => SetUi("ui.light", i == 1 ? "1" : "0")), false);
             var ac = AccentChoice();
             var acname = Fx.Accents.Where(s => s.C.ToArgb() == ac.ToArgb()).Select(s => s.Name).FirstOrDefault() ?? Hex(ac);
@@ -216,13 +216,13 @@ namespace EvraBex
 
             SectionStart(g, x, ref yl, w, "Запуск", 3);
             bool au = Autostart;
-            Row(g, "Запускать при старте Windows", "QUAVIRA Boost тихо запустится в трее после входа в систему", Fx.Muted2, 44,
+            Row(g, "Запускать при старте Windows", "EvraBex тихо запустится в трее после входа в систему", Fx.Muted2, 44,
                 r => AnimToggle(g, "set:autostart", r, au, () => SetAutostart(!au)), false);
             bool tc = cfg.GetBool("tray.close", true);
             Row(g, "Сворачивать в трей при закрытии", "Крестик прячет окно в область уведомлений; выход — через меню значка", Fx.Muted2, 44,
                 r => AnimToggle(g, "set:tray", r, tc, () => { cfg.Set("tray.close", !tc); cfg.Save(); }), false);
             bool hasLink = System.IO.File.Exists(DesktopLink);
-            Row(g, "Ярлык на рабочем столе", hasLink ? "Ярлык уже есть" : "Ярлык QUAVIRA Boost со значком приложения", Fx.Muted2, 112,
+            Row(g, "Ярлык на рабочем столе", hasLink ? "Ярлык уже есть" : "Ярлык EvraBex со значком приложения", Fx.Muted2, 112,
                 r => Button(g, "set:link", r, hasLink ? "Обновить" : "Создать", null, 1, true,
                     () => { var e = CreateShortcut(DesktopLink); Toast(e == null ? "Ярлык создан на рабочем столе" : "Не удалось создать ярлык: " + e, e == null); }), true);
 
@@ -281,8 +281,8 @@ namespace EvraBex
             }
 
             SectionStart(g, colR, ref yr, w, "О программе", 2);
-            Row(g, "QUAVIRA Boost 1.3.5", "QUAVIRA Soft · лицензия по ключу", Fx.Muted2, 0, null, false);
-            Row(g, "Маршрут", "Прямое подключение — трафик не перенаправляется", Fx.Muted2, 0, null, true);
+            Row(g, "EvraBex 1.3.5", "Лицензия по ключу", Fx.Muted2, 0, null, false);
+            Row(g, "Маршрут", bState == "on" && bActive != null && bActive.Node != null ? "Через узел " + bActive.Node.Name : "Прямое подключение — трафик не перенаправляется", Fx.Muted2, 0, null, true);
             // Trims the bottom padding left by the last section.
             return Math.Max(yb, yr) - (Compact ? 18 : 24);
         }
@@ -346,7 +346,7 @@ namespace EvraBex
             if (gamePid <= 0) autoGameDone = false;   // игра сменилась — старт вместе с ней снова доступен
             if (!monOn && !monPending)
             {
-                // Автозапуск без игры: настройка «Автоматически запускать BST с QUAVIRA Boost»
+                // Автозапуск без игры: настройка «Автоматически запускать BST с EvraBex»
                 if (!autoProgDone && cfg.GetBool("bst.autostart", false))
                 {
                     autoProgDone = true;

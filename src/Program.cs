@@ -56,7 +56,7 @@ namespace EvraBex
             {
                 LogCrash("ui", e.Exception);
                 MessageBox.Show("Что-то пошло не так: " + e.Exception.Message +
-                                "\n\nWW Boost продолжит работу. Подробности: " + Store.P("crash.log"),
+                                "\n\nEvraBex продолжит работу. Подробности: " + Store.P("crash.log"),
                                 "EvraBex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             };
             AppDomain.CurrentDomain.UnhandledException += (s, e) => LogCrash("fatal", e.ExceptionObject as Exception);
