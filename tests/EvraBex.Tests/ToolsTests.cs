@@ -57,6 +57,7 @@ namespace EvraBex.Tests
                     Set(f, "reallyExit", true); Set(f, "closingConfirmed", true);
                     f.Close(); f.Dispose(); ((IDisposable)Get(f, "poll")).Dispose();
                     if (!game.HasExited) game.Kill();
+                    game.WaitForExit();
                 }
             }
         }
@@ -76,12 +77,12 @@ namespace EvraBex.Tests
         /// <summary>The resolver stand-in on 127.0.N.x:53, N random so that parallel runs don't collide; EVRABEX_DNS points there.</summary>
         static void WithDns(string listen, Action<string> body)
         {
-            string hosts = Path.Combine(Env.TempDir("dns"), "hosts"), lo = "127.0." + new Random().Next(2, 250) + ".";
+            string hosts = Path.Combine(Env.TempDir("dns"), "hosts"), lo = "127.0." + new Random().Next(2, 250) + ".", was = Environment.GetEnvironmentVariable("EVRABEX_DNS");
             File.WriteAllText(hosts, listen.Replace("@", lo) + "203.0.113.1 epicgames.com steampowered.com google.com discord.com\n");
             Environment.SetEnvironmentVariable("EVRABEX_DNS", lo.TrimEnd('.'));
             using (var dns = Start(Stub("dns/dns.py"), hosts, true))
                 try { Assert.Equal("ready", dns.StandardOutput.ReadLine()); body(lo); }
-                finally { dns.Kill(); Environment.SetEnvironmentVariable("EVRABEX_DNS", null); }
+                finally { dns.Kill(); Environment.SetEnvironmentVariable("EVRABEX_DNS", was); }
         }
 
         static string Csv(IEnumerable<double> frames, string col = "FrameTime")
