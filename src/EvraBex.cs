@@ -26,16 +26,16 @@ namespace EvraBex
                 ? "Ускорение: " + bSel.Name + (bActive != null && bActive.Node != null ? " · " + bActive.Node.Name : " · напрямую") + (double.IsNaN(sel) ? "" : " · " + Ms(sel))
                 : (home != null && home.Ok ? GamePing.ShortName(game, home) + " · " + Ms(home.Median) : "Работает в фоне");
 
-            // List order is menu order. Optimize-all stays disabled while nothing is recommended
-            // or an apply is already running.
+            // List order is menu order. Optimize-all stays disabled without a licence, while nothing
+            // is recommended or an apply is already running; boosting needs the licence too.
             var items = new List<TrayMenu.Item>
             {
                 new TrayMenu.Item { Text = "Открыть EvraBex", Icon = "home", Run = ShowFromTray },
-                new TrayMenu.Item { Text = n > 0 ? "Оптимизировать всё" : "Всё оптимизировано", Icon = n > 0 ? "bolt" : "check", Accent = n > 0, Enabled = n > 0 && !applyBusy, Badge = n > 0 ? n.ToString() : null, SepBefore = true,
+                new TrayMenu.Item { Text = n > 0 ? "Оптимизировать всё" : "Всё оптимизировано", Icon = n > 0 ? "bolt" : "check", Accent = n > 0, Enabled = licensed && n > 0 && !applyBusy, Badge = n > 0 ? n.ToString() : null, SepBefore = true,
                     Run = delegate { ShowFromTray(); Go("home"); ApplyAll(null); } },
                 new TrayMenu.Item { Text = "Оптимизация", Icon = "apps",
                     Run = delegate { ShowFromTray(); Go("optimize"); } },
-                new TrayMenu.Item { Text = on ? "Остановить ускорение" : "Ускорить " + (bSel != null ? bSel.Name : "игру"), Icon = on ? "stop" : "bolt", Badge = on && !double.IsNaN(sel) ? Ms(sel) : null,
+                new TrayMenu.Item { Text = on ? "Остановить ускорение" : "Ускорить " + (bSel != null ? bSel.Name : "игру"), Icon = on ? "stop" : "bolt", Enabled = on || licensed, Badge = on && !double.IsNaN(sel) ? Ms(sel) : null,
                     Run = delegate { if (on) RelayStop(); else if (bSel != null) RelayStart(); else { ShowFromTray(); Go("booster"); } } },
                 new TrayMenu.Item { Text = "Выход", Icon = "power", Danger = true, SepBefore = true, Run = ExitApp }
             };
