@@ -80,15 +80,14 @@ namespace EvraBex
         }
         static void Save(List<JournalEntry> list)
         {
-            // Version is bumped before the write, so a Load racing with this Save will not keep
-            // the old cache.
-            Version++;
             var sb = new StringBuilder();
             foreach (var e in list)
                 sb.Append(e.Id).Append('\t').Append(e.Original).Append('\t').Append(e.Applied)
                   .Append('\t').Append(e.Time.ToString("o", Store.Inv)).Append('\t')
                   .Append(Store.Esc(e.Title)).Append("\r\n");
-            Store.WriteAtomic(File_, sb.ToString());
+            // Bump and write under jlock, so a racing Load cannot cache the old file under the
+            // new Version.
+            lock (jlock) { Version++; Store.WriteAtomic(File_, sb.ToString()); }
         }
 
         public static bool IsApplied(string id)

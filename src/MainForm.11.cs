@@ -144,7 +144,8 @@ namespace EvraBex {
       using (var pen = new Pen(Fx.A(Fx.Ink, 0.07f), 1f)) g.DrawLine(pen, m.X + 14, y + 4, m.Right - 14, y + 4);
       y += 9;
 
-      if (list.Count == 0) { Spinner(g, m.X + 18, y + 11, 18f, Fx.Muted2); animating = true; Fx.Line(g, bRouteBusy ? "Сравниваем пути…" : "Нажмите, чтобы проверить", Fx.Reg(13f), Fx.Muted2, new RectangleF(m.X + 46, y, rw - 60, rh), StringAlignment.Near); }
+      if (list.Count == 0) { Spinner(g, m.X + 18, y + 11, 18f, Fx.Muted2); animating = true; Fx.Line(g, bRouteBusy ? "Сравниваем пути…" : "Нажмите, чтобы проверить", Fx.Reg(13f), Fx.Muted2, new RectangleF(m.X + 46, y, rw - 60, rh), StringAlignment.Near);
+        if (!bRouteBusy) Reg("rm:check", new RectangleF(m.X + 6, y, m.Width - 12, rh), delegate { StartRouteCheck(null); }); }
 
       foreach (var row in list) {
         var r = new RectangleF(m.X + 6, y, m.Width - 12, rh);

@@ -213,7 +213,8 @@ namespace EvraBex
                     Fx.Fill(g, pl, 12, Fx.Mix(Fx.A(Fx.Ink, 0.08f), Fx.A1, hv));
                     Icons.Draw(g, "plus", new RectangleF(pl.X + 6, pl.Y + 6, 12, 12), Fx.Mix(Fx.Text2, Fx.OnAccent, hv), 2f);
                     BoostApp pick = f;
-                    Reg(key, r, () => { AddApp(pick); });
+                    // clickable only in the visible part of the list (the clip above)
+                    Reg(key, RectangleF.Intersect(r, new RectangleF(sheet.X, sheet.Y, w, h - 84)), () => { AddApp(pick); });
                     n++;
                 }
                 y += (float)Math.Ceiling(gr.Item2.Count / cols) * (tileH + gap);

@@ -438,7 +438,7 @@ namespace EvraBex
             try
             {
                 // Only the first IPv4 address is used. If there is none, First throws, the catch
-                // leaves ip null, and the session ends with an error.
+                // leaves ip null: the error is shown and every probe below fails as a lost one.
                 if (!IPAddress.TryParse(r.Host, out ip))
                     ip = Dns.GetHostAddresses(r.Host).First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
             }
@@ -446,9 +446,8 @@ namespace EvraBex
             if (ip == null)
             {
                 SafeInvoke(() => { if (gen == monGen) { monError = "адрес не найден"; Invalidate(); } });
-                return;
             }
-            var pg = ip.ToString();
+            var pg = ip?.ToString();
             SafeInvoke(() => { if (gen == monGen) { monIp = pg; Invalidate(); } });
             // 1 с между замерами: по одному пакету — сессия не грузит ни сеть, ни локальный ПК.
             using (var png = new Ping())

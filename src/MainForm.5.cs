@@ -21,7 +21,7 @@ namespace EvraBex
                 // and `n` is read under the same lock so later checks use a consistent count.
                 monSamples.Add(v);
                 while (monSamples.Count > 120) monSamples.RemoveAt(0);
-                n = monSamples.Count;
+                n = monSamples.Count; monCount++;
             }
             Tuple<double, double, double> st = MonStats(10);
             // The region's median and error are updated only when the last 10 samples hold at
@@ -30,8 +30,8 @@ namespace EvraBex
             {
                 monReg.Median = st.Item1;
                 monReg.Error = null;
-                // Every fifth sample count adds the current median to the 40-entry history.
-                if (n % 5 == 0)
+                // Every fifth sample adds the current median to the 40-entry history.
+                if (monCount % 5 == 0)
                 {
                     pingHist.Add(st.Item1);
                     while (pingHist.Count > 40) pingHist.RemoveAt(0);
@@ -46,7 +46,7 @@ namespace EvraBex
                 lock (monSamples) dead = monSamples.Skip(n - 5).All(double.IsNaN);
                 // The replacement is the answering region with the lowest scanned median, other
                 // than the current one. If none answers, the dead route is kept.
-                GameRegion alt = regions.Where(x => x.Ok && x != monReg).OrderBy(x => x.Median).FirstOrDefault();
+                GameRegion alt = regions.Where(x => x.Ok && x.Id != monReg.Id).OrderBy(x => x.Median).FirstOrDefault();
                 if (dead && alt != null)
                 {
                     // The title is taken before StopMonitor so the toast names the region that

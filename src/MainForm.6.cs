@@ -34,8 +34,8 @@ namespace EvraBex
                 var gd = cards[k].Item1;
                 string id = "gc:" + (gd == null ? "other" : gd.Id);
                 float hot = Anim("h:" + id, Hot(id) ? 1f : 0f, 12f);
-                // The hovered card rises by up to 6 px, and the hit region registered below
-                // follows the lifted rect.
+                // The hovered card rises by up to 6 px; the hit region registered below stays
+                // unlifted, so the lift does not move the target from under the pointer.
                 var card = new RectangleF(content.X + k * (w + gap), y - 6 * hot, w, cardH);
                 using (var shadow = Fx.Round(new RectangleF(card.X + 2, card.Y + 8, card.Width - 4, card.Height), 18))
                 using (var sb = new SolidBrush(Color.FromArgb((int)(60 + 50 * hot), 0, 0, 0)))
@@ -98,7 +98,7 @@ namespace EvraBex
                 }
                 Fx.Line(g, gd != null ? gd.Name : "Другая игра", Fx.Semi(15f), Fx.Text, new RectangleF(icon.Right + 12, foot.Y, foot.Width - 80, footH), StringAlignment.Near);
                 Icons.Draw(g, "forward", new RectangleF(foot.Right - 30 + 3 * hot, foot.Y + (footH - 14) / 2, 14, 14), Fx.Mix(Fx.Muted2, Fx.A1, hot), 1.8f);
-                Reg(id, card, () =>
+                Reg(id, new RectangleF(card.X, y, w, cardH), () =>
                 {
                     if (gd == null) { PickExe(); return; }
                     // The game is selected before navigating, so the home page paints with the new

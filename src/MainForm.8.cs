@@ -190,9 +190,9 @@ namespace EvraBex
                         {
                             try
                             {
-                                // Names are lowercased with ".exe" appended to match the list
-                                // entries; the sets for our own apps also ignore case.
-                                string name = pr.ProcessName.ToLowerInvariant() + ".exe";
+                                // Names are lowercased and, like the list entries (Procs), have
+                                // no ".exe"; the sets for our own apps also ignore case.
+                                string name = pr.ProcessName.ToLowerInvariant();
                                 bool ours = mines.Any(s => s.Contains(name));
                                 // Matching is loose: a substring in either direction, or an entry
                                 // that contains "_" plus the name.
@@ -208,11 +208,16 @@ namespace EvraBex
                     List<BoostApp> learned;
                     try { learned = BoostLib.LearnAll(apps); }
                     catch { learned = new List<BoostApp>(); }
+                    // which library apps are running now («запущена» on their tiles)
+                    var running = new Dictionary<string, bool>();
+                    foreach (BoostApp a in apps) running[a.Id] = PidsOf(a).Count > 0;
                     SafeInvoke(new Action(delegate
                     {
                         // Cleared only after the results are applied, so the next round cannot
                         // start with stale data.
                         bLearnBusy = false;
+                        bRunning = running;
+                        if (page == "booster") Invalidate();
                         if (pame != null && pame.Count > 0)
                         {
                             bool shown = bState == "on";
@@ -313,8 +318,9 @@ namespace EvraBex
                     bRouteBusy = false; bRoutes = rows; bRouteNote = note; bRouteFor = app.Id;
                     bRouteAt = DateTime.Now; bTarget = target; bTargetName = targetName;
                     Invalidate();
-                    // The continuation runs only after the results are stored.
-                    if (then != null) then();
+                    // The continuation runs only after the results are stored. A Start pressed during
+                    // a check started without one (then == null) connects here.
+                    if (then != null) then(); else if (bState == "starting") RelayConnect();
                 }));
             }) { IsBackground = true }.Start();
             // Repaint at once to show the busy state.

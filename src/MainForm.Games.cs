@@ -22,6 +22,7 @@ namespace EvraBex
         string monIp, monError;
         volatile bool monStop;
         volatile int monGen;
+        int monCount;                          // замеров монитора всего: буфер monSamples держит лишь 120
 
         // ---------- Сетевой тест ----------
         NetRun lastRun, flowBefore, flowAfter;

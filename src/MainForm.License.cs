@@ -119,7 +119,8 @@ namespace EvraBex
             if (keyBox.Bounds != kb) keyBox.Bounds = kb;
             if (keyBox.BackColor != Fx.Inset) { keyBox.BackColor = Fx.Inset; keyBox.ForeColor = Fx.Text; }
             keyBox.ReadOnly = busy;
-            if (!keyBox.Visible) { keyBox.Visible = true; keyBox.Focus(); }
+            // the real TextBox would lie over a modal dialog (the exit question) and take its clicks
+            if (keyBox.Visible != (dlg == null)) { keyBox.Visible = dlg == null; if (dlg == null) keyBox.Focus(); }
 
             if (busy) Spinner(g, f.X, f.Bottom + 13, 16, Fx.Muted2);
             Fx.Wrap(g, busy ? "Проверяем ключ на сервере…" : licMsg, Fx.Reg(13), mc,

@@ -233,8 +233,11 @@ namespace EvraBex
             g.SetClip(bgMark, CombineMode.Intersect);
             var band = new RectangleF(sx - 120, my - 40, 240, mh + 80);
             // The two Transparent colours are placeholders; InterpolationColors below replaces
-            // them with a fade in and out around a bright centre.
-            using (var lg = new LinearGradientBrush(band, Color.Transparent, Color.Transparent, 20f))
+            // them with a fade in and out around a bright centre. The band is slanted 20° by a
+            // shear, so its edges stay transparent (a 20° gradient across an upright rectangle
+            // runs corner to corner and leaves hard bright edges).
+            using (var sk = new Matrix(1, 0, -0.364f, 1, 0.364f * (my + mh / 2), 0)) g.MultiplyTransform(sk);
+            using (var lg = new LinearGradientBrush(band, Color.Transparent, Color.Transparent, 0f))
             {
                 var blend = new ColorBlend(3);
                 blend.Colors = new[] { Fx.A(Fx.A1, 0), Fx.A(Fx.Mix(Fx.A1, Color.White, 0.4f), Fx.Light ? 0.14f : 0.22f), Fx.A(Fx.A1, 0) };

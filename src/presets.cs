@@ -164,10 +164,11 @@ namespace EvraBex
             Detail = "HKLM\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Image File Execution Options\\<EXE игры>\\PerfOptions\\CpuPriorityClass = 3 (DWORD) — штатный механизм Windows. Действует со следующего запуска игры. Откат удаляет только этот параметр.";
         }
         /// <summary>
-        /// The bound exe wins over the current game, so a rollback targets the exe that was
-        /// actually written even after the user picks another game.
+        /// The bound exe wins over the current game while the journal holds the change, so a
+        /// rollback (and its read-back) targets the exe that was actually written even after the
+        /// user picks another game.
         /// </summary>
-        private string Exe() { var b = GameBind.Get(Id); if (b != null) return b; var g = GameBind.Game(); return g != null && !string.IsNullOrEmpty(g.Exe) ? System.IO.Path.GetFileName(g.Exe) : null; }
+        private string Exe() { var b = Journal.IsApplied(Id) ? GameBind.Get(Id) : null; if (b != null) return b; var g = GameBind.Game(); return g != null && !string.IsNullOrEmpty(g.Exe) ? System.IO.Path.GetFileName(g.Exe) : null; }
         public override string Read()
         {
             string exe = Exe(); if (exe == null) return null;
@@ -190,8 +191,6 @@ namespace EvraBex
                 using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Ifeo + exe + "\\PerfOptions", true)) if (k != null) k.DeleteValue("CpuPriorityClass", false);
                 try { using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Ifeo + exe + "\\PerfOptions")) { if (k != null && k.ValueCount == 0 && k.SubKeyCount == 0) Microsoft.Win32.Registry.LocalMachine.DeleteSubKey(Ifeo + exe + "\\PerfOptions", false); }
                     using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Ifeo + exe)) { if (k != null && k.ValueCount == 0 && k.SubKeyCount == 0) Microsoft.Win32.Registry.LocalMachine.DeleteSubKey(Ifeo + exe, false); } } catch { }
-                // Dropping the binding lets Exe fall back to the currently chosen game.
-                GameBind.Set(Id, null);
             }
             else
             {
@@ -223,10 +222,10 @@ namespace EvraBex
             Detail = "HKCU\\Software\\Microsoft\\DirectX\\UserGpuPreferences\\<путь к EXE игры> = GpuPreference=2; — выбор «Высокая производительность» в «Параметры → Дисплей → Графика». Действует со следующего запуска игры.";
         }
         /// <summary>
-        /// The remembered path takes precedence for the same reason as in IfeoPriorityTweak, so a
-        /// rollback hits the path that was written.
+        /// The remembered path takes precedence (while journaled) for the same reason as in
+        /// IfeoPriorityTweak, so a rollback hits the path that was written.
         /// </summary>
-        private string PathNow() { var rem = GameBind.Get(Id); return rem ?? GameBind.GamePath(); }
+        private string PathNow() { var rem = Journal.IsApplied(Id) ? GameBind.Get(Id) : null; return rem ?? GameBind.GamePath(); }
         public override string Read()
         {
             string p = PathNow(); if (p == null) return null;
@@ -242,9 +241,8 @@ namespace EvraBex
             int c = value.LastIndexOf('|'); string p = value.Substring(0, c); string v = value.Substring(c + 1);
             using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(K))
                 if (v == "∅") key.DeleteValue(p, false); else key.SetValue(p, v, Microsoft.Win32.RegistryValueKind.String);
-            // The path stays bound while the setting is applied, and the binding is cleared only
-            // when rolled back to absent.
-            GameBind.Set(Id, v == "∅" ? null : p);
+            // The path stays bound; PathNow uses it only while the journal holds the change.
+            GameBind.Set(Id, p);
         }
         public override string Describe(string v)
         {

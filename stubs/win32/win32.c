@@ -16,6 +16,7 @@
 #include <dirent.h>
 #include <time.h>
 #include <arpa/inet.h>
+#include <dlfcn.h>
 
 typedef uint16_t wc;
 typedef intptr_t H;
@@ -29,7 +30,29 @@ static int weqa(const wc *a, const char *b) { while (*a && wup(*a) == wup(*b)) a
 /* ---- user32 / dwmapi ---- */
 int SetProcessDPIAware(void) { return 1; }
 int PostMessage(H w, int m, H a, H b) { return 1; }
-H SendMessage(H w, int m, H a, H b) { return 0; }
+/* WM_NCLBUTTONDOWN with HTCAPTION (0xA1, 2): the caption drag Windows runs inside SendMessage. Under Mono the hwnd is an
+   X window; its top-level window follows the pointer until the left button is up (libX11, opened at run time). */
+H SendMessage(H w, int m, H a, H b)
+{
+	void *x = m == 0xA1 && a == 2 ? dlopen("libX11.so.6", RTLD_NOW) : 0;
+	if (!x) return 0;
+	void *(*open)(const char *) = dlsym(x, "XOpenDisplay");
+	unsigned long (*root)(void *) = dlsym(x, "XDefaultRootWindow");
+	int (*tree)(void *, unsigned long, unsigned long *, unsigned long *, unsigned long **, unsigned *) = dlsym(x, "XQueryTree");
+	int (*ptr)(void *, unsigned long, unsigned long *, unsigned long *, int *, int *, int *, int *, unsigned *) = dlsym(x, "XQueryPointer");
+	int (*geo)(void *, unsigned long, unsigned long *, int *, int *, unsigned *, unsigned *, unsigned *, unsigned *) = dlsym(x, "XGetGeometry");
+	int (*move)(void *, unsigned long, int, int) = dlsym(x, "XMoveWindow"), (*flush)(void *) = dlsym(x, "XFlush"), (*close)(void *) = dlsym(x, "XCloseDisplay");
+	int (*xfree)(void *) = dlsym(x, "XFree");
+	void *d = open(NULL);
+	if (!d) return 0;
+	unsigned long r = root(d), top = (unsigned long)w, up, rr, c, *kids; unsigned n, u, mask; int px, py, wx, wy, x0, y0, ix, iy;
+	for (;;) { kids = 0; if (!tree(d, top, &rr, &up, &kids, &n)) break; if (kids) xfree(kids); if (!up || up == r) break; top = up; }
+	geo(d, top, &rr, &x0, &y0, &u, &u, &u, &u);
+	ptr(d, r, &rr, &c, &px, &py, &ix, &iy, &mask);
+	while (ptr(d, r, &rr, &c, &wx, &wy, &ix, &iy, &mask) && (mask & 0x100)) { move(d, top, x0 + wx - px, y0 + wy - py); flush(d); usleep(10000); }
+	close(d);
+	return 0;
+}
 int ReleaseCapture(void) { return 1; }
 int ChangeWindowMessageFilterEx(H w, int m, int act, void *i) { return 1; }
 int PrivateExtractIconsW(const wc *f, int i, int cx, int cy, H *ic, int *ids, int n, int fl) { return 0; }

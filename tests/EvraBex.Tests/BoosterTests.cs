@@ -167,5 +167,39 @@ namespace EvraBex.Tests
             }
             finally { relay.Kill(); if (Relay.IsInstalled()) Relay.Down(); }
         }
+
+        [Fact]
+        public void StartDuringRouteCheckConnectsAndStopTakesTunnelDown()
+        {
+            int port = FreePort("127.0.0.6"), api = FreePort("127.0.0.6");
+            var relay = StartRelay("t3,Узел,FI,127.0.0.6," + port + "," + api);
+            Relay.GetTicket(true);                                 // not an earlier test's ticket
+            var c = Config.Load();
+            foreach (var kv in new[] { "relay.slots=w1||", "relay.slotson=1|0|0", "relay.mode=manual", "relay.node=t3" }) c.Set(kv.Split('=')[0], kv.Split('=')[1]);
+            c.Save();
+            var a = new BoostApp { Id = "w1", Name = "Игра", Exe = "/usr/bin/sleep", Kind = "game", Procs = { "sleep" } };
+            a.Nets["127.0.0.0/24"] = new BoostApp.Learned { Hits = 1, Sample = "127.0.0.1", Last = DateTime.Now };   // the route check's target
+            BoostLib.Save(new List<BoostApp> { a });
+            var game = Process.Start("sleep", "60");
+            var f = FormTests.Open();
+            Func<string, string> until = s => { for (int i = 0; i < 300 && (string)FormTests.Get(f, "bState") != s; i++) FormTests.Pump(100); return (string)FormTests.Get(f, "bState"); };
+            try
+            {
+                f.Go("booster");
+                FormTests.Pump(300);
+                FormTests.Call(f, "StartRouteCheck", new object[] { null });   // «Проверить»…
+                FormTests.Click(f, "rl:go");                                    // …and Start while it runs
+                Assert.Equal("on", until("on"));
+                Assert.Equal("t3", Relay.UpNode.Id);
+                Assert.Contains("127.0.0.1/32", File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".evrabex-tunnel", "evrabex.json")));
+                var run = (Dictionary<string, bool>)FormTests.Get(f, "bRunning");   // the learn round marks the running app
+                for (int i = 0; i < 100 && !run.ContainsKey("w1"); i++) { FormTests.Pump(100); run = (Dictionary<string, bool>)FormTests.Get(f, "bRunning"); }
+                Assert.True(run["w1"]);
+                FormTests.Click(f, "rl:go");
+                Assert.Equal("off", until("off"));
+                Assert.False(Relay.IsInstalled());
+            }
+            finally { FormTests.Quit(f); relay.Kill(); game.Kill(); if (Relay.IsInstalled()) Relay.Down(); }
+        }
     }
 }

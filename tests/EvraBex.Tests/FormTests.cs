@@ -16,34 +16,39 @@ namespace EvraBex.Tests
     {
         const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
 
-        static object Get(object o, string name) { return o.GetType().GetField(name, F).GetValue(o); }
-        static void Set(object o, string name, object v) { o.GetType().GetField(name, F).SetValue(o, v); }
-        static object Call(object o, string name, params object[] a) { return o.GetType().GetMethod(name, F).Invoke(o, a); }
+        internal static object Get(object o, string name) { return o.GetType().GetField(name, F).GetValue(o); }
+        internal static void Set(object o, string name, object v) { o.GetType().GetField(name, F).SetValue(o, v); }
+        internal static object Call(object o, string name, params object[] a) { return o.GetType().GetMethod(name, F).Invoke(o, a); }
 
-        static void Pump(int ms)
+        internal static void Pump(int ms)
         {
             for (var t = DateTime.Now; (DateTime.Now - t).TotalMilliseconds < ms; Thread.Sleep(5)) Application.DoEvents();
         }
 
         // A click as the user makes it: a frame is drawn, then the zone's centre is pressed and released.
-        static void Click(MainForm f, string id)
+        internal static void Click(MainForm f, string id)
         {
-            object h = null;
-            // a zone below the fold: scrolled to the end of the page (Render clamps the offset)
-            for (int i = 0; i < 3 && h == null; i++)
-            {
-                if (i == 2) Set(f, "scrollY", 1e5f);
-                using (var b = new Bitmap(8, 8)) using (var g = Graphics.FromImage(b)) f.Render(g);
-                h = ((IList)Get(f, "lastHits")).Cast<object>().LastOrDefault(x => (string)Get(x, "Id") == id);
-            }
-            Assert.True(h != null, "no zone " + id + " on " + f.page);
-            var r = (RectangleF)Get(h, "R");
+            var r = Zone(f, id);
             var e = new MouseEventArgs(MouseButtons.Left, 1, (int)((r.X + r.Width / 2) * Fx.Scale), (int)((r.Y + r.Height / 2) * Fx.Scale), 0);
             Call(f, "OnMouseDown", e);
             Call(f, "OnMouseUp", e);
         }
 
-        static MainForm Open()
+        internal static RectangleF Zone(MainForm f, string id)
+        {
+            object h = null;
+            // a zone below the fold: scrolled down step by step (Render clamps the offset)
+            for (int i = 0; i < 12 && h == null; i++)
+            {
+                if (i >= 2) Set(f, "scrollY", (i - 1) * 300f);
+                using (var b = new Bitmap(8, 8)) using (var g = Graphics.FromImage(b)) f.Render(g);
+                h = ((IList)Get(f, "lastHits")).Cast<object>().LastOrDefault(x => (string)Get(x, "Id") == id);
+            }
+            Assert.True(h != null, "no zone " + id + " on " + f.page);
+            return (RectangleF)Get(h, "R");
+        }
+
+        internal static MainForm Open()
         {
             var f = new MainForm();
             f.licensed = true;
@@ -52,7 +57,7 @@ namespace EvraBex.Tests
             return f;
         }
 
-        static void Quit(MainForm f)
+        internal static void Quit(MainForm f)
         {
             Set(f, "reallyExit", true); Set(f, "closingConfirmed", true);
             f.Close(); f.Dispose(); ((IDisposable)Get(f, "poll")).Dispose(); Pump(100);
@@ -63,6 +68,7 @@ namespace EvraBex.Tests
         {
             MainForm f = null;
             bool wasHidden = false;
+            string box = null;
             Exception err = null;
             var deadline = DateTime.Now.AddSeconds(60);
             var tick = new System.Windows.Forms.Timer { Interval = 100 };
@@ -84,7 +90,23 @@ namespace EvraBex.Tests
                         Call(f, "Merge", new Dictionary<string, string[]>());
                         return;
                     }
-                    if (wasHidden && f.page == "system" || DateTime.Now > deadline)
+                    var mb = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == "MessageBoxForm");
+                    if (mb != null) { box = (string)Get(mb, "msgbox_text"); mb.Close(); return; }
+                    if (wasHidden && f.page == "system")
+                    {
+                        // a click that fails in the window (no reports folder can be made) reaches Main's handler
+                        Assert.Equal("Здесь уже всё применено", Get(f, "toastText"));
+                        File.WriteAllText(Store.P("reports"), "");
+                        f.Go("profile");
+                        // as the message loop does with an exception from a click
+                        f.BeginInvoke(new Action(() =>
+                        {
+                            try { Click(f, "set:report"); }
+                            catch (TargetInvocationException x) { typeof(Application).GetMethod("OnThreadException", F).Invoke(null, new object[] { x.InnerException }); }
+                        }));
+                        return;
+                    }
+                    if (box != null || DateTime.Now > deadline)
                     {
                         tick.Stop();
                         Set(f, "closingConfirmed", true);
@@ -104,9 +126,11 @@ namespace EvraBex.Tests
             Assert.Equal(0, rc);
             Assert.True(wasHidden);
             Assert.False(f.applyAllOnStart);
-            Assert.Equal("system", f.page);
-            Assert.Equal("Здесь уже всё применено", Get(f, "toastText"));
             Assert.True(f.IsDisposed);
+            Assert.StartsWith("Что-то пошло не так: ", box);
+            Assert.Contains("EvraBex продолжит работу. Подробности: " + Store.P("crash.log"), box);
+            Assert.Contains("[ui] EvraBex 1.3.5\r\nSystem.IO.IOException", File.ReadAllText(Store.P("crash.log")));
+            File.Delete(Store.P("reports"));
         }
 
         [Fact]
@@ -140,8 +164,14 @@ namespace EvraBex.Tests
         public void TrayMenuItemsAndExitWithRollbackQuestion()
         {
             var f = Open();
-            // pinned: nothing offered, no app in the booster
             for (int i = 0; i < 200 && (bool)Get(f, "tweaksBusy"); i++) Pump(50);
+            f.licensed = false;                              // without a licence nothing is applied or boosted from the tray
+            Call(f, "ShowTrayMenu");
+            var lm = Application.OpenForms.OfType<TrayMenu>().Last();
+            Assert.Equal("Оптимизировать всё", lm.Items[1].Text);
+            Assert.False(lm.Items[1].Enabled || lm.Items[3].Enabled);
+            lm.Close(); f.licensed = true;
+            // pinned: nothing offered, no app in the booster
             f.tweakNow.Clear(); f.DropTweakMemo(); Set(f, "bSel", null);
             Call(f, "ShowTrayMenu");
             var tm = Application.OpenForms.OfType<TrayMenu>().Last();
@@ -157,9 +187,12 @@ namespace EvraBex.Tests
             Assert.Equal("booster", f.page);
 
             Assert.Null(Journal.Apply(new TestTweak()));
+            f.licensed = false;                              // the question comes over the activation screen too
             tm.Items[4].Run();                               // «Выход» with a change applied asks first
             Assert.False(f.IsDisposed);
             Assert.Equal("Вернуть изменения перед выходом?", ((MainForm.Dialog)Get(f, "dlg")).Title);
+            Zone(f, "dlg:0");
+            Assert.False(((TextBox)Get(f, "keyBox")).Visible);   // the key field would lie over the dialog
             Click(f, "dlg:0");                               // «Вернуть и выйти»
             Pump(100);
             Assert.True(f.IsDisposed);
@@ -199,6 +232,32 @@ namespace EvraBex.Tests
                 foreach (var k in new[] { "set:theme:0", "set:accent:Красный", "set:anim" }) Click(f, k);
                 Quit(f);
             }
+        }
+
+        [Fact]
+        public void AutostartThroughTaskSchedulerAndReport()
+        {
+            var st = Env.TempDir("tasks");
+            Environment.SetEnvironmentVariable("EVRABEX_STUB_STATE", st);
+            var f = Open();
+            try
+            {
+                f.Go("profile");
+                Click(f, "set:autostart");                   // root here counts as elevated
+                var task = File.ReadAllText(Path.Combine(st, "tasks", "EvraBex.xml"));
+                Assert.Contains("<Arguments>--tray</Arguments>", task);
+                Assert.Contains("<LogonTrigger>", task);
+                Assert.True((bool)Get(f, "autoState"));
+                Click(f, "set:autostart");
+                Assert.False(File.Exists(Path.Combine(st, "tasks", "EvraBex.xml")));
+                Assert.Equal("Автозапуск выключен", Get(f, "toastText"));
+                Click(f, "set:report");
+                var rep = Directory.GetFiles(Store.P("reports")).Single();
+                Assert.Equal("Отчёт сохранён: " + Path.GetFileName(rep), Get(f, "toastText"));
+                Assert.StartsWith("EvraBex 1.3.5 — отчёт", File.ReadAllText(rep));
+                Directory.Delete(Store.P("reports"), true);
+            }
+            finally { Quit(f); }
         }
     }
 }

@@ -130,6 +130,30 @@ namespace EvraBex.Tests
             finally { mine.Kill(); other.Kill(); GameDef.SaveCustom(new List<GameDef>()); }
         }
 
+        /// <summary>The live monitor's samples: one history point in five past the 120-sample buffer; 5 s of silence switches to another region, found by Id in a rescanned list.</summary>
+        const System.Reflection.BindingFlags BF = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance;
+        [Fact]
+        public void MonitorHistoryAndFailover()
+        {
+            var f = new MainForm();
+            Action<string, object> set = (n, v) => typeof(MainForm).GetField(n, BF).SetValue(f, v);
+            Action<double> sample = v => typeof(MainForm).GetMethod("OnSample", BF).Invoke(f, new object[] { v });
+            try
+            {
+                set("game", GameDef.BuiltIn.Single(g => g.Id == "cs2"));
+                set("monReg", new GameRegion { Id = "fra", Name = "Frankfurt (Germany)", Host = "127.0.0.3", Median = 20 });
+                for (int i = 0; i < 130; i++) sample(20);
+                Assert.Equal(26, f.pingHist.Count);
+                set("regions", new List<GameRegion> { new GameRegion { Id = "fra", Name = "Frankfurt (Germany)", Host = "127.0.0.3", Median = 5 },
+                    new GameRegion { Id = "sto", Name = "Stockholm", Host = "127.0.0.4", Median = 30 } });
+                set("regionsFor", "cs2"); set("monOn", true);
+                for (int i = 0; i < 5; i++) sample(double.NaN);
+                Assert.Equal("sto", Config.Load().Get("region.cs2", ""));
+                Assert.Equal("Frankfurt не отвечает — переключились на Stockholm", typeof(MainForm).GetField("toastText", BF).GetValue(f));
+            }
+            finally { f.StopMonitor(); f.Dispose(); ((IDisposable)typeof(MainForm).GetField("poll", BF).GetValue(f)).Dispose(); }
+        }
+
         static void SetCfg(string k, string v) { var c = Config.Load(); c.Set(k, v); c.Save(); }
 
         /// <summary>

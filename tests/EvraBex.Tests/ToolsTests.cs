@@ -1,61 +1,39 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static EvraBex.Tests.FormTests;
 
 namespace EvraBex.Tests
 {
     /// <summary>RAM cleaner, DNS optimiser and frame measurement, with the stand-ins in stubs/.</summary>
     public class ToolsTests
     {
-        const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
-        static object Get(object o, string name) { return o.GetType().GetField(name, F).GetValue(o); }
-        static void Set(object o, string name, object v) { o.GetType().GetField(name, F).SetValue(o, v); }
-        static object Call(object o, string name, params object[] a) { return o.GetType().GetMethod(name, F).Invoke(o, a); }
-
         static void Until(Func<bool> done, int ms = 15000)
         {
             for (var t = DateTime.Now; !done() && (DateTime.Now - t).TotalMilliseconds < ms; Thread.Sleep(5)) Application.DoEvents();
             Assert.True(done());
         }
 
-        static void Click(MainForm f, string id)
-        {
-            object h = null;
-            for (int i = 0; i < 3 && h == null; i++)            // a zone below the fold: scrolled to the end
-            {
-                if (i == 1) Set(f, "scrollY", 1e5f);
-                using (var b = new Bitmap(8, 8)) using (var g = Graphics.FromImage(b)) f.Render(g);
-                h = ((IList)Get(f, "lastHits")).Cast<object>().LastOrDefault(x => (string)Get(x, "Id") == id);
-            }
-            Assert.True(h != null, "no zone " + id + " on " + f.page);
-            var r = (RectangleF)Get(h, "R");
-            var e = new MouseEventArgs(MouseButtons.Left, 1, (int)((r.X + r.Width / 2) * Fx.Scale), (int)((r.Y + r.Height / 2) * Fx.Scale), 0);
-            Call(f, "OnMouseDown", e); Call(f, "OnMouseUp", e);
-        }
-
-        /// <summary>The window, licensed, with cs2 chosen and a process of that name running.</summary>
+        /// <summary>The window, licensed, with cs2 chosen and its process running under a name of this run's own
+        /// (a parallel run's game is not taken for it).</summary>
         static void WithGame(Action<MainForm, Process> body)
         {
-            string exe = Path.Combine(Env.TempDir("game"), "cs2");
+            string name = "cs2" + Guid.NewGuid().ToString("N").Substring(0, 8), exe = Path.Combine(Env.TempDir("game"), name);
             File.Copy("/bin/sleep", exe);
-            var c = Config.Load(); c.Set("game", "cs2"); c.Save();
             using (var game = Start(exe, "60"))
             {
-                var f = new MainForm { licensed = true };
-                f.Show(); f.PollGameNow();
+                var f = Open();
+                f.game = new GameDef { Id = "cs2", Name = "Counter-Strike 2", ProcessName = name, Logo = "logo_cs2.png" };
+                Until(() => { f.PollGameNow(); return (int)Get(f, "gamePid") == game.Id; });
                 try { body(f, game); }
                 finally
                 {
-                    Set(f, "reallyExit", true); Set(f, "closingConfirmed", true);
-                    f.Close(); f.Dispose(); ((IDisposable)Get(f, "poll")).Dispose();
+                    Quit(f);
                     if (!game.HasExited) game.Kill();
                     game.WaitForExit();
                 }
@@ -74,15 +52,23 @@ namespace EvraBex.Tests
             return Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = stdout });
         }
 
-        /// <summary>The resolver stand-in on 127.0.N.x:53, N random so that parallel runs don't collide; EVRABEX_DNS points there.</summary>
+        /// <summary>The resolver stand-in on 127.0.N.x:53, N random, another N where a parallel run holds it; EVRABEX_DNS points there.</summary>
         static void WithDns(string listen, Action<string> body)
         {
-            string hosts = Path.Combine(Env.TempDir("dns"), "hosts"), lo = "127.0." + new Random().Next(2, 250) + ".", was = Environment.GetEnvironmentVariable("EVRABEX_DNS");
-            File.WriteAllText(hosts, listen.Replace("@", lo) + "203.0.113.1 epicgames.com steampowered.com google.com discord.com\n");
-            Environment.SetEnvironmentVariable("EVRABEX_DNS", lo.TrimEnd('.'));
-            using (var dns = Start(Stub("dns/dns.py"), hosts, true))
-                try { Assert.Equal("ready", dns.StandardOutput.ReadLine()); body(lo); }
-                finally { dns.Kill(); Environment.SetEnvironmentVariable("EVRABEX_DNS", was); }
+            string hosts = Path.Combine(Env.TempDir("dns"), "hosts"), was = Environment.GetEnvironmentVariable("EVRABEX_DNS");
+            var rnd = new Random();
+            for (int i = 0; ; i++)
+            {
+                string lo = "127.0." + rnd.Next(2, 250) + ".";
+                File.WriteAllText(hosts, listen.Replace("@", lo) + "203.0.113.1 epicgames.com steampowered.com google.com discord.com\n");
+                using (var dns = Start(Stub("dns/dns.py"), hosts, true))
+                {
+                    if (dns.StandardOutput.ReadLine() != "ready") { Assert.True(i < 5, "no free 127.0.N for the DNS stand-in"); continue; }
+                    Environment.SetEnvironmentVariable("EVRABEX_DNS", lo.TrimEnd('.'));
+                    try { body(lo); return; }
+                    finally { dns.Kill(); Environment.SetEnvironmentVariable("EVRABEX_DNS", was); }
+                }
+            }
         }
 
         static string Csv(IEnumerable<double> frames, string col = "FrameTime")
@@ -112,7 +98,7 @@ namespace EvraBex.Tests
                 Assert.Equal("low", Config.Load().Get("ram.when", ""));
 
                 Call(f, "RamWhiteSet", new List<string> { "Discord", " obs64 ", "Discord" });
-                Assert.Equal(new[] { "discord", "obs64", "cs2" }, ((HashSet<string>)Call(f, "RamKeep")).ToArray());
+                Assert.Equal(new[] { "discord", "obs64", f.game.ProcessName }, ((HashSet<string>)Call(f, "RamKeep")).ToArray());
                 Click(f, "ramx:Discord");
                 Assert.Equal("obs64", Config.Load().Get("ram.white", ""));
             });
@@ -124,26 +110,21 @@ namespace EvraBex.Tests
             ulong total, avail; uint load;
             Assert.True(Ram.Status(out total, out avail, out load));
             Assert.True(total > 0 && avail <= total && load <= 100);
+            // Every other name is on the keep list, so processes that come and go meanwhile don't count.
             string dir = Env.TempDir("ram");
-            var procs = new[] { "trimme", "csrss", "keepme" }.Select(n =>
+            var names = new[] { "trim" + Guid.NewGuid().ToString("N").Substring(0, 8), "csrss" };
+            var procs = names.Select(n =>
             {
                 File.Copy("/bin/sleep", Path.Combine(dir, n));
                 return Start(Path.Combine(dir, n), "30");
             }).ToList();
-            try
-            {
-                // Only "trimme" may be trimmed; other processes that start meanwhile get another try.
-                Ram.Result r = null;
-                for (int i = 0; i < 3 && (r == null || r.Trimmed != 1); i++)
-                {
-                    var keep = new HashSet<string>(Process.GetProcesses().Select(p => { try { return p.ProcessName.ToLowerInvariant(); } catch { return ""; } }));
-                    keep.ExceptWith(new[] { "trimme", "csrss" });
-                    r = Ram.Clean(keep);
-                }
-                Assert.Equal(1, r.Trimmed);
-            }
+            Until(() => procs.Select(p => Process.GetProcessById(p.Id).ProcessName).SequenceEqual(names));   // started under their names
+            try { Assert.Equal(1, Ram.Clean(new AllBut(names)).Trimmed); }
             finally { foreach (var p in procs) p.Kill(); }
         }
+
+        /// <summary>A keep list that holds every name but its own items.</summary>
+        class AllBut : List<string>, ICollection<string> { public AllBut(string[] n) : base(n) { } public new bool Contains(string n) { return !base.Contains(n); } }
 
         [Fact]
         public void DnsPageMeasuresSwitchesThroughTheJournalAndUndoes()
