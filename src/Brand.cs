@@ -16,10 +16,8 @@ namespace EvraBex
         // Новый путь на каждый вызов: вызывающие трансформируют и освобождают его сами
         public static GraphicsPath MarkPath()
         {
-            var pts = new PointF[W.Length / 2];
-            for (int i = 0; i < pts.Length; i++) pts[i] = new PointF(W[2 * i], W[2 * i + 1]);
             var p = new GraphicsPath();
-            p.AddPolygon(pts);
+            p.AddPolygon(Icons.P(W));
             return p;
         }
 

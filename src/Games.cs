@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 
 namespace EvraBex
 {
@@ -94,9 +93,10 @@ namespace EvraBex
 
         static int AppId(string id) { return id == "cs2" ? 730 : 570; }
 
+        static Config conf;     // настройки последней загрузки списка: SourceText рисуется каждый кадр
         public static string SourceText(string gameId)
         {
-            var c = Config.Load();
+            var c = conf ?? (conf = Config.Load());
             return gameId == "fortnite" ? "узлы Epic: " + string.Format(c.Get("ping.epic", EpicHost), "*")
                 : "конфигурация Valve SDR: " + string.Format(c.Get("ping.sdr", SdrUrl), AppId(gameId));
         }
@@ -107,7 +107,7 @@ namespace EvraBex
             var list = new List<GameRegion>();
             try
             {
-                var c = Config.Load();
+                var c = conf = Config.Load();
                 if (g.Id == "fortnite")
                 {
                     foreach (var e in Epic) list.Add(new GameRegion { Id = e[0], Name = e[1], Host = string.Format(c.Get("ping.epic", EpicHost), e[0]) });
@@ -117,7 +117,7 @@ namespace EvraBex
                 string json;
                 using (var wc = new WebClient { Encoding = Encoding.UTF8 }) json = wc.DownloadString(string.Format(c.Get("ping.sdr", SdrUrl), app));
                 // pops: код точки → { desc, relays: [ { ipv4, ... } ] }; точки без ретрансляторов пропускаем
-                var pops = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json)["pops"] as Dictionary<string, object>;
+                var pops = Relay.Parse(json)["pops"] as Dictionary<string, object>;
                 foreach (var kv in pops.OrderBy(x => x.Key))
                 {
                     var pop = kv.Value as Dictionary<string, object>;
@@ -145,8 +145,7 @@ namespace EvraBex
                 try
                 {
                     IPAddress ip;
-                    if (!IPAddress.TryParse(r.Host, out ip))
-                        ip = Dns.GetHostAddresses(r.Host).First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+                    if (!IPAddress.TryParse(r.Host, out ip)) ip = Relay.Resolve(r.Host);
                     using (var png = new Ping())
                         for (int i = 0; i < rounds && !cancelled(); i++)
                         {
@@ -155,8 +154,7 @@ namespace EvraBex
                     if (rtt.Count == 0) err = "нет ответа";
                 }
                 catch { err = "адрес не найден"; }
-                rtt.Sort();
-                r.Median = rtt.Count == 0 ? double.NaN : rtt.Count % 2 == 1 ? rtt[rtt.Count / 2] : (rtt[rtt.Count / 2 - 1] + rtt[rtt.Count / 2]) / 2;
+                r.Median = Relay.Median(rtt);
                 r.Error = err;
             }) { IsBackground = true }).ToList();
             foreach (var t in threads) t.Start();

@@ -21,7 +21,7 @@ namespace EvraBex
             g.Restore(st);
         }
 
-        static PointF[] P(params float[] v)
+        internal static PointF[] P(params float[] v)
         {
             var a = new PointF[v.Length / 2];
             for (int i = 0; i < a.Length; i++) a[i] = new PointF(v[2 * i], v[2 * i + 1]);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Text;
-using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
 namespace EvraBex
@@ -42,24 +40,11 @@ namespace EvraBex
             if (key.Trim() == "") { error = "Введите ключ активации."; return null; }
             error = Offline; offline = true;
             if (string.IsNullOrEmpty(ServerUrl)) return null;
-            var json = new JavaScriptSerializer();
             Dictionary<string, object> a;
-            try
-            {
-                var req = (HttpWebRequest)WebRequest.Create(ServerUrl.TrimEnd('/') + "/" + op);
-                req.Method = "POST";
-                req.ContentType = "application/json; charset=utf-8";
-                req.Timeout = req.ReadWriteTimeout = 15000;
-                byte[] body = Encoding.UTF8.GetBytes(json.Serialize(new Dictionary<string, string> { { "key", key }, { "pc", Pc } }));
-                using (var s = req.GetRequestStream()) s.Write(body, 0, body.Length);
-                using (var resp = req.GetResponse())
-                using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                    a = json.Deserialize<Dictionary<string, object>>(r.ReadToEnd());
-            }
+            try { a = Relay.Http(ServerUrl.TrimEnd('/') + "/" + op, new Dictionary<string, string> { { "key", key }, { "pc", Pc } }, 15000); }
+            catch (InvalidDataException) { a = null; }  // not JSON
             catch (WebException) { return null; }
             catch (IOException) { return null; }
-            catch (ArgumentException) { a = null; }     // not JSON
-            catch (InvalidOperationException) { a = null; }
             offline = false;
             object ok, v;
             if (a == null || !a.TryGetValue("ok", out ok) || !(ok is bool))

@@ -49,14 +49,15 @@ namespace EvraBex
         {
             SectionStart(g, x, ref y, w, "Все регионы", regions.Count);
             string pref = cfg.Get("region." + game.Id, "");
-            foreach (var r in regions.OrderBy(q => q.Ok ? q.Median : double.MaxValue))
+            var list = regions.OrderBy(q => q.Ok ? q.Median : double.MaxValue).ToList();
+            foreach (var r in list)
                 Row(g, NodeTitle(r) + " · " + NodeCode(r), r.Host, Fx.Muted2, 120, delegate (RectangleF c)
                 {
                     Fx.Line(g, r.Ok ? Ms(r.Median) : (r.Error ?? "—"), Fx.Semi(13f), r.Ok ? PingColor(r.Median) : Fx.Muted2, c, StringAlignment.Far);
                     if (r.Id == pref) Icons.Draw(g, "check", new RectangleF(c.X, c.Y + c.Height / 2 - 8, 16, 16), Fx.Green, 2f);
                     var pick = r;
                     if (!monOn) Reg("rm:" + r.Id, c, delegate { cfg.Set("region." + game.Id, pick.Id); cfg.Save(); });
-                }, r == regions.Last());
+                }, r == list[list.Count - 1]);
             return y;
         }
 

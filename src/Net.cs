@@ -30,14 +30,7 @@ namespace EvraBex
         public double LossPct { get { lock (this) return Rtt.Count == 0 ? 0 : Rtt.Count(x => x < 0) * 100.0 / Rtt.Count; } }
         public List<int> Answered { get { lock (this) return Rtt.Where(x => x >= 0).ToList(); } }
 
-        public double Median
-        {
-            get
-            {
-                var a = Answered; a.Sort(); int n = a.Count;
-                return n == 0 ? double.NaN : n % 2 == 1 ? a[n / 2] : (a[n / 2 - 1] + a[n / 2]) / 2.0;
-            }
-        }
+        public double Median { get { return Relay.Median(Answered.Select(x => (double)x)); } }
         /// <summary>Nearest rank: the value at ceil(0.95·n) in sorted order.</summary>
         public double P95
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 
 namespace EvraBex
@@ -23,8 +22,7 @@ namespace EvraBex
                       || args.StartsWith("/getactivescheme", StringComparison.OrdinalIgnoreCase);
             string o;
             lock (cache) if (query && cache.TryGetValue(args, out o)) return o;
-            var si = new ProcessStartInfo("powercfg.exe", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-            using (var p = Process.Start(si)) { o = p.StandardOutput.ReadToEnd(); p.WaitForExit(10000); }
+            Catalog.Exec("powercfg.exe", args, out o, 10000);
             lock (cache) { if (!query) cache.Clear(); else cache[args] = o; }
             return o;
         }

@@ -67,7 +67,8 @@ namespace EvraBex
             return s.Count % 2 == 1 ? s[m] : (s[m - 1] + s[m]) / 2;
         }
 
-        static Dictionary<string, object> Http(string url, object body, int ms)
+        /// <summary>GET, or POST of body as JSON; the answer's JSON object (InvalidDataException when it is none).</summary>
+        internal static Dictionary<string, object> Http(string url, object body, int ms)
         {
             var q = (HttpWebRequest)WebRequest.Create(url);
             q.Timeout = q.ReadWriteTimeout = ms;
@@ -160,18 +161,9 @@ namespace EvraBex
         /// <summary>Запуск программы AmneziaWG; rc = -1, если её нет.</summary>
         static string Run(string exe, string args, out int rc)
         {
-            try
-            {
-                var psi = new ProcessStartInfo(Prog(exe), args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-                using (Process p = Process.Start(psi))
-                {
-                    string o = p.StandardOutput.ReadToEnd();
-                    p.WaitForExit();
-                    rc = p.ExitCode;
-                    return o;
-                }
-            }
-            catch (Exception) { rc = -1; return ""; }
+            string o = "";
+            try { rc = Catalog.Exec(Prog(exe), args, out o); } catch (Exception) { rc = -1; }
+            return o;
         }
 
         /// <summary>Туннель к узлу только для сетей nets: узел по пропуску выдаёт настройки,

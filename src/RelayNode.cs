@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Web.Script.Serialization;
 
@@ -14,13 +13,9 @@ namespace EvraBex
         /// <summary>Строки таблицы соединений (netstat -ano) с адресом этого узла.</summary>
         public IEnumerable<string> WarpLines()
         {
-            try
-            {
-                var psi = new ProcessStartInfo("netstat.exe", "-ano") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-                using (Process p = Process.Start(psi))
-                    return p.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Contains(" " + Host + ":")).ToList();
-            }
-            catch { return new string[0]; }
+            string o;
+            try { Catalog.Exec("netstat.exe", "-ano", out o); } catch { return new string[0]; }
+            return o.Split('\n').Where(l => l.Contains(" " + Host + ":")).ToList();
         }
         /// <summary>
         /// The separator is left out when Country is empty.

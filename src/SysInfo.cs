@@ -8,7 +8,7 @@ namespace EvraBex
     {
         public static string Cpu = "", Gpu = "", Ram = "", Windows = "";
 
-        static string Reg(string key, string name)
+        internal static string Reg(string key, string name)
         {
             try { using (var k = Registry.LocalMachine.OpenSubKey(key)) return Convert.ToString(k?.GetValue(name) ?? "").Trim(); } catch { return ""; }
         }

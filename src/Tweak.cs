@@ -37,24 +37,12 @@ namespace EvraBex
     /// <summary>
     /// Self-test of the apply → journal → restore path: a harmless value under HKCU\Software\EvraBex.
     /// </summary>
-    class TestTweak : Tweak
+    class TestTweak : RegTweak
     {
-        const string Key = @"Software\EvraBex";
-        public TestTweak()
+        public TestTweak() : base("selftest", "system", "Проверка журнала",
+            "Пробное изменение без влияния на систему: записывается и возвращается через журнал.")
         {
-            Id = "selftest"; Section = "system"; Title = "Проверка журнала";
-            Desc = "Пробное изменение без влияния на систему: записывается и возвращается через журнал.";
-        }
-        public override string Read()
-        {
-            try { using (var k = Registry.CurrentUser.OpenSubKey(Key)) return Convert.ToString(k?.GetValue("SelfTest")) ?? "∅"; }
-            catch { return null; }
-        }
-        public override string Target => "1";
-        public override void Write(string value)
-        {
-            using (var k = Registry.CurrentUser.CreateSubKey(Key))
-                if (value == "∅" || value == "") k.DeleteValue("SelfTest", false); else k.SetValue("SelfTest", value);
+            Add(Registry.CurrentUser, @"Software\EvraBex", "SelfTest", "1", RegistryValueKind.String);
         }
     }
 

@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using Xunit;
 
@@ -13,20 +11,12 @@ namespace EvraBex.Tests
 {
     public class BoosterTests
     {
-        static string Root([CallerFilePath] string f = "") { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(f), "..", "..")); }
-
         static uint Ip(string s) { var b = IPAddress.Parse(s).GetAddressBytes(); return (uint)(b[0] << 24 | b[1] << 16 | b[2] << 8 | b[3]); }
-
-        static int FreePort(string host)
-        {
-            var l = new TcpListener(IPAddress.Parse(host), 0); l.Start();
-            int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
-        }
 
         /// <summary>The relay stand-in on loopback; relay.server points at it.</summary>
         static Process StartRelay(params string[] nodes)
         {
-            var p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root(), "stubs/relay/relay.py") + "\" " + string.Join(" ", nodes))
+            var p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Env.Root(), "stubs/relay/relay.py") + "\" " + string.Join(" ", nodes))
                 { UseShellExecute = false, RedirectStandardOutput = true });
             var c = Config.Load();
             c.Set("relay.server", "http://127.0.0.1:" + p.StandardOutput.ReadLine());
@@ -105,7 +95,7 @@ namespace EvraBex.Tests
         [Fact]
         public void TicketEchoAndProbeThroughRelayStandIn()
         {
-            int port = FreePort("127.0.0.3"), api = FreePort("127.0.0.3");
+            int port = Env.FreePort("127.0.0.3"), api = Env.FreePort("127.0.0.3");
             var relay = StartRelay("t1,Тест,DE,127.0.0.3," + port + "," + api);
             try
             {
@@ -125,7 +115,7 @@ namespace EvraBex.Tests
                 Assert.True(double.IsNaN(ms[1]));                 // not on this machine: no reply
                 Assert.Null(Relay.Probe(n, new Relay.Ticket { Token = "x" }, new List<Relay.ProbeTarget>(), 1, out err));
                 Assert.Equal("пропуск не принят", err);
-                Assert.True(double.IsNaN(Relay.Echo(new RelayNode { Host = "127.0.0.3", Api = FreePort("127.0.0.3") }, 2, out lost)));
+                Assert.True(double.IsNaN(Relay.Echo(new RelayNode { Host = "127.0.0.3", Api = Env.FreePort("127.0.0.3") }, 2, out lost)));
                 Assert.Equal(2, lost);
             }
             finally { relay.Kill(); }
@@ -143,7 +133,7 @@ namespace EvraBex.Tests
         [Fact]
         public void TunnelUpRoutesAndDownThroughStandIns()
         {
-            int port = FreePort("127.0.0.4"), api = FreePort("127.0.0.4");
+            int port = Env.FreePort("127.0.0.4"), api = Env.FreePort("127.0.0.4");
             var relay = StartRelay("t2,Узел,NL,127.0.0.4," + port + "," + api);
             try
             {
@@ -171,7 +161,7 @@ namespace EvraBex.Tests
         [Fact]
         public void StartDuringRouteCheckConnectsAndStopTakesTunnelDown()
         {
-            int port = FreePort("127.0.0.6"), api = FreePort("127.0.0.6");
+            int port = Env.FreePort("127.0.0.6"), api = Env.FreePort("127.0.0.6");
             var relay = StartRelay("t3,Узел,FI,127.0.0.6," + port + "," + api);
             Relay.GetTicket(true);                                 // not an earlier test's ticket
             var c = Config.Load();

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace EvraBex.Tests
@@ -12,21 +10,12 @@ namespace EvraBex.Tests
         // The licence-server stand-in (stubs/licence/server.py) on a free loopback port.
         static Process StartStandIn(out string url)
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "licence", "server.py"))) dir = Path.GetDirectoryName(dir);
-            var p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "licence", "server.py") + "\" 0")
+            var p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Env.Root(), "stubs", "licence", "server.py") + "\" 0")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             p.ErrorDataReceived += delegate { };
             p.BeginErrorReadLine();
             url = "http://127.0.0.1:" + p.StandardOutput.ReadLine().Trim();
             return p;
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            return port;
         }
 
         [Fact]
@@ -54,7 +43,7 @@ namespace EvraBex.Tests
         public void NoServerGivesOfflineMessageWithoutSession()
         {
             string err; bool off;
-            foreach (var url in new[] { "", "http://127.0.0.1:" + FreePort() })
+            foreach (var url in new[] { "", "http://127.0.0.1:" + Env.FreePort() })
             {
                 LicenseClient.ServerUrl = url;
                 Assert.Null(LicenseClient.Activate("ABCD-1234", out err, out off));

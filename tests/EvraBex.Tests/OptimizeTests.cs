@@ -4,36 +4,23 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static EvraBex.Tests.FormTests;
 
 namespace EvraBex.Tests
 {
     /// <summary>Home page, apply / restore all, the banner and the restore after the game, through the window.</summary>
     public class OptimizeTests
     {
-        const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
-        static object Get(object o, string name) { return o.GetType().GetField(name, F).GetValue(o); }
-        static void Set(object o, string name, object v) { o.GetType().GetField(name, F).SetValue(o, v); }
-        static void Pump(int ms) { for (var t = DateTime.Now; (DateTime.Now - t).TotalMilliseconds < ms; Thread.Sleep(5)) Application.DoEvents(); }
         static void Until(Func<bool> ok, string what) { for (int i = 0; i < 600 && !ok(); i++) Pump(50); Assert.True(ok(), what); }
 
         static string[] Zones(MainForm f)
         {
             using (var b = new Bitmap(8, 8)) using (var g = Graphics.FromImage(b)) f.Render(g);
             return ((IList)Get(f, "lastHits")).Cast<object>().Select(h => (string)Get(h, "Id")).ToArray();
-        }
-        static void Click(MainForm f, string id)
-        {
-            Assert.Contains(id, Zones(f));
-            var h = ((IList)Get(f, "lastHits")).Cast<object>().Last(x => (string)Get(x, "Id") == id);
-            var r = (RectangleF)Get(h, "R");
-            var e = new MouseEventArgs(MouseButtons.Left, 1, (int)((r.X + r.Width / 2) * Fx.Scale), (int)((r.Y + r.Height / 2) * Fx.Scale), 0);
-            f.GetType().GetMethod("OnMouseDown", F).Invoke(f, new object[] { e });
-            f.GetType().GetMethod("OnMouseUp", F).Invoke(f, new object[] { e });
         }
         static MainForm Open(GameDef game)
         {
@@ -45,13 +32,8 @@ namespace EvraBex.Tests
             Until(() => !(bool)Get(f, "tweaksBusy"), "tweaks read");
             return f;
         }
-        static void Quit(MainForm f)
-        {
-            Set(f, "reallyExit", true); Set(f, "closingConfirmed", true);
-            f.Close(); f.Dispose(); ((IDisposable)Get(f, "poll")).Dispose(); Pump(100);
-        }
         static string Toast(MainForm f) { return (string)Get(f, "toastText"); }
-        static int Rec(MainForm f, string sec) { return ((IList)f.GetType().GetMethod("Recommended", F).Invoke(f, new object[] { sec })).Count; }
+        static int Rec(MainForm f, string sec) { return ((IList)Call(f, "Recommended", sec)).Count; }
         static bool Idle(MainForm f) { return !(bool)Get(f, "applyBusy") && !(bool)Get(f, "restoreBusy") && !(bool)Get(f, "tweaksBusy"); }
 
         // a custom game: a copy of sleep under its own name, so no other run's process counts as it
