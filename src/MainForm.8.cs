@@ -221,7 +221,7 @@ namespace EvraBex
                         if (pame != null && pame.Count > 0)
                         {
                             bool shown = bState == "on";
-                            string mine = bActive != null ? BoostLib.ProcsIn(bActive.Node.WarpLines()).FirstOrDefault() : null;
+                            string mine = bActive != null && bActive.Node != null ? BoostLib.ProcsIn(bActive.Node.WarpLines()).FirstOrDefault() : null;
                             // Distinct because several processes can share a name.
                             bMsg = "Другое приложение через WARP: " + string.Join(", ", pame.Distinct().ToArray())
                                    + (shown ? ". Расчёт трафика этого ПК — по изменению счётчиков." : ((mine != null ? " Наш экземпляр: " + mine : "."))
