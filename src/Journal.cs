@@ -39,7 +39,7 @@ namespace EvraBex
         // Demo mode: the real catalog, read-only system, writes landing in memory.
         public static bool Demo;
 
-        public static List<JournalEntry> Load()
+        public static List<JournalEntry> Load(bool strict = false)
         {
             // Demo mode never reads the file; callers get a copy, so they cannot alter demoList
             // through it.
@@ -50,7 +50,12 @@ namespace EvraBex
                 // or it is more than 3 s old.
                 if (cached == null || cachedVer != Version || (DateTime.Now - cachedAt).TotalSeconds > 3)
                 {
-                    cached = LoadFile();
+                    // A file that can't be read is not cached: readers see an empty journal, while
+                    // Apply, Restore and RestoreAll (strict) fail rather than save over its entries.
+                    var read = LoadFile();
+                    if (read == null && strict) throw new IOException("журнал изменений не прочитан");
+                    if (read == null) return new List<JournalEntry>();
+                    cached = read;
                     cachedVer = Version;
                     cachedAt = DateTime.Now;
                 }
@@ -68,14 +73,17 @@ namespace EvraBex
                     foreach (var line in System.IO.File.ReadAllLines(File_, System.Text.Encoding.UTF8))
                     {
                         var c = line.Split('\t');
-                        // A line with fewer than five tab-separated fields is skipped. If parsing
-                        // throws, the entries read before it are still returned.
+                        // A line with fewer than five tab-separated fields is skipped. A time that
+                        // can't be parsed is left empty, so the entry and its original value stay.
                         if (c.Length < 5) continue;
+                        DateTime time;
+                        DateTime.TryParse(c[3], Store.Inv, System.Globalization.DateTimeStyles.None, out time);
                         list.Add(new JournalEntry { Id = c[0], Original = c[1], Applied = c[2],
-                            Time = DateTime.Parse(c[3], Store.Inv), Title = c[4] });
+                            Time = time, Title = c[4] });
                     }
             }
-            catch { }
+            // A read that fails gives null, not a partial list.
+            catch { return null; }
             return list;
         }
         static void Save(List<JournalEntry> list)
@@ -125,7 +133,7 @@ namespace EvraBex
 
             // The entry is saved before the write, so if the process dies mid-write the original
             // value is still on disk for Restore.
-            var j = Load();
+            var j = Load(true);
             j.Add(new JournalEntry { Id = t.Id, Original = before, Applied = target, Time = DateTime.Now, Title = t.Title });
             Save(j);
             try { t.Write(target); }
@@ -139,7 +147,8 @@ namespace EvraBex
             // Target exactly.
             if (t.Read() != target)
             {
-                try { t.Write(before); } catch { }
+                // If the old value can't be put back either, the entry holding it stays.
+                try { t.Write(before); } catch { return "значение не применилось"; }
                 j.RemoveAll(x => x.Id == t.Id); Save(j);
                 return "значение не применилось";
             }
@@ -155,7 +164,7 @@ namespace EvraBex
         }
         static Result RestoreLocked(string id)
         {
-            var j = Load();
+            var j = Load(true);
             var e = j.FirstOrDefault(x => x.Id == id);
             var r = new Result { Id = id, Title = e == null ? id : e.Title };
             if (e == null) { r.Outcome = "нечего восстанавливать"; return r; }
@@ -205,7 +214,7 @@ namespace EvraBex
         {
             // Newest entries are restored first, undoing changes in reverse order. Each Restore
             // takes writeLock separately.
-            return Load().AsEnumerable().Reverse().Select(e => Restore(e.Id)).ToList();
+            return Load(true).AsEnumerable().Reverse().Select(e => Restore(e.Id)).ToList();
         }
 
         // The crash-recovery lock holds our pid and start time; if it is still there at the

@@ -220,7 +220,7 @@ namespace EvraBex
                 y += (float)Math.Ceiling(gr.Item2.Count / cols) * (tileH + gap);
             }
             // The clip is restored before the footer so the footer line and button are never cut.
-            g.Clip = oc;
+            g.Clip = oc; oc.Dispose();
 
             // внизу — выбрать EXE вручную
             float by = sheet.Bottom - 70f;

@@ -140,11 +140,11 @@ internal partial class MainForm : Form
             {
                 WaitCallback restore = delegate
                 {
-                    List<Journal.Result> res = null;
-                    try { res = Journal.RestoreAll(); } catch { }
+                    List<Journal.Result> res = null; string err = null;
+                    try { res = Journal.RestoreAll(); } catch (Exception ex) { err = ex.Message; }
                     SafeInvoke(delegate
                     {
-                        Toast("Игра закрыта — " + RestoreSummary(res ?? new List<Journal.Result>()), true);
+                        Toast("Игра закрыта — " + (res != null ? RestoreSummary(res) : "не удалось вернуть изменения: " + err), res != null);
                         RefreshTweaks(); // плашки оффера/Готово — что восстановлено, ровно то снова доступно
                     });
                 };
@@ -180,15 +180,17 @@ internal partial class MainForm : Form
         if (netBusy) return;
         netBusy = true; netCancel = false; netOrigin = origin;
         TargetDef target = Target(); int count = Count;
+        // The run is tagged with the game of its start, read here on the UI thread.
+        GameDef gd = game; bool running = gamePid != 0;
         liveRun = null;
         new Thread(delegate()
         {
             // The callback publishes the partial run from the worker thread; NetProgress reads it
             // on the UI thread.
             NetRun run = NetProbe.Run(target, count, true, () => netCancel, r => liveRun = r);
-            run.GameId = game != null ? game.Id : "";
-            run.GameName = game != null ? game.Name : "";
-            run.GameRunning = gamePid != 0;
+            run.GameId = gd != null ? gd.Id : "";
+            run.GameName = gd != null ? gd.Name : "";
+            run.GameRunning = running;
             SafeInvoke(delegate { NetDone(run); });
         }) { IsBackground = true }.Start();
         if (origin == "home") StartProcSample();
@@ -395,16 +397,17 @@ internal partial class MainForm : Form
         restoreBusy = true; Invalidate();
         new Thread(delegate()
         {
-            List<Journal.Result> res = null;
-            try { res = Journal.RestoreAll(); } catch { }
+            List<Journal.Result> res = null; string err = null;
+            try { res = Journal.RestoreAll(); } catch (Exception ex) { err = ex.Message; }
             SafeInvoke(delegate
             {
                 restoreBusy = false;
-                crashBanner = false;
+                // A restore that threw leaves the banner: its changes may still be applied.
+                if (res != null) crashBanner = false;
                 RefreshTweaks();
-                string sum = RestoreSummary(res ?? new List<Journal.Result>());
-                // RestoreSummary never returns an empty string, so indexing sum[0] is fine.
-                Toast(char.ToUpper(sum[0]) + sum.Substring(1), true);
+                string sum = res != null ? RestoreSummary(res) : "не удалось вернуть изменения: " + err;
+                // Neither text is empty, so indexing sum[0] is fine.
+                Toast(char.ToUpper(sum[0]) + sum.Substring(1), res != null);
                 Invalidate();
             });
         }) { IsBackground = true }.Start();

@@ -83,7 +83,10 @@ namespace EvraBex
                     input = new TextBox { BorderStyle = BorderStyle.None, BackColor = Fx.Inset, ForeColor = Fx.Text };
                     Controls.Add(input);
                 }
+                // The font made by the last call is disposed; the form's own font is not ours.
+                Font old = input.Font;
                 input.Font = new Font("Segoe UI", 15 * Sc, GraphicsUnit.Pixel);
+                if (old != Font) old.Dispose();
                 input.Text = m.Input;
                 input.Visible = true;
                 // Must come after Visible = true, because PlaceInput does nothing while the box is
@@ -92,6 +95,8 @@ namespace EvraBex
                 input.Focus();
                 input.SelectAll();
             }
+            // A dialog without a field hides the box left by the one it replaces.
+            else if (input != null) input.Visible = false;
             Invalidate();
         }
 

@@ -376,9 +376,10 @@ namespace EvraBex
             else if (NetProbe.Jumpy(gw)) { lan.State = "warn"; lan.Note = "Скачки до роутера · " + Ms(gw.Median); }
             else { lan.State = "ok"; lan.Note = (Compact ? "" : "Шлюз ") + gw.Address + " · " + Ms(gw.Median); }
 
-            // Stage below 2 means the external probe has not started. Past this branch ex is
-            // dereferenced, so a run must carry an External probe from stage 2 on.
-            if (live && r.Stage < 2)
+            // Stage below 2 means the external probe has not started; a stored run without an
+            // External probe (a history line cut short) reads the same. Past this branch ex is
+            // dereferenced.
+            if ((live && r.Stage < 2) || ex == null)
             {
                 ext.State = stopping ? "skip" : "wait";
                 if (stopping) ext.Note = "Не начато";

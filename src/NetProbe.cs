@@ -159,6 +159,7 @@ namespace EvraBex
 			stopGateway = true;
 			if (th1 != null) th1.Join();
 			stopGateway = false;
+			startExternal.Close();
 
 			double secs = (DateTime.UtcNow - t0).TotalSeconds;
 			long b1 = link.Nic != null ? Bytes(link.Nic) : -1;
@@ -224,7 +225,7 @@ namespace EvraBex
 		{
 			return p != null && p.Error == null && p.Sent > 0
 				&& p.LossPct < 1.0
-				&& !double.IsNaN(p.P95) && (p.P95 - p.Median) <= HighLoadMbps
+				&& !double.IsNaN(p.P95) && (p.P95 - p.Median) <= 10.0
 				&& p.Jitter <= 3.0;
 		}
 

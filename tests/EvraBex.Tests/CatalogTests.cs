@@ -24,10 +24,10 @@ namespace EvraBex.Tests
 
         class Stuck : Tweak   // Windows accepts the write but the value stays
         {
-            public string V = "a";
+            public string V = "a"; public bool Locked;
             public override string Read() => V;
             public override string Target => "b";
-            public override void Write(string value) { if (value != Target) V = value; }
+            public override void Write(string value) { if (value == Target) return; if (Locked) throw new IOException("занято"); V = value; }
         }
 
         [Fact]
@@ -49,6 +49,11 @@ namespace EvraBex.Tests
             Assert.Equal("значение не применилось", Journal.Apply(s));
             Assert.Equal("a", s.V);
             Assert.False(Journal.IsApplied("test.stuck"));
+            // the old value can't be put back either: its entry stays for a later restore
+            s.Locked = true;
+            Assert.Equal("значение не применилось", Journal.Apply(s));
+            Assert.Equal("a", Journal.Load().Single(e => e.Id == "test.stuck").Original);
+            s.Locked = false; Journal.Restore("test.stuck");
 
             t.NeedsAdmin = false;
             Assert.Null(Journal.Apply(t));

@@ -31,6 +31,12 @@ namespace EvraBex.Tests
             Assert.True(t.AlreadyDone(t.Read()));
             var e = Journal.Load().Single(x => x.Id == "test.reg");
             Assert.Equal("0|∅", e.Original);
+            // a line whose time can't be read stays through the next change's save
+            string path = Store.P("changes.tsv");
+            File.WriteAllLines(path, File.ReadAllLines(path).Select(l => l.StartsWith("test.reg\t") ? string.Join("\t", l.Split('\t').Select((c, i) => i == 3 ? "вчера" : c)) : l));
+            Journal.Version++;
+            Assert.Null(Journal.Apply(new TestTweak()));
+            Assert.True(Journal.Restore("selftest").Restored);
             Assert.Equal("уже применено EvraBex", Journal.Apply(t));
 
             var r = Journal.Restore("test.reg");

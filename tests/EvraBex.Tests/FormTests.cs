@@ -136,6 +136,10 @@ namespace EvraBex.Tests
         [Fact]
         public void TabsAndButtonsNavigate()
         {
+            // the last stored run was cut short before its external probe
+            History.Clear();
+            History.Append(new NetRun { Id = "cut", Time = DateTime.Now, Cancelled = true, ThroughputMbps = double.NaN,
+                Probes = new List<Probe> { new Probe { Role = "gateway", Address = "10.0.0.1", Rtt = new List<int> { 1, 2 } } } });
             var f = Open();
             try
             {
@@ -145,6 +149,7 @@ namespace EvraBex.Tests
                 Click(f, "tab:home"); Assert.Equal("home", f.page);
                 f.Go("ping");
                 Click(f, "net:details"); Assert.True((bool)Get(f, "netDetails"));
+                Assert.Equal(new[] { "ok", "skip", "cancel" }, f.Stages(History.Load().Last(), false).Select(s => s.State));
                 Call(f, "OnKeyDown", new KeyEventArgs(Keys.Escape)); Assert.False((bool)Get(f, "netDetails"));
                 Set(f, "scrollY", 300f); f.Go("fps");
                 Assert.Equal(0f, Get(f, "scrollY"));
@@ -153,11 +158,15 @@ namespace EvraBex.Tests
                 var input = (TextBox)Get(f, "input");
                 input.Text = "ab"; Click(f, "dlg:0");
                 Assert.NotNull(Get(f, "dlg"));
+                // a dialog without a field put over it hides the box
+                f.ShowModal(new MainForm.Dialog { Title = "Выйти?" });
+                Assert.False(input.Visible);
+                f.CloseModal(); Click(f, "tg:custom");
                 input.Text = "127.0.0.9"; Click(f, "dlg:0");
                 Assert.Null(Get(f, "dlg"));
                 Assert.Equal("127.0.0.9", Config.Load().Get("net.target", ""));
             }
-            finally { Quit(f); }
+            finally { Quit(f); History.Clear(); }
         }
 
         [Fact]

@@ -180,9 +180,9 @@ namespace EvraBex.Tests
                     + " -e \"EvraBex.Tests.NetTests.Child();\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
                 psi.EnvironmentVariables["MONO_PATH"] = dir;
                 var child = Process.Start(psi);
-                string output = child.StandardOutput.ReadToEnd() + child.StandardError.ReadToEnd();
+                string output = child.StandardOutput.ReadToEnd(), errors = child.StandardError.ReadToEnd();
                 child.WaitForExit();
-                Assert.True(output.Trim().EndsWith("child ok"), output);
+                Assert.True(output.Trim().EndsWith("child ok"), output + errors);
             }
             finally { sh("ip netns del " + ns + "; ip netns del " + ns + "g"); }
             // a list that can't be had comes back empty
@@ -211,6 +211,22 @@ namespace EvraBex.Tests
             Assert.Contains(GamePing.Best(regions).Id, new[] { "fra", "sto" });
             regions[1].Median = 0.5; regions[2].Median = 0.2;
             Assert.Equal("sto", GamePing.Best(regions).Id);
+
+            // the network test through the window keeps the game it started with
+            SetCfg("net.count", "5");
+            var f = new MainForm { licensed = true };
+            try
+            {
+                f.Show();
+                f.SelectGame(cs2);
+                f.StartNet("net");
+                FormTests.Pump(500);
+                f.SelectGame(GameDef.BuiltIn.Single(g => g.Id == "dota2"));
+                for (int i = 0; i < 200 && (bool)FormTests.Get(f, "netBusy"); i++) FormTests.Pump(50);
+                var shown = (NetRun)FormTests.Get(f, "lastRun");
+                Assert.Equal(new[] { "cs2", "5" }, new[] { shown.GameId, shown.External.Sent.ToString() });
+            }
+            finally { FormTests.Quit(f); SetCfg("net.count", "40"); }
             Console.WriteLine("child ok");
         }
     }

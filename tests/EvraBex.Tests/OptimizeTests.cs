@@ -75,6 +75,14 @@ namespace EvraBex.Tests
             finally { Quit(f); }
         }
 
+        class Busy : Tweak   // its value can't be read while Fail is set
+        {
+            public bool Fail; string v = "a";
+            public override string Read() { if (Fail) throw new IOException("занято"); return v; }
+            public override string Target => "b";
+            public override void Write(string value) { v = value; }
+        }
+
         [Fact]
         public void BannerAndRestoreAfterTheGameCloses()
         {
@@ -100,6 +108,25 @@ namespace EvraBex.Tests
                 Assert.Equal("Игра закрыта — восстановлено: 1", Toast(f));
                 Assert.Empty(Journal.Load());
                 Assert.NotEqual("1", new TestTweak().Read());
+
+                // a restore that throws is told as a failure, and the banner stays
+                var busy = new Busy { Id = "test.busy", Title = "Занятое" };
+                Journal.Extra.RemoveAll(x => x.Id == busy.Id); Journal.Extra.Add(busy);
+                Assert.Null(Journal.Apply(busy));
+                busy.Fail = true;
+                Set(f, "crashBanner", true);
+                Click(f, "banner:restore");
+                Until(() => Idle(f) && Toast(f).StartsWith("Не удалось"), "banner restore that throws");
+                Assert.Equal("Не удалось вернуть изменения: занято", Toast(f));
+                Assert.True((bool)Get(f, "crashBanner"));
+                p = Process.Start(game.Path, "30");
+                try { Until(() => { f.PollGameNow(); return (int)Get(f, "gamePid") == p.Id; }, "game seen again"); }
+                finally { p.Kill(); p.WaitForExit(); }
+                Until(() => { f.PollGameNow(); return Toast(f).StartsWith("Игра закрыта"); }, "restore after the game that throws");
+                Assert.Equal("Игра закрыта — не удалось вернуть изменения: занято", Toast(f));
+                Assert.False((bool)Get(f, "toastGood"));
+                busy.Fail = false;
+                Assert.True(Journal.Restore(busy.Id).Restored);
             }
             finally { Quit(f); }
         }
