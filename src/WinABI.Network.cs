@@ -106,9 +106,7 @@ namespace EvraBex
                     for (int round = 0; round < 2; round++)
                         foreach (string d in Domains)
                         {
-                            // Random is not thread-safe, and every provider's thread draws from rnd.
-                            int id; lock (rnd) id = rnd.Next(1, 65535);
-                            double t = Query(addr, d, (ushort)id);
+                            double t = Query(addr, d, (ushort)rnd.Next(1, 65535));
                             if (double.IsNaN(t)) srv.Fails++; else times.Add(t);
                             Thread.Sleep(40);
                         }
