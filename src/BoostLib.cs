@@ -15,13 +15,13 @@ namespace EvraBex {
         static readonly Regex Junk = new Regex("unins|crash|setup|redist|helper|report|launcher|prereq|vc_|dxsetup|easyanticheat|battleye|update|install|service",
             RegexOptions.IgnoreCase);
 
-        static string File0 { get { return Store.P("boost_apps.tsv"); } }
+        static string File_ { get { return Store.P("boost_apps.tsv"); } }
 
         public static List<BoostApp> Load() {
             List<BoostApp> apps = new List<BoostApp>();
             try {
-                if (!System.IO.File.Exists(File0)) return apps;
-                foreach (string line in System.IO.File.ReadAllLines(File0, Encoding.UTF8)) {
+                if (!System.IO.File.Exists(File_)) return apps;
+                foreach (string line in System.IO.File.ReadAllLines(File_, Encoding.UTF8)) {
                     string[] r = line.Split('\t');
                     // Rows with fewer than six tab fields are skipped, and the seventh (subnet)
                     // field is optional.
@@ -59,7 +59,7 @@ namespace EvraBex {
                       .Append(kv.Value.Sample).Append('|').Append(kv.Value.Last.Ticks).Append(';');
                 sb.Append("\r\n");
             }
-            try { Store.WriteAtomic(File0, sb.ToString()); } catch { }
+            try { Store.WriteAtomic(File_, sb.ToString()); } catch { }
         }
 
         public static string Net24(uint ip) { return (ip >> 24) + "." + ((ip >> 16) & 255) + "." + ((ip >> 8) & 255) + ".0/24"; }
@@ -188,7 +188,7 @@ namespace EvraBex {
             return null;
         }
 
-        static string Rx(string t, string key) {
+        static string AcfValue(string t, string key) {
             // The key goes into the pattern unescaped, so it must not contain regex
             // metacharacters. Only the first quoted key/value pair is returned, or null when there
             // is none.
@@ -305,7 +305,7 @@ namespace EvraBex {
                 if (!Directory.Exists(apps)) continue;
                 foreach (string acf in Directory.GetFiles(apps, "appmanifest_*.acf")) {
                     string t = File.ReadAllText(acf);
-                    string appid = Rx(t, "appid"), name = Rx(t, "name"), dirsub = Rx(t, "installdir");
+                    string appid = AcfValue(t, "appid"), name = AcfValue(t, "name"), dirsub = AcfValue(t, "installdir");
                     if (name == null || dirsub == null) continue;
                     if (appid == "228980" || name.StartsWith("Steamworks") || name.StartsWith("Proton")) continue;
                     string dir = Path.Combine(apps, "common", dirsub);

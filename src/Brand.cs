@@ -34,7 +34,7 @@ namespace EvraBex
                 m.Translate(x, y);
                 m.Scale(h / 40f, h / 40f);
                 p.Transform(m);
-                using (var b = new LinearGradientBrush(r, Fx.Mix(Fx.A1, Color.White, 0.2f), Fx.A1, 90f)) g.FillPath(b, p);
+                using (var b = new LinearGradientBrush(r, Fx.Mix(Fx.Accent, Color.White, 0.2f), Fx.Accent, 90f)) g.FillPath(b, p);
             }
             Fx.Line(g, "EvraBex", Fx.Bold(size * 0.62f), c, new RectangleF(r.Right + 10, 0, 200, headerH));
         }
@@ -49,7 +49,7 @@ namespace EvraBex
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     var r = new RectangleF(0, 0, 32, 32);
                     using (var p = Fx.Round(r, 8))
-                    using (var b = new LinearGradientBrush(r, Fx.Mix(Fx.A1, Color.White, 0.15f), Fx.Mix(Fx.A1, Color.Black, 0.25f), 90f))
+                    using (var b = new LinearGradientBrush(r, Fx.Mix(Fx.Accent, Color.White, 0.15f), Fx.Mix(Fx.Accent, Color.Black, 0.25f), 90f))
                         g.FillPath(b, p);
                     using (var p = MarkPath())
                     using (var m = new Matrix())

@@ -31,7 +31,7 @@ namespace EvraBex
         public bool Ok { get { return !double.IsNaN(Ms); } }
     }
 
-    static class Dns2
+    static class DnsProbe
     {
         public static List<DnsServer> Providers()
         {
@@ -184,7 +184,7 @@ namespace EvraBex
         /// Filled on first use and kept for the life of the shared Instance, so later connection
         /// changes are not seen.
         /// </summary>
-        List<Tuple<string, string>> Adapters() { return adapters ?? (adapters = Dns2.ActiveAdapters()); }
+        List<Tuple<string, string>> Adapters() { return adapters ?? (adapters = DnsProbe.ActiveAdapters()); }
 
         /// <summary>
         /// One entry per adapter in Adapters() order, joined by ";". An empty entry means DHCP. A
@@ -270,7 +270,7 @@ namespace EvraBex
             if (value == null) return "неизвестно";
             string first = value.Split(';')[0];
             if (first.Length == 0) return "автоматически (DHCP)";
-            var p = Dns2.Providers().FirstOrDefault(x => first.StartsWith(x.Primary));
+            var p = DnsProbe.Providers().FirstOrDefault(x => first.StartsWith(x.Primary));
             return (p != null ? p.Name + " · " : "") + first.Replace(",", ", ");
         }
 

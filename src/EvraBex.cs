@@ -41,7 +41,7 @@ namespace EvraBex
             };
             // The headline turns green while boosting or when the home region has a good ping, and
             // is muted otherwise.
-            var tm = new TrayMenu(headline, (on || (home != null && home.Ok)) ? Fx.Green : Fx.Muted, items, animOn);
+            var tm = new TrayMenu(headline, (on || (home != null && home.Ok)) ? Fx.SecondAccent : Fx.Muted, items, animOn);
             tm.ShowAt(WinForms.Cursor.Position);
         }
 

@@ -219,18 +219,18 @@ namespace EvraBex
 
         // The crash-recovery lock holds our pid and start time; if it is still there at the
         // next start, the previous session did not end cleanly.
-        static string Lock { get { return Store.P("session.lock"); } }
+        static string LockFile { get { return Store.P("session.lock"); } }
         public static void BeginSession()
         {
             // Checked before the new lock is written, since a file left by the last run means
             // EndSession never ran.
-            PreviousSessionCrashed = System.IO.File.Exists(Lock);
-            try { System.IO.File.WriteAllText(Lock, Process.GetCurrentProcess().Id + " " + DateTime.Now.ToString("o")); }
+            PreviousSessionCrashed = System.IO.File.Exists(LockFile);
+            try { System.IO.File.WriteAllText(LockFile, Process.GetCurrentProcess().Id + " " + DateTime.Now.ToString("o")); }
             catch { }
         }
         public static void EndSession()
         {
-            try { System.IO.File.Delete(Lock); } catch { }
+            try { System.IO.File.Delete(LockFile); } catch { }
         }
         public static bool PreviousSessionCrashed;
     }

@@ -167,10 +167,10 @@ internal partial class MainForm : Form
     /// <summary>
     /// At least 5 probes, whatever the config says.
     /// </summary>
-    public int Count { get { return Math.Max(5, cfg.GetInt("net.count", 40)); } }
+    public int ProbeCount { get { return Math.Max(5, cfg.GetInt("net.count", 40)); } }
 
     // Сколько займёт замер, с
-    public double PlannedSeconds { get { return (12 + Count) * 250 / 1000.0; } }
+    public double PlannedSeconds { get { return (12 + ProbeCount) * 250 / 1000.0; } }
 
     /// <summary>
     /// A second start while a run is active is ignored; netBusy is cleared only in NetDone.
@@ -179,7 +179,7 @@ internal partial class MainForm : Form
     {
         if (netBusy) return;
         netBusy = true; netCancel = false; netOrigin = origin;
-        TargetDef target = Target(); int count = Count;
+        TargetDef target = Target(); int count = ProbeCount;
         // The run is tagged with the game of its start, read here on the UI thread.
         GameDef gd = game; bool running = gamePid != 0;
         liveRun = null;
@@ -232,9 +232,9 @@ internal partial class MainForm : Form
         // Sums are taken from r.Copy() rather than from the object the worker keeps updating.
         NetRun s = r.Copy();
         int sent = s.Probes.Sum(p => p.Sent);
-        // Example: Count 40 gives 12 + 80 = 92 expected probes; 46 sent gives 0.5. Without a
+        // Example: ProbeCount 40 gives 12 + 80 = 92 expected probes; 46 sent gives 0.5. Without a
         // gateway only the 40 external probes go out. Min caps overshoot at 1.
-        double want = (s.Gateway != null && s.Gateway.Error == null ? 12 + Count : 0) + Count;
+        double want = (s.Gateway != null && s.Gateway.Error == null ? 12 + ProbeCount : 0) + ProbeCount;
         return Math.Min(1, sent / want);
     }
 
@@ -269,13 +269,13 @@ internal partial class MainForm : Form
         tweaksBusy = true;
         new Thread(delegate()
         {
-            Dictionary<string, string[]> r = ReadTweaksOff();
+            Dictionary<string, string[]> r = ReadTweakStates();
             SafeInvoke(delegate { Merge(r); tweaksBusy = false; Invalidate(); });
         }) { IsBackground = true }.Start();
     }
 
     // статусы читаются в фоне и вливаются целиком за один раз
-    private Dictionary<string, string[]> ReadTweaksOff()
+    private Dictionary<string, string[]> ReadTweakStates()
     {
         PowerPlanTweak.ResetCache(); // свежее чтение, включая схемы питания
         Dictionary<string, string[]> r = new Dictionary<string, string[]>();
@@ -318,7 +318,7 @@ internal partial class MainForm : Form
     }
 
     // синхронный пересчёт
-    public void ReadTweaks() { Merge(ReadTweaksOff()); }
+    public void ReadTweaks() { Merge(ReadTweakStates()); }
     public string TweakUnavailable(Tweak t) { string s; return tweakUnavail.TryGetValue(t.Id, out s) && s != null ? s : null; }
 
     // сброс памяти офферов — следующий запрос пересчитает их заново
@@ -625,12 +625,12 @@ internal partial class MainForm : Form
     /// <summary>
     /// Mouse pixels are divided by Sc to get layout units.
     /// </summary>
-    private static PointF L(MouseEventArgs e) { return new PointF(e.X / Sc, e.Y / Sc); }
+    private static PointF ToLayout(MouseEventArgs e) { return new PointF(e.X / Sc, e.Y / Sc); }
 
     protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e);
-        mouse = L(e);
+        mouse = ToLayout(e);
         Hit h = HitAt(mouse);
         string id = h != null ? h.Id : null;
         Cursor = h != null && h.Act != null ? Cursors.Hand : Cursors.Default;
@@ -656,7 +656,7 @@ internal partial class MainForm : Form
     {
         base.OnMouseDown(e);
         if (e.Button != MouseButtons.Left) return;
-        PointF p = L(e);
+        PointF p = ToLayout(e);
         Hit h = HitAt(p);
         // клик вне дропдауна закрывает его; клик по самому пункту — обычный путь
         if (gameMenu && (h == null || (!h.Id.StartsWith("gm:") && h.Id != "gamebtn"))) { gameMenu = false; down = null; Invalidate(); return; }
@@ -688,13 +688,13 @@ internal partial class MainForm : Form
     {
         base.OnMouseUp(e);
         if (e.Button != MouseButtons.Left) return;
-        Hit h = HitAt(L(e));
+        Hit h = HitAt(ToLayout(e));
         // Releasing after a slider drag only ends the drag and never fires a click.
         if (dragId != null) { string d = dragId; dragId = null; down = null; pressId = null; DragEnd(d); Invalidate(); return; }
         // перетаскивание приложения завершилось — бросить его в точке отпускания
         if (bDragging)
         {
-            RelayDrop(L(e));
+            RelayDrop(ToLayout(e));
             bDragging = false; bDragApp = null; down = null; pressId = null;
             Cursor = Cursors.Default; Invalidate(); return;
         }

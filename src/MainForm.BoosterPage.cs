@@ -113,9 +113,9 @@ namespace EvraBex
         static Color PingColor(double ms)
         {
             if (double.IsNaN(ms)) return Fx.Muted2;
-            if (ms <= 40) return Fx.Green;
+            if (ms <= 40) return Fx.SecondAccent;
             if (ms <= 80) return Fx.Amber;
-            return Fx.A1;   // red — used for bad ping only
+            return Fx.Accent;   // red — used for bad ping only
         }
 
         float DrawBooster(Graphics g, RectangleF a)
@@ -155,11 +155,11 @@ namespace EvraBex
             }
             else if (monOn && monError != null)
             {
-                st2 = "Нет ответа"; sub2 = NodeTitle(monReg) + ": " + monError; sc = Fx.A1;
+                st2 = "Нет ответа"; sub2 = NodeTitle(monReg) + ": " + monError; sc = Fx.Accent;
             }
             else if (conn)
             {
-                st2 = "Подключено"; sub2 = "Напрямую до " + GamePing.ShortName(game, monReg) + " · пинг проверяется каждую секунду"; sc = Fx.Green;
+                st2 = "Подключено"; sub2 = "Напрямую до " + GamePing.ShortName(game, monReg) + " · пинг проверяется каждую секунду"; sc = Fx.SecondAccent;
             }
             else if (monOn || monPending)
             {
@@ -255,7 +255,7 @@ namespace EvraBex
                 else if (stepState[i] == "run")
                 {
                     DashedCircle(g, x3, si + 2, 28);
-                    Spinner(g, x3 + 5, si + 7, 18, Fx.A1);
+                    Spinner(g, x3 + 5, si + 7, 18, Fx.Accent);
                     animating = true;
                 }
                 else
@@ -281,7 +281,7 @@ namespace EvraBex
             Fx.Line(g, "Прямой маршрут — без чужих серверов и VPN", Fx.Reg(12.5f), Fx.Muted2,
                 new RectangleF(rtIc.Right + 14, rtIc.Y + 21, rtSeg.X - rtIc.Right - 30, 19), StringAlignment.Near);
             Segmented(g, "bst:mode", rtSeg, new[] { "Через узел WW", "Напрямую" }, 1,
-                delegate(int i) { if (i == 0) ShowPilot(); });
+                delegate(int i) { if (i == 0) ShowNodeRouteHint(); });
             // connection diagram (you → region → game)
             float cyD = pan.Y + (Compact ? 100 : 108);
             float r2 = Compact ? 60 : 66;
@@ -291,7 +291,7 @@ namespace EvraBex
             RectangleF c1 = new RectangleF(x1 - r2 / 2, cyD, r2, r2);
             RectangleF c2 = new RectangleF(x2D - 70, cyD - 10, 140, r2 + 20);
             RectangleF c3 = new RectangleF(x3D - r2 / 2, cyD, r2, r2);
-            Color lk = conn ? Fx.A(Fx.Green, 0.75f) : Fx.A(Fx.Ink, 0.16f);
+            Color lk = conn ? Fx.A(Fx.SecondAccent, 0.75f) : Fx.A(Fx.Ink, 0.16f);
             using (Pen p = new Pen(lk, 2))
             {
                 g.DrawLine(p, c1.Right + 6, cyD + r2 / 2, c2.X - 6, cyD + r2 / 2);
@@ -314,7 +314,7 @@ namespace EvraBex
                         // The alpha is sin(pi·t), so each dot fades in at the start of the link
                         // and out at the end.
                         float al = (float)Math.Sin(Math.PI * t2);
-                        using (SolidBrush pb = new SolidBrush(Fx.A(Fx.Green, al)))
+                        using (SolidBrush pb = new SolidBrush(Fx.A(Fx.SecondAccent, al)))
                             g.FillEllipse(pb, px - 3, cyD + r2 / 2 - 3, 6, 6);
                     }
                 }
@@ -428,10 +428,10 @@ namespace EvraBex
             RectangleF mainRect = new RectangleF(r.X, r.Y, r.Width - side2, r.Height);
             RectangleF sideRect = new RectangleF(r.Right - side2, r.Y, side2, r.Height);
 
-            Color bgc = monOn ? Fx.Inset : Fx.Green;
+            Color bgc = monOn ? Fx.Inset : Fx.SecondAccent;
             // Dark text is used when the green is light (luma above 0.62). Otherwise the text is
             // white.
-            Color fgc = monOn ? Fx.Text : (Fx.Luma(Fx.Green) > .62f ? Color.FromArgb(16, 16, 18) : Color.White);
+            Color fgc = monOn ? Fx.Text : (Fx.Luma(Fx.SecondAccent) > .62f ? Color.FromArgb(16, 16, 18) : Color.White);
             float hm = Anim("h:bst:go", Hot("bst:go") ? 1f : 0f, 18);
             float hs = Anim("h:bst:side", Hot("bst:side") ? 1f : 0f, 18);
             RectangleF rr2 = Pressed("bst:go", r, !busy);
@@ -440,7 +440,7 @@ namespace EvraBex
             if (!monOn)
                 for (int gi = 3; gi >= 1; gi--)
                     using (GraphicsPath gp = Fx.Round(new RectangleF(rr2.X - gi * 3, rr2.Y - gi * 2 + 4, rr2.Width + gi * 6, rr2.Height + gi * 4), 16 + gi * 3))
-                    using (SolidBrush gb = new SolidBrush(Fx.A(Fx.Green, 0.05f + 0.03f * hm)))
+                    using (SolidBrush gb = new SolidBrush(Fx.A(Fx.SecondAccent, 0.05f + 0.03f * hm)))
                         g.FillPath(gb, gp);
 
             Fx.Fill(g, rr2, 14, bgc);

@@ -15,7 +15,7 @@ namespace EvraBex
         // ---------- Регионы игры и монитор пинга ----------
         List<GameRegion> regions;              // последний замер, для игры regionsFor
         string regionsFor;
-        DateTime regionsAt, lastTick, monT0;
+        DateTime regionsAt, lastHomePing, monT0;
         bool regionBusy, regMenu, bstMore, monOn, monPending;
         volatile int regionDone, regionTotal;  // пишет поток замера
         GameRegion monReg;
@@ -54,7 +54,7 @@ namespace EvraBex
                 Row(g, NodeTitle(r) + " · " + NodeCode(r), r.Host, Fx.Muted2, 120, delegate (RectangleF c)
                 {
                     Fx.Line(g, r.Ok ? Ms(r.Median) : (r.Error ?? "—"), Fx.Semi(13f), r.Ok ? PingColor(r.Median) : Fx.Muted2, c, StringAlignment.Far);
-                    if (r.Id == pref) Icons.Draw(g, "check", new RectangleF(c.X, c.Y + c.Height / 2 - 8, 16, 16), Fx.Green, 2f);
+                    if (r.Id == pref) Icons.Draw(g, "check", new RectangleF(c.X, c.Y + c.Height / 2 - 8, 16, 16), Fx.SecondAccent, 2f);
                     var pick = r;
                     if (!monOn) Reg("rm:" + r.Id, c, delegate { cfg.Set("region." + game.Id, pick.Id); cfg.Save(); });
                 }, r == list[list.Count - 1]);
@@ -76,7 +76,7 @@ namespace EvraBex
                 var r = new RectangleF(m.X + 6, y, m.Width - 12, rh);
                 string key = "rm:" + reg.Id;
                 if (Hot(key)) Fx.Fill(g, r, 9f, Fx.A(Fx.Ink, 0.06f));
-                if (cur != null && cur.Id == reg.Id) Icons.Draw(g, "check", new RectangleF(r.X + 10, r.Y + 12, 16, 16), Fx.Green, 2f);
+                if (cur != null && cur.Id == reg.Id) Icons.Draw(g, "check", new RectangleF(r.X + 10, r.Y + 12, 16, 16), Fx.SecondAccent, 2f);
                 Fx.Line(g, NodeTitle(reg), Fx.Semi(13.5f), Fx.Text, new RectangleF(r.X + 34, r.Y, r.Width - 150, rh), StringAlignment.Near);
                 Fx.Line(g, NodeCode(reg), Fx.Reg(12f), Fx.Muted2, new RectangleF(r.Right - 112, r.Y, 46, rh), StringAlignment.Near);
                 Fx.Line(g, reg.Ok ? Ms(reg.Median) : "—", Fx.Semi(13f), reg.Ok ? PingColor(reg.Median) : Fx.Muted2, new RectangleF(r.Right - 66, r.Y, 56, rh), StringAlignment.Far);
@@ -135,7 +135,7 @@ namespace EvraBex
         }
 
         /// <summary>«Через узел WW» on the direct-route page: the route through a node lives on the booster page.</summary>
-        void ShowPilot()
+        void ShowNodeRouteHint()
         {
             var d = new Dialog { Title = "Маршрут через узел WW", Text = "Здесь пинг проверяется напрямую до региона игры. Маршрут через узел WW включается на странице «Буст»: там видно, быстрее ли он прямого." };
             d.Buttons.Add(Tuple.Create("Открыть", 0, (Action)(() => { CloseModal(); Go("booster"); })));

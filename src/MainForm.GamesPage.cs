@@ -85,7 +85,7 @@ namespace EvraBex
                     float ls = Math.Min(art.Width, art.Height) * 0.42f;
                     DrawGameLogo(g, gd, new RectangleF(art.X + (art.Width - ls) / 2, art.Y + (art.Height - ls) / 2, ls, ls));
                 }
-                using (var pen = new Pen(Fx.A(Fx.A1, 0.55f * hot), 1.5f))
+                using (var pen = new Pen(Fx.A(Fx.Accent, 0.55f * hot), 1.5f))
                 using (var border = Fx.Round(card, 16))
                     if (hot > 0.02f) g.DrawPath(pen, border);
                 var foot = new RectangleF(card.X, card.Bottom - footH, card.Width, footH);
@@ -97,7 +97,7 @@ namespace EvraBex
                     Icons.Draw(g, "plus", new RectangleF(icon.X + 6, icon.Y + 6, 16, 16), Fx.Text, 1.8f);
                 }
                 Fx.Line(g, gd != null ? gd.Name : "Другая игра", Fx.Semi(15f), Fx.Text, new RectangleF(icon.Right + 12, foot.Y, foot.Width - 80, footH), StringAlignment.Near);
-                Icons.Draw(g, "forward", new RectangleF(foot.Right - 30 + 3 * hot, foot.Y + (footH - 14) / 2, 14, 14), Fx.Mix(Fx.Muted2, Fx.A1, hot), 1.8f);
+                Icons.Draw(g, "forward", new RectangleF(foot.Right - 30 + 3 * hot, foot.Y + (footH - 14) / 2, 14, 14), Fx.Mix(Fx.Muted2, Fx.Accent, hot), 1.8f);
                 Reg(id, new RectangleF(card.X, y, w, cardH), () =>
                 {
                     if (gd == null) { PickExe(); return; }
@@ -145,7 +145,7 @@ namespace EvraBex
                 if (region != null && region.Ok) BigPing(g, px, pc.Y + 46, region.Median);
                 else if (regionBusy)
                 {
-                    Spinner(g, px, pc.Y + 66, 26f, Fx.Green);
+                    Spinner(g, px, pc.Y + 66, 26f, Fx.SecondAccent);
                     Fx.Line(g, "Пингуем регионы…", Fx.Reg(13.5f), Fx.Muted2, new RectangleF(px + 40, pc.Y + 66, pw - 40, 26), StringAlignment.Near);
                 }
                 else
@@ -161,7 +161,7 @@ namespace EvraBex
                 Fx.Line(g, "Пинг до тестового хоста " + Target().Address, Fx.Semi(13.5f), Fx.Text2, new RectangleF(px, pc.Y + 20, pw, 22), StringAlignment.Near);
                 if (ext != null && ext.Answered.Count > 0) BigPing(g, px, pc.Y + 46, ext.Median);
                 else
-                    Fx.Line(g, run != null && run.Offline ? "Нет сети" : "Замера ещё нет", Fx.Semi(22f), run != null && run.Offline ? Fx.A1 : Fx.Muted2, new RectangleF(px, pc.Y + 62, pw, 34), StringAlignment.Near);
+                    Fx.Line(g, run != null && run.Offline ? "Нет сети" : "Замера ещё нет", Fx.Semi(22f), run != null && run.Offline ? Fx.Accent : Fx.Muted2, new RectangleF(px, pc.Y + 62, pw, 34), StringAlignment.Near);
                 if (ext != null) DrawSpark(g, new RectangleF(px, pc.Bottom - 62, pw, 34), ext);
                 Fx.Line(g, game == null ? "Выберите игру — для Fortnite, CS2 и Dota 2 покажем пинг до региона" : "Для своего EXE регионов игры нет — это не игровой пинг", Fx.Reg(11.5f), Fx.Muted, new RectangleF(px, pc.Bottom - 26, pw, 18), StringAlignment.Near);
             }
@@ -184,7 +184,7 @@ namespace EvraBex
         {
             // Colour thresholds: under 60 ms is green, under 120 ms is amber, and anything above
             // uses the accent.
-            Color c = ms < 60 ? Fx.Green : ms < 120 ? Fx.Amber : Fx.A1;
+            Color c = ms < 60 ? Fx.SecondAccent : ms < 120 ? Fx.Amber : Fx.Accent;
             // Sub-millisecond values show as "<1" rather than rounding to 0.
             string text = ms < 1 ? "<1" : Num(ms, 0);
             var big = Fx.Bold(Compact ? 46 : 52);
@@ -202,7 +202,7 @@ namespace EvraBex
             // Count - 1 divisor below from being zero.
             if (pingHist.Count < 2)
             {
-                using (var p = new Pen(Fx.A(Fx.Green, 0.8f), 2f))
+                using (var p = new Pen(Fx.A(Fx.SecondAccent, 0.8f), 2f))
                     g.DrawLine(p, r.X, r.Bottom - 2, r.Right, r.Bottom - 2);
                 return;
             }
@@ -215,7 +215,7 @@ namespace EvraBex
             var pts = new List<PointF>();
             for (int i = 0; i < pingHist.Count; i++)
                 pts.Add(new PointF(r.X + r.Width * i / (pingHist.Count - 1), r.Bottom - 2 - (float)((pingHist[i] - lo) / Math.Max(1, hi - lo)) * (r.Height - 4)));
-            using (var p = new Pen(Fx.Green, 2f) { LineJoin = LineJoin.Round })
+            using (var p = new Pen(Fx.SecondAccent, 2f) { LineJoin = LineJoin.Round })
                 g.DrawLines(p, pts.ToArray());
         }
 
@@ -246,7 +246,7 @@ namespace EvraBex
                 {
                     var deltas = NetProbe.Compare(flowBefore, flowAfter);
                     string sum = NetProbe.Summary(deltas);
-                    Color sc = sum == "Стало лучше" ? Fx.Green : sum == "Стало хуже" ? Fx.A1 : Fx.Text2;
+                    Color sc = sum == "Стало лучше" ? Fx.SecondAccent : sum == "Стало хуже" ? Fx.Accent : Fx.Text2;
                     // Deltas are read by position: 0 is median, 1 is p95 and 3 is the no-answer
                     // percentage. Index 2 is not shown.
                     rows.Add(new CheckRow(sc, "После изменений: " + sum.ToLower(),
@@ -272,7 +272,7 @@ namespace EvraBex
             // holds changes).
             if (flow == "applied" || flow == "compared" && changes > 0)
             {
-                rows.Add(new CheckRow(Fx.Green, "Применено: " + (lastApplied.Count > 0 ? string.Join(", ", lastApplied.ToArray()) : changes + " изм."),
+                rows.Add(new CheckRow(Fx.SecondAccent, "Применено: " + (lastApplied.Count > 0 ? string.Join(", ", lastApplied.ToArray()) : changes + " изм."),
                     flow == "applied" ? "Повторите проверку, чтобы сравнить с результатом до изменений" : "Временные настройки вернутся после игры",
                     changes > 0 ? "Вернуть" : "FPS Boost", () =>
                     {
@@ -306,12 +306,12 @@ namespace EvraBex
                     rows.Add(new CheckRow(Fx.Amber, "ПК: можно оптимизировать", string.Join(" · ", parts.ToArray()), "Открыть", () => Go(target)));
                 }
                 else
-                    rows.Add(new CheckRow(Fx.Green, "ПК: готов к игре", "Заметной фоновой нагрузки нет, настройки уже в нужном состоянии", "FPS Boost", () => Go("fps")));
+                    rows.Add(new CheckRow(Fx.SecondAccent, "ПК: готов к игре", "Заметной фоновой нагрузки нет, настройки уже в нужном состоянии", "FPS Boost", () => Go("fps")));
             }
 
             var fps = LastFps();
             string status = FrameCapture.ShortStatus(gamePid != 0);
-            rows.Add(new CheckRow(fps != null ? Fx.Green : Fx.Muted2,
+            rows.Add(new CheckRow(fps != null ? Fx.SecondAccent : Fx.Muted2,
                 fps != null ? "Кадры: " + Num(fps.AvgFps, 0) + " FPS" : "Кадры: не замерялись",
                 fps != null ? "p95 кадра " + Num(fps.P95Ms, 1) + " мс · прогон " + fps.Label + " · " + fps.Time.ToString("dd.MM HH:mm")
                     : (status ?? "Готово к замеру") + " — остальное работает без замера кадров",

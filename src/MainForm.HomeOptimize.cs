@@ -11,7 +11,7 @@ namespace EvraBex
     internal partial class MainForm : Form
     {
         // ----- Главная: состояние компьютера, кнопка применения и возврата -----
-        float DrawHomeV1(Graphics g, RectangleF a)
+        float DrawHomePage(Graphics g, RectangleF a)
         {
             // This runs every frame. The busy flag keeps a refresh from starting again while the
             // first is still loading.
@@ -57,7 +57,7 @@ namespace EvraBex
             // gives a 182 px ellipse.
             float th = 14f; var rr = new RectangleF(ringR.X + th / 2f, ringR.Y + th / 2f, ringR.Width - th, ringR.Height - th);
             using (var track = new Pen(Fx.A(Fx.Ink, 0.08f), th)) g.DrawEllipse(track, rr);
-            Color done100 = done >= total && total > 0 ? Fx.Green : Fx.A1;
+            Color done100 = done >= total && total > 0 ? Fx.SecondAccent : Fx.Accent;
             // Below 0.3 % the arc is skipped, so an empty ring shows no round-cap dot at the top.
             if (p > 0.003f)
                 using (var arc = new Pen(done100, th) { StartCap = LineCap.Round, EndCap = LineCap.Round })
@@ -133,7 +133,7 @@ namespace EvraBex
             }
             Icons.Draw(g, icon, new RectangleF(tile.X + 10f, tile.Y + 10f, 18f, 18f), Fx.Text, 1.8f);
             Fx.Line(g, label, Fx.Semi(13.5f), Fx.Muted2, new RectangleF(tile.Right + 12f, tile.Y, r.Width - 110f, tile.Height));
-            if (act != null) Icons.Draw(g, "chevright", new RectangleF(r.Right - 34f + 2f * h, r.Y + 34f, 14f, 14f), Fx.Mix(Fx.Muted, Fx.A1, h), 1.8f);
+            if (act != null) Icons.Draw(g, "chevright", new RectangleF(r.Right - 34f + 2f * h, r.Y + 34f, 14f, 14f), Fx.Mix(Fx.Muted, Fx.Accent, h), 1.8f);
             Fx.Stat(g, value, Compact ? 26 : 30, vc, Fx.Muted2,
                 new RectangleF(r.X + 22f, r.Y + (Compact ? 64f : 72f), r.Width - 44f, 40f));
             Fx.Line(g, sub, Fx.Reg(12.5f), Fx.Muted2,
@@ -175,10 +175,10 @@ namespace EvraBex
                 var r = new RectangleF(a.X + (i % 3) * (gw + Gap), gy + (i / 3) * (gh + Gap) - 3f * h + (1f - app) * 18f, gw, gh);
                 Glass(g, r, h);
                 var tile = new RectangleF(r.X + 24f, r.Y + 24f, 52f, 52f);
-                Color ac = done ? Fx.Green : Fx.A1;
+                Color ac = done ? Fx.SecondAccent : Fx.Accent;
                 Fx.Tile(g, tile, 15f, ac);
                 Icons.Draw(g, SectionIcons[i], new RectangleF(tile.X + 14f, tile.Y + 14f, 24f, 24f), Fx.Mix(ac, Color.White, Fx.Light ? 0f : 0.15f), 2f);
-                Icons.Draw(g, "chevright", new RectangleF(r.Right - 38f + 3f * h, r.Y + 30f, 16f, 16f), Fx.Mix(Fx.Muted, Fx.A1, h), 1.8f);
+                Icons.Draw(g, "chevright", new RectangleF(r.Right - 38f + 3f * h, r.Y + 30f, 16f, 16f), Fx.Mix(Fx.Muted, Fx.Accent, h), 1.8f);
                 Fx.Line(g, Catalog.SectionNames[i], Fx.Bold(20f), Fx.Text, new RectangleF(r.X + 24f, r.Y + (Compact ? 92f : 100f), r.Width - 48f, 28f));
                 Fx.Line(g, SectionLines[i], Fx.Reg(13f), Fx.Muted2, new RectangleF(r.X + 24f, r.Y + (Compact ? 122f : 132f), r.Width - 48f, 20f));
                 var bar = new RectangleF(r.X + 24f, r.Bottom - 50f, r.Width - 48f, 6f);
@@ -188,7 +188,7 @@ namespace EvraBex
                 // rounded end stays round.
                 if (pp > 0.01f) Fx.Fill(g, new RectangleF(bar.X, bar.Y, Math.Max(6f, bar.Width * pp), 6f), 3f, ac);
                 Fx.Line(g, tweakNow.Count == 0 ? "Проверяем…" : (done ? "Готово"
-                    : (don + " из " + tot + " применено")), Fx.Semi(12.5f), done ? Fx.Green : Fx.Text2,
+                    : (don + " из " + tot + " применено")), Fx.Semi(12.5f), done ? Fx.SecondAccent : Fx.Text2,
                     new RectangleF(r.X + 24f, r.Bottom - 38f, r.Width - 48f, 20f));
                 string target = sec;
                 // As with the status cards, the hit area ignores the hover lift and the appear
@@ -222,8 +222,8 @@ namespace EvraBex
 
             float th2 = back.Bottom + 18f;
             var tile = new RectangleF(a.X, th2, 52f, 52f);
-            Fx.Tile(g, tile, 15f, Fx.A1);
-            Icons.Draw(g, SectionIcons[idx], new RectangleF(tile.X + 14f, tile.Y + 14f, 24f, 24f), Fx.Mix(Fx.A1, Color.White, Fx.Light ? 0f : 0.15f), 2f);
+            Fx.Tile(g, tile, 15f, Fx.Accent);
+            Icons.Draw(g, SectionIcons[idx], new RectangleF(tile.X + 14f, tile.Y + 14f, 24f, 24f), Fx.Mix(Fx.Accent, Color.White, Fx.Light ? 0f : 0.15f), 2f);
             Fx.Line(g, Catalog.SectionNames[idx], Fx.Bold(Compact ? 24 : 28), Fx.Text, new RectangleF(tile.Right + 16f, th2 - 4f, a.Width - 400f, 36f));
 
             var tw_ = Catalog.All.Where(t => t.Section == sec).ToList();
@@ -343,7 +343,7 @@ namespace EvraBex
             // then loading spinner.
             if (TweakBusy(t.Id))
             {
-                Spinner(g, r.Right - 24f - 34f, sy - 9f, 18f, Fx.Green);
+                Spinner(g, r.Right - 24f - 34f, sy - 9f, 18f, Fx.SecondAccent);
                 Fx.Line(g, journal ? "Возвращаем…" : "Применяем…", Fx.Reg(12.5f), Fx.Muted2,
                     new RectangleF(r.Right - 260f, r.Y, 170f, r.Height), StringAlignment.Far);
                 animating = true;
@@ -386,7 +386,7 @@ namespace EvraBex
             var bt = new RectangleF(r.Right - 24f - 120f, r.Y + r.Height / 2f - 17f, 120f, 34f);
             // Only one action runs at a time. Every pill is disabled while any action is busy.
             if (actionBusy == qa.Id)
-                Spinner(g, bt.X + 52f, bt.Y + 9f, 16f, Fx.A1);
+                Spinner(g, bt.X + 52f, bt.Y + 9f, 16f, Fx.Accent);
             else Pill(g, "qa:" + qa.Id, bt, qa.Button, 1, actionBusy == null, () => RunAction(qa));
             if (!last) using (var pen = new Pen(Fx.A(Fx.Ink, 0.05f))) g.DrawLine(pen, r.X + 24f, r.Bottom, r.Right - 24f, r.Bottom);
         }

@@ -31,14 +31,14 @@ namespace EvraBex
             if (ia > 0.01f)
                 for (int i = 3; i >= 1; i--)
                     Fx.Fill(g, new RectangleF(r.X - i * 2, r.Y - i * 2 + 3, r.Width + i * 4, r.Height + i * 4),
-                        14 + i * 2, Fx.A(Fx.A1, 0.035f * ia));
-            Fx.Fill(g, r, 14, Fx.Mix(Fx.A(Fx.Ink, 0.035f + 0.035f * hv), Fx.A(Fx.A1, 0.13f), ia));
-            Fx.Stroke(g, r, 14, Fx.Mix(Fx.A(Fx.Ink, 0.07f + 0.07f * hv), Fx.A(Fx.A1, 0.75f), ia), 1f + 0.6f * ia);
+                        14 + i * 2, Fx.A(Fx.Accent, 0.035f * ia));
+            Fx.Fill(g, r, 14, Fx.Mix(Fx.A(Fx.Ink, 0.035f + 0.035f * hv), Fx.A(Fx.Accent, 0.13f), ia));
+            Fx.Stroke(g, r, 14, Fx.Mix(Fx.A(Fx.Ink, 0.07f + 0.07f * hv), Fx.A(Fx.Accent, 0.75f), ia), 1f + 0.6f * ia);
 
             RectangleF icon = new RectangleF(r.X + a, r.Y + a, 44, 44);
             if (hv + ia > 0.02f)
                 Fx.Fill(g, new RectangleF(icon.X - 5, icon.Y - 3, icon.Width + 10, icon.Height + 10),
-                    a, Fx.A(Fx.A1, 0.08f * Math.Max(hv, ia)));
+                    a, Fx.A(Fx.Accent, 0.08f * Math.Max(hv, ia)));
             Fx.Fill(g, icon, 12, Fx.Inset);
             DrawAppIcon(g, app, icon, 12);
 
@@ -48,8 +48,8 @@ namespace EvraBex
                 // онлайн: дышащий индикатор у иконки + зелёная строка ниже
                 float bp = animOn ? (float)(0.5 + 0.5 * Math.Sin(DateTime.Now.TimeOfDay.TotalSeconds * 3)) : 0.5f;
 
-                using (var eb = new SolidBrush(Fx.A(Fx.Green, 0.25f * bp))) g.FillEllipse(eb, icon.Right - 9, icon.Y - 6, Gap, Gap);
-                using (var ct = new SolidBrush(Fx.Green)) g.FillEllipse(ct, icon.Right - 5, icon.Y - 2, 8, 8);
+                using (var eb = new SolidBrush(Fx.A(Fx.SecondAccent, 0.25f * bp))) g.FillEllipse(eb, icon.Right - 9, icon.Y - 6, Gap, Gap);
+                using (var ct = new SolidBrush(Fx.SecondAccent)) g.FillEllipse(ct, icon.Right - 5, icon.Y - 2, 8, 8);
                 // With animation off, the pulse stays at 0.5 and no animation flag is set.
                 if (animOn) animating = true;
             }
@@ -61,7 +61,7 @@ namespace EvraBex
                 // cs = 20 gives a box at (Right−32, Y+12).
                 RectangleF chk = new RectangleF(r.Right - 12f - cs / 2f - 10, r.Y + 12f + 10f - cs / 2f, cs, cs);
 
-                Fx.Fill(g, chk, cs / 2f, Fx.A1);
+                Fx.Fill(g, chk, cs / 2f, Fx.Accent);
                 // The check glyph appears only past half size so it is never squeezed into a tiny
                 // circle.
                 if (ia > 0.5f)
@@ -71,7 +71,7 @@ namespace EvraBex
             Fx.Line(g, app.Name, Fx.Bold(14f), Fx.Text, new RectangleF(r.X + a, r.Bottom - 48f, r.Width - 26f, 20f), StringAlignment.Near);
             // "Running" replaces the network count. With zero networks, only the kind is shown.
             Fx.Line(g, app.KindText + (run ? " · запущена" : (app.Nets.Count > 0 ? " · сетей " + app.Nets.Count : "")),
-                Fx.Reg(11.5f), run ? Fx.Green : Fx.Muted2, new RectangleF(r.X + a, r.Bottom - 28f, r.Width - 26f, 18f), StringAlignment.Near);
+                Fx.Reg(11.5f), run ? Fx.SecondAccent : Fx.Muted2, new RectangleF(r.X + a, r.Bottom - 28f, r.Width - 26f, 18f), StringAlignment.Near);
 
             Reg(key, r0, () => { SelectApp(app); });
 
@@ -92,15 +92,15 @@ namespace EvraBex
             float hv = Anim("h:" + key, Hot(key) ? 1f : 0f, 16f);
             RectangleF r = new RectangleF(r0.X, r0.Y - 3f * hv, r0.Width, r0.Height);
             using (GraphicsPath p = Fx.Round(r, 14))
-            using (Pen pn = new Pen(Fx.A(Fx.Mix(Fx.Ink, Fx.A1, hv), 0.18f + 0.3f * hv), 1.3f) { DashStyle = DashStyle.Dash, DashPattern = new[] { 4f, 3f } })
+            using (Pen pn = new Pen(Fx.A(Fx.Mix(Fx.Ink, Fx.Accent, hv), 0.18f + 0.3f * hv), 1.3f) { DashStyle = DashStyle.Dash, DashPattern = new[] { 4f, 3f } })
                 g.DrawPath(pn, p);
-            if (hv > 0.01f) Fx.Fill(g, r, 14, Fx.A(Fx.A1, 0.05f * hv));
+            if (hv > 0.01f) Fx.Fill(g, r, 14, Fx.A(Fx.Accent, 0.05f * hv));
 
             // On hover the plus circle grows from 38 to 42 px and rises 2 px.
             float cs = 38f + 4f * hv;
             RectangleF c = new RectangleF(r.X + r.Width / 2f - cs / 2f, r.Y + 22f - 2f * hv, cs, cs);
-            Fx.Fill(g, c, cs / 2f, Fx.A(Fx.A1, 0.16f + 0.14f * hv));
-            Icons.Draw(g, "plus", new RectangleF(c.X + cs / 2f - 9, c.Y + cs / 2f - 9, 18, 18), Fx.A1, 2f);
+            Fx.Fill(g, c, cs / 2f, Fx.A(Fx.Accent, 0.16f + 0.14f * hv));
+            Icons.Draw(g, "plus", new RectangleF(c.X + cs / 2f - 9, c.Y + cs / 2f - 9, 18, 18), Fx.Accent, 2f);
             Fx.Center(g, "Добавить", Fx.Bold(14f), Fx.Text, new RectangleF(r.X, r.Bottom - 48f, r.Width, 20f));
             Fx.Center(g, "игру, программу, браузер", Fx.Reg(11f), Fx.Muted2, new RectangleF(r.X + 4f, r.Bottom - 28f, r.Width - 8f, 18f));
             Reg(key, r0, OpenAddMenu);
@@ -177,7 +177,7 @@ namespace EvraBex
             // arrives, tiles are shown even though the search continues.
             if (bFoundBusy && groups.Count == 0)
             {
-                Spinner(g, x, y + 20, 22f, Fx.A1);
+                Spinner(g, x, y + 20, 22f, Fx.Accent);
                 Fx.Line(g, "Ищем игры Epic и Steam, браузеры и программы…", Fx.Reg(13.5f), Fx.Muted2, new RectangleF(x + 34, y + 18, w - 100, 26f), StringAlignment.Near);
                 animating = true;
             }
@@ -203,14 +203,14 @@ namespace EvraBex
                     RectangleF r = new RectangleF(x + (i % (int)cols) * (tile + gap), y + (i / (int)cols) * (tileH + gap) + (1f - ap) * 8f, tile, tileH);
                     string key = "rl:f:" + f.Exe;
                     float hv = Anim("h:" + key, Hot(key) ? 1f : 0f, 18f);
-                    Fx.Fill(g, r, 12, Fx.Mix(Fx.A(Fx.Ink, 0.04f), Fx.A(Fx.A1, 0.12f), hv));
-                    Fx.Stroke(g, r, 12, Fx.Mix(Fx.A(Fx.Ink, 0.07f), Fx.A(Fx.A1, 0.6f), hv), 1f);
+                    Fx.Fill(g, r, 12, Fx.Mix(Fx.A(Fx.Ink, 0.04f), Fx.A(Fx.Accent, 0.12f), hv));
+                    Fx.Stroke(g, r, 12, Fx.Mix(Fx.A(Fx.Ink, 0.07f), Fx.A(Fx.Accent, 0.6f), hv), 1f);
                     RectangleF ic = new RectangleF(r.X + 12f, r.Y + 12f, 36f, 36f);
                     Fx.Fill(g, ic, 10, Fx.Inset); DrawAppIcon(g, f, ic, 10);
                     Fx.Line(g, f.Name, Fx.Bold(13.5f), Fx.Text, new RectangleF(ic.Right + 12f, r.Y + 11f, r.Width - 96f, 20f), StringAlignment.Near);
                     Fx.Line(g, f.KindText, Fx.Reg(11.5f), Fx.Muted2, new RectangleF(ic.Right + 12f, r.Y + 31f, r.Width - 96f, 18f), StringAlignment.Near);
                     RectangleF pl = new RectangleF(r.Right - 36, r.Y + tileH / 2f - 12, 24, 24);
-                    Fx.Fill(g, pl, 12, Fx.Mix(Fx.A(Fx.Ink, 0.08f), Fx.A1, hv));
+                    Fx.Fill(g, pl, 12, Fx.Mix(Fx.A(Fx.Ink, 0.08f), Fx.Accent, hv));
                     Icons.Draw(g, "plus", new RectangleF(pl.X + 6, pl.Y + 6, 12, 12), Fx.Mix(Fx.Text2, Fx.OnAccent, hv), 2f);
                     BoostApp pick = f;
                     // clickable only in the visible part of the list (the clip above)
@@ -304,7 +304,7 @@ namespace EvraBex
                     RectangleF rad = new RectangleF(x, yy + (rh - 6f) / 2f - 10, 20, 20);
                     if (isSel)
                     {
-                        Fx.Fill(g, rad, 10, Fx.A1);
+                        Fx.Fill(g, rad, 10, Fx.Accent);
                         Icons.Draw(g, "check", new RectangleF(rad.X + 4, rad.Y + 4, 12, 12), Fx.OnAccent, 2.2f);
                     }
                     else using (var pe = new Pen(Fx.A(Fx.Ink, 0.25f), 1.4f)) g.DrawEllipse(pe, rad.X + 1, rad.Y + 1, 18, 18);
@@ -328,8 +328,8 @@ namespace EvraBex
                     if (best != null && r.Key == best.Key && r.Ok && rows.Count > 1)
                     {
                         RectangleF bd = new RectangleF(rr.Right - 92f, yy + (rh - 6f) / 2f - 10, 80f, 20f);
-                        Fx.Fill(g, bd, 10, Fx.A(Fx.Green, 0.15f));
-                        Fx.Center(g, "лучший", Fx.Semi(11f), Fx.Green, bd);
+                        Fx.Fill(g, bd, 10, Fx.A(Fx.SecondAccent, 0.15f));
+                        Fx.Center(g, "лучший", Fx.Semi(11f), Fx.SecondAccent, bd);
                     }
 
                     RouteRow pick = r;
@@ -437,6 +437,6 @@ namespace EvraBex
         /// <summary>
         /// SecurityElement.Escape replaces &amp; &lt; &gt; " ' with XML entities.
         /// </summary>
-        private static string Xml(string s) { return System.Security.SecurityElement.Escape(s); }
+        private static string XmlEscape(string s) { return System.Security.SecurityElement.Escape(s); }
     }
 }

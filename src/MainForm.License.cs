@@ -104,7 +104,7 @@ namespace EvraBex
 
             var c = new RectangleF((W - 460) / 2 + dx, HeaderH + (H - HeaderH - 340) / 2, 460, 340);
             Fx.Card(g, c, 0);
-            Fx.Tile(g, new RectangleF(c.X + 32, c.Y + 32, 44, 44), 12, Fx.A1);
+            Fx.Tile(g, new RectangleF(c.X + 32, c.Y + 32, 44, 44), 12, Fx.Accent);
             Icons.Draw(g, "user", new RectangleF(c.X + 44, c.Y + 44, 20, 20), Fx.OnAccent, 1.8f);
             Fx.Line(g, "Активация", Fx.Bold(22), Fx.Text, new RectangleF(c.X + 92, c.Y + 30, c.Width - 124, 28));
             Fx.Line(g, "Ключ проверяется на сервере активации", Fx.Reg(13), Fx.Muted2, new RectangleF(c.X + 92, c.Y + 58, c.Width - 124, 20));
@@ -112,7 +112,7 @@ namespace EvraBex
                 Fx.Reg(14), Fx.Text2, new RectangleF(c.X + 32, c.Y + 100, c.Width - 64, 44), 2);
 
             var f = new RectangleF(c.X + 32, c.Y + 156, c.Width - 64, 46);
-            Color mc = licState == "offline" ? Fx.Amber : licState == "error" ? Fx.A1 : Fx.Muted2;
+            Color mc = licState == "offline" ? Fx.Amber : licState == "error" ? Fx.Accent : Fx.Muted2;
             Fx.Fill(g, f, 12, Fx.Inset);
             Fx.Stroke(g, f, 12, licMsg != "" ? Fx.A(mc, 0.8f) : Fx.A(Fx.Ink, 0.1f), 1.2f);
             var kb = new Rectangle((int)((f.X + 14) * Sc), (int)((f.Y + 12) * Sc), (int)((f.Width - 28) * Sc), (int)(22 * Sc));

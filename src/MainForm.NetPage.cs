@@ -29,7 +29,7 @@ namespace EvraBex
             bool running = gamePid != 0;
             if (game != null)
             {
-                Dot(g, x + 69, cc.Y + 64f, running ? Fx.Green : Fx.Muted, 8f);
+                Dot(g, x + 69, cc.Y + 64f, running ? Fx.SecondAccent : Fx.Muted, 8f);
                 Fx.Line(g, running ? "Игра запущена · " + game.Exe : "Игра не запущена · профиль хранится на этом ПК",
                     Fx.Reg(13f), running ? Fx.Text2 : Fx.Muted2, new RectangleF(x + 84, cc.Y + 54f, btn.X - x - 96, 22f), StringAlignment.Near);
             }
@@ -62,7 +62,7 @@ namespace EvraBex
             {
                 NetRun nc = liveRun == null ? null : liveRun.Copy();
                 List<Stage> st = Stages(nc, true);
-                Progress(g, new RectangleF(x, top, w, 4), NetProgress(), Fx.A1);
+                Progress(g, new RectangleF(x, top, w, 4), NetProgress(), Fx.Accent);
                 top += 20f;
                 float px = x, sw = (w - 40f) / 3f;
                 // This assumes Stages returns at least three entries. Column width is (w − 40) / 3
@@ -139,7 +139,7 @@ namespace EvraBex
             float w = Fx.Width(g, text, Fx.Semi(13f)) + 40;
             RectangleF r = new RectangleF(x, y, w, 34);
             Fx.Fill(g, r, 17f, Fx.CardC);
-            using (SolidBrush dot = new SolidBrush(Fx.Green))
+            using (SolidBrush dot = new SolidBrush(Fx.SecondAccent))
                 g.FillEllipse(dot, r.X + 14f, r.Y + 13f, 8f, 8f);
             Fx.Line(g, text, Fx.Semi(13f), Fx.Text2, new RectangleF(r.X + 30, r.Y, r.Width - 34, r.Height), StringAlignment.Near);
         }
@@ -246,8 +246,8 @@ namespace EvraBex
                 string state = st[i].State;
                 // The link colour follows the stage state. Any unknown state falls through to the
                 // faint ink colour.
-                Color lc = state == "ok" ? Fx.A(Fx.Green, 0.7f) : state == "warn" ? Fx.A(Fx.Amber, 0.8f) :
-                    state == "fail" ? Fx.A(Fx.A1, 0.8f) : state == "run" ? Fx.A(Fx.Ink, 0.35f) : Fx.A(Fx.Ink, 0.12f);
+                Color lc = state == "ok" ? Fx.A(Fx.SecondAccent, 0.7f) : state == "warn" ? Fx.A(Fx.Amber, 0.8f) :
+                    state == "fail" ? Fx.A(Fx.Accent, 0.8f) : state == "run" ? Fx.A(Fx.Ink, 0.35f) : Fx.A(Fx.Ink, 0.12f);
                 float l1 = ctr[i].X + nr / 2f + 10f, l2 = ctr[i + 1].X - nr / 2f - 10f;
                 using (Pen lp = new Pen(lc, 2f))
                 {
@@ -275,7 +275,7 @@ namespace EvraBex
             {
                 // The loss column is amber for partial loss and A1 when every sent packet was
                 // lost.
-                Color vc = i == 3 && ext != null && ext.Lost > 0 ? (ext.Lost == ext.Sent ? Fx.A1 : Fx.Amber) : Fx.Text;
+                Color vc = i == 3 && ext != null && ext.Lost > 0 ? (ext.Lost == ext.Sent ? Fx.Accent : Fx.Amber) : Fx.Text;
                 Fx.Line(g, cv[i], Fx.Semi(Compact ? 19f : 22f), vc, new RectangleF(pad + cw * i, rowTop, cw - 12, 30), StringAlignment.Near);
                 Fx.Line(g, cl[i] + (i == 0 && !Compact ? " · до тестового хоста" : ""), Fx.Reg(12.5f), Fx.Muted2, new RectangleF(pad + cw * i, rowTop + 30, cw - 12, 18), StringAlignment.Near);
             }
@@ -286,7 +286,7 @@ namespace EvraBex
             if (gr2.Height >= 30f)
             {
                 // The x returned by the first Legend call places the second entry.
-                if (ext != null && ext.Sent > 0) { float lx = card.Right - 28f; lx = Legend(g, lx, graphTop - 14f, "шлюз", Fx.Gateway, false); Legend(g, lx, graphTop - 14f, "тестовый хост", Fx.A1, false); }
+                if (ext != null && ext.Sent > 0) { float lx = card.Right - 28f; lx = Legend(g, lx, graphTop - 14f, "шлюз", Fx.Gateway, false); Legend(g, lx, graphTop - 14f, "тестовый хост", Fx.Accent, false); }
                 // The placeholder tells an offline run apart from the case where no test has run
                 // yet.
                 DrawLatency(g, gr2, run, null, (ext == null || ext.Sent == 0) ? (run != null && run.Offline ? "Нет подключения к сети" : "График появится после теста") : null);

@@ -241,7 +241,7 @@ namespace EvraBex
             // Home with no selected game shows the game list. Pages that return a.Bottom never
             // grow scrollable.
             if (page == "games" || (page == "home" && game == null)) end = DrawGames(g, a);
-            else if (page == "home") end = DrawHomeV1(g, a);
+            else if (page == "home") end = DrawHomePage(g, a);
             else if (page == "optimize") end = DrawOptimize(g, a);
             else if (page == "ram") end = DrawRam(g, a);
             else if (page == "dns") end = DrawDns(g, a);
@@ -290,7 +290,7 @@ namespace EvraBex
             // The wheel is ignored while a dialog or the game menu is open, or when the pointer is
             // outside the page area.
             if (dlg != null || gameMenu) return;
-            if (!viewport.Contains(L(e))) return;
+            if (!viewport.Contains(ToLayout(e))) return;
             // One 120-unit notch scrolls 56 logical px. Range clamping happens in the next Render.
             scrollY -= e.Delta / 120f * 56;
             Invalidate();
@@ -362,16 +362,16 @@ namespace EvraBex
             float ha = Anim("h:nav:" + id, Hot("nav:" + id) ? 1 : 0, 18);
             float sa = Anim("s:nav:" + id, on ? 1 : 0, 14);
             if (ha > 0.01f && !on) Fx.Fill(g, r, 12, Fx.A(Fx.Ink, 0.035f * ha));
-            Icons.Draw(g, icon, new RectangleF(r.X + 14 + 2 * sa, r.Y + (h - 20) / 2f, 20, 20), Fx.Mix(Fx.Mix(Fx.Muted2, Fx.Text2, ha), Fx.A1, sa), 1.8f);
+            Icons.Draw(g, icon, new RectangleF(r.X + 14 + 2 * sa, r.Y + (h - 20) / 2f, 20, 20), Fx.Mix(Fx.Mix(Fx.Muted2, Fx.Text2, ha), Fx.Accent, sa), 1.8f);
             float bw = badge == null ? 0 : Fx.Width(g, badge, Fx.Semi(11.5f)) + Gap;
             Fx.Line(g, name, Fx.Semi(14f), Fx.Mix(Fx.Mix(Fx.Muted2, Fx.Text2, ha), Fx.Text, sa), new RectangleF(r.X + 46 + 2 * sa, r.Y, r.Width - 58 - bw, r.Height), StringAlignment.Near);
             if (badge != null)
             {
                 RectangleF br = new RectangleF(r.Right - 8 - bw, r.Y + (h - 20) / 2f, bw, 20);
-                // The badge is tinted only when its colour is exactly Fx.Green.
-                bool pos = badgeC == Fx.Green;
-                Fx.Fill(g, br, 10, pos ? Fx.A(Fx.Green, 0.14f) : Fx.A(Fx.Ink, 0.05f));
-                Fx.Center(g, badge, Fx.Semi(11.5f), pos ? Fx.Green : Fx.Muted2, br);
+                // The badge is tinted only when its colour is exactly Fx.SecondAccent.
+                bool pos = badgeC == Fx.SecondAccent;
+                Fx.Fill(g, br, 10, pos ? Fx.A(Fx.SecondAccent, 0.14f) : Fx.A(Fx.Ink, 0.05f));
+                Fx.Center(g, badge, Fx.Semi(11.5f), pos ? Fx.SecondAccent : Fx.Muted2, br);
             }
             Reg("nav:" + id, r, () => Go(id));
             y += h + 4;
@@ -414,9 +414,9 @@ namespace EvraBex
             if (m != null)
             {
                 RectangleF box = new RectangleF(a.X, a.Y, ico, ico);
-                Fx.Tile(g, box, 14, Fx.A1, 1f);
+                Fx.Tile(g, box, 14, Fx.Accent, 1f);
                 float s = Compact ? 22 : 24;
-                Icons.Draw(g, m[0], new RectangleF(box.X + (ico - s) / 2, box.Y + (ico - s) / 2, s, s), Fx.Mix(Fx.A1, Color.White, Fx.Light ? 0 : 0.12f), 2f);
+                Icons.Draw(g, m[0], new RectangleF(box.X + (ico - s) / 2, box.Y + (ico - s) / 2, s, s), Fx.Mix(Fx.Accent, Color.White, Fx.Light ? 0 : 0.12f), 2f);
                 tx += ico + Gap;
             }
             Font tf = Fx.Bold(Compact ? 22 : 25);
@@ -438,7 +438,7 @@ namespace EvraBex
             // A zero total shows an empty ring. Green appears only when every item is done and
             // total > 0.
             float v = Anim("ring:" + key, total == 0 ? 0 : done / (float)total, 8);
-            Color c = done >= total && total > 0 ? Fx.Green : Fx.A1;
+            Color c = done >= total && total > 0 ? Fx.SecondAccent : Fx.Accent;
             float w = 4;
             RectangleF b = new RectangleF(r.X + w / 2, r.Y + w / 2, r.Width - w, r.Height - w);
             using (Pen p = new Pen(Fx.A(Fx.Ink, 0.08f), w)) g.DrawEllipse(p, b);
@@ -496,7 +496,7 @@ namespace EvraBex
                 if (Hot(id)) Fx.Fill(g, r, 10, Fx.A(Fx.Ink, 0.06f));
                 DrawGameLogo(g, gd, new RectangleF(r.X + 10, r.Y + 10, 24, 24));
                 Fx.Line(g, gd.Name, Fx.Semi(13.5f), Fx.Text, new RectangleF(r.X + 46, r.Y, r.Width - 80, rowH), StringAlignment.Near);
-                if (game != null && game.Id == gd.Id) Icons.Draw(g, "check", new RectangleF(r.Right - 28, r.Y + 15, 14, 14), Fx.A1, 1.8f);
+                if (game != null && game.Id == gd.Id) Icons.Draw(g, "check", new RectangleF(r.Right - 28, r.Y + 15, 14, 14), Fx.Accent, 1.8f);
                 // The local copy binds each closure to its own game under either foreach capture
                 // rule.
                 GameDef pick = gd;
@@ -548,7 +548,7 @@ namespace EvraBex
             using (System.Drawing.Drawing2D.GraphicsPath p = Fx.Round(new RectangleF(r.X, r.Y + 4, r.Width, r.Height), 20))
             using (SolidBrush sh = new SolidBrush(Color.FromArgb(90, 0, 0, 0))) g.FillPath(sh, p);
             Fx.Fill(g, r, 20, Fx.CardHi);
-            using (SolidBrush dot = new SolidBrush(toastGood ? Fx.Green : Fx.Amber)) g.FillEllipse(dot, r.X + 18, r.Y + Gap, 8, 8);
+            using (SolidBrush dot = new SolidBrush(toastGood ? Fx.SecondAccent : Fx.Amber)) g.FillEllipse(dot, r.X + 18, r.Y + Gap, 8, 8);
             Fx.Line(g, toastText, Fx.Reg(13), Fx.Text, new RectangleF(r.X + 34, r.Y, r.Width - 46, r.Height), StringAlignment.Near);
         }
     }

@@ -42,7 +42,7 @@ namespace EvraBex
             // The pill position is fractional while animating between segments.
             float x = Anim("seg:" + id, sel, 16);
             var pill = new RectangleF(r.X + 3 + segW * x, r.Y + 3, segW, r.Height - 6);
-            Fx.Fill(g, pill, pill.Height / 2, Fx.A1);
+            Fx.Fill(g, pill, pill.Height / 2, Fx.Accent);
             for (int i = 0; i < items.Length; i++)
             {
                 var seg = new RectangleF(r.X + 3 + segW * i, r.Y + 3, segW, r.Height - 6);
@@ -119,7 +119,7 @@ namespace EvraBex
             float t = value / 100f;
             // The fill never drops below 6 px, so at 0 % a rounded stub is still drawn.
             Fx.Fill(g, new RectangleF(track.X, track.Y, Math.Max(6, track.Width * t), track.Height), 3,
-                enabled ? Fx.A1 : Fx.Muted);
+                enabled ? Fx.Accent : Fx.Muted);
             float h = Anim("h:" + id, (Hot(id) || dragId == id) ? 1 : 0, 18);
             float d = 16 + 4 * h, cx = track.X + track.Width * t;
             using (var sh = new SolidBrush(Color.FromArgb(50, 0, 0, 0)))
@@ -175,7 +175,7 @@ namespace EvraBex
                         ? "Действует до " + LicenseClient.Date(session.Expires)
                             + (days >= 0 ? " · осталось " + days + " " + Plural(days, "день", "дня", "дней") : "")
                         : "Бессрочный ключ",
-                    Fx.Green, 0, null, false);
+                    Fx.SecondAccent, 0, null, false);
                 Row(g, offlineMode ? "Офлайн: сервер недоступен" : "Проверено сервером активации",
                     "Последняя проверка: " + LicenseClient.Date(session.LastOk) + (offlineMode ? " · без связи можно работать сутки" : ""),
                     offlineMode ? Fx.Amber : Fx.Muted2, 140, r => Button(g, "set:logout", r, "Сменить ключ", null, 3, true,
@@ -204,9 +204,9 @@ namespace EvraBex
                 r => Swatches(g, "set:accent", r, Fx.Accents, ac, c => SetUi("ui.accent", Hex(c)), true), false);
 
             var sc = SecondChoice();
-            var scname = Fx.Seconds.Where(s => s.C.ToArgb() == sc.ToArgb()).Select(s => s.Name).FirstOrDefault() ?? Hex(sc);
+            var scname = Fx.SecondAccents.Where(s => s.C.ToArgb() == sc.ToArgb()).Select(s => s.Name).FirstOrDefault() ?? Hex(sc);
             Row(g, "Дополнительный цвет", scname + " · пинг и хорошие результаты", Fx.Muted2, 210,
-                r => Swatches(g, "set:second", r, Fx.Seconds, sc, c => SetUi("ui.second", Hex(c)), true), false);
+                r => Swatches(g, "set:second", r, Fx.SecondAccents, sc, c => SetUi("ui.second", Hex(c)), true), false);
             Row(g, "Анимации интерфейса", animOn ? "Плавные переходы, наведение, меню" : "Выключены — всё переключается мгновенно", Fx.Muted2, 44,
                 r => AnimToggle(g, "set:anim", r, animOn, () => SetUi("ui.anim", animOn ? "0" : "1")), false);
             Row(g, "Живой фон", bgAnimOn ? "Плывущий свет, блик по знаку W, частицы — 30 кадров/с, в трее не рисуется" : "Неподвижный фон", Fx.Muted2, 44,
@@ -277,7 +277,7 @@ namespace EvraBex
                     FrameCapture.Elevated() ? "Администратор — захват доступен"
                         : FrameCapture.PerfLogUser() ? "Группа «Пользователи журналов производительности»"
                         : "Обычные — нужен запуск от администратора",
-                    FrameCapture.Elevated() || FrameCapture.PerfLogUser() ? Fx.Green : Fx.Muted2, 0, null, true);
+                    FrameCapture.Elevated() || FrameCapture.PerfLogUser() ? Fx.SecondAccent : Fx.Muted2, 0, null, true);
             }
 
             SectionStart(g, colR, ref yr, w, "О программе", 2);
@@ -367,8 +367,8 @@ namespace EvraBex
             if (regions == null || regionsFor != game.Id) { StartRegions(); return; }
             // The home region is re-pinged at most once per 30 s, and not while the window is
             // minimized or the monitor is running.
-            if ((DateTime.Now - lastTick).TotalSeconds < 30) return;
-            lastTick = DateTime.Now;
+            if ((DateTime.Now - lastHomePing).TotalSeconds < 30) return;
+            lastHomePing = DateTime.Now;
             // Пинг только до своего региона — остальные не трогаем.
             var hr = HomeRegion();
             if (hr == null) return;

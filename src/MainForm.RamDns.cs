@@ -33,7 +33,7 @@ namespace EvraBex
             float x = sub.X + 28f;
             Fx.Line(g, "Память", Fx.Bold(17), Fx.Text, new RectangleF(x, sub.Y + 26, 120, 26), StringAlignment.Near);
             string stText = hot ? "Нужна очистка" : "В норме";
-            Color stc = hot ? Fx.Amber : Fx.Green;
+            Color stc = hot ? Fx.Amber : Fx.SecondAccent;
             // состояние чипом — короткое слово, а не фраза по центру строки
             float sw = Fx.Width(g, stText, Fx.Semi(12f)) + 34;
             // The status chip starts 14 px after the measured width of the title.
@@ -63,7 +63,7 @@ namespace EvraBex
                 // small load still draws as a full pill. For example, at 5 % of a 600 px bar the
                 // fill is 30 px, and at 2 % it stays 18 px.
                 var fill = new RectangleF(bar.X, bar.Y, Math.Max(18, bar.Width * fr), bar.Height);
-                Color fc = hot ? Fx.Amber : Fx.A1;
+                Color fc = hot ? Fx.Amber : Fx.Accent;
                 using (var p = Fx.Round(fill, 9))
                 using (var b = new LinearGradientBrush(
                     new RectangleF(fill.X - 1, fill.Y, fill.Width + 2, fill.Height),
@@ -72,7 +72,7 @@ namespace EvraBex
             }
             // легенда: занято / свободно — с подписями, числа сами ответят за себя
             float ly = bar.Bottom + Gap;
-            using (var d1 = new SolidBrush(hot ? Fx.Amber : Fx.A1))
+            using (var d1 = new SolidBrush(hot ? Fx.Amber : Fx.Accent))
             using (var p1 = Fx.Round(new RectangleF(x, ly + 4, 12, 12), 3)) g.FillPath(d1, p1);
             string busy = "Использовано  " + Gb(used) + " · " + load + " %";
             Fx.Line(g, busy, Fx.Semi(13), Fx.Text, new RectangleF(x + 20, ly, 320, 20), StringAlignment.Near);
@@ -167,12 +167,12 @@ namespace EvraBex
             float k = Anim("rd:" + id, on ? 1 : 0, 16);
             float h = Anim("h:" + id, enabled && Hot(id) ? 1 : 0, 18);
             var o = new RectangleF(r.X, r.Y + (r.Height - 18) / 2, 18, 18);
-            using (var pen = new Pen(Fx.A(on ? Fx.Green : Fx.Ink, enabled ? (on ? 1f : 0.30f + 0.2f * h) : 0.15f), 1.6f))
+            using (var pen = new Pen(Fx.A(on ? Fx.SecondAccent : Fx.Ink, enabled ? (on ? 1f : 0.30f + 0.2f * h) : 0.15f), 1.6f))
                 g.DrawEllipse(pen, o);
             // The dot grows from the ring's centre. At k = 1 it is 10 px wide inside the 18 px
             // ring, and below 0.02 it is skipped.
             if (k > 0.02f)
-                using (var d = new SolidBrush(Fx.A(Fx.Green, (enabled ? 1f : 0.4f) * k)))
+                using (var d = new SolidBrush(Fx.A(Fx.SecondAccent, (enabled ? 1f : 0.4f) * k)))
                     g.FillEllipse(d, o.X + 9 - 5 * k, o.Y + 9 - 5 * k, 10 * k, 10 * k);
             Fx.Line(g, text, Fx.Reg(13.5f), enabled ? Fx.Text : Fx.Muted, new RectangleF(r.X + 30, r.Y, r.Width - 30, r.Height), StringAlignment.Near);
             // Disabled radios register no hit area, so they never react to clicks or hover.
@@ -209,10 +209,10 @@ namespace EvraBex
             Invalidate();
             new Thread(delegate ()
             {
-                List<DnsServer> list = Dns2.Providers();
+                List<DnsServer> list = DnsProbe.Providers();
                 // A failed measurement is swallowed and the list is still published. Servers it
                 // did not reach show "нет ответа".
-                try { Dns2.Measure(list); } catch { }
+                try { DnsProbe.Measure(list); } catch { }
                 // The fields are written on the UI thread, so painting never sees a half-updated
                 // list, time and busy flag together.
                 SafeInvoke(delegate
@@ -257,7 +257,7 @@ namespace EvraBex
             // repaints.
             if ((DateTime.Now - dnsCurAt).TotalSeconds > 5)   // не перечитываем при каждой перерисовке
             {
-                dnsCurText = Dns2.CurrentText(out dnsDhcp);
+                dnsCurText = DnsProbe.CurrentText(out dnsDhcp);
                 dnsCurAt = DateTime.Now;
             }
             bool applied = Journal.IsApplied(DnsTweak.Instance.Id);
@@ -273,7 +273,7 @@ namespace EvraBex
             // The undo pill is hidden while the DNS job runs, and the spinner takes its place.
             if (applied && !TweakBusy(DnsTweak.Instance.Id))
                 Pill(g, "dns:back", new RectangleF(bt.X - 12 - 170, bt.Y + 6, 170, 34), "Вернуть как было", 1, true, delegate { RestoreOne(DnsTweak.Instance); });
-            if (TweakBusy(DnsTweak.Instance.Id)) { Spinner(g, bt.X - 40, bt.Y + 14, 18, Fx.Green); animating = true; }
+            if (TweakBusy(DnsTweak.Instance.Id)) { Spinner(g, bt.X - 40, bt.Y + 14, 18, Fx.SecondAccent); animating = true; }
             y = top.Bottom + Gap;
 
             if (dnsList == null)
@@ -315,8 +315,8 @@ namespace EvraBex
                 // полоска задержки
                 var bar = new RectangleF(rr.X + rr.Width * 0.36f, rr.Y + rh / 2 - 3, rr.Width * 0.28f, 6);
                 Fx.Fill(g, bar, 3, Fx.A(Fx.Ink, 0.07f));
-                if (s.Ok) Fx.Fill(g, new RectangleF(bar.X, bar.Y, Math.Max(6, bar.Width * (float)(s.Ms / max)), 6), 3, s == fastest ? Fx.Green : PingColor(s.Ms));
-                Fx.Line(g, s.Ok ? Ms(s.Ms) : "нет ответа", Fx.Semi(14f), s.Ok ? (s == fastest ? Fx.Green : Fx.Text) : Fx.Muted,
+                if (s.Ok) Fx.Fill(g, new RectangleF(bar.X, bar.Y, Math.Max(6, bar.Width * (float)(s.Ms / max)), 6), 3, s == fastest ? Fx.SecondAccent : PingColor(s.Ms));
+                Fx.Line(g, s.Ok ? Ms(s.Ms) : "нет ответа", Fx.Semi(14f), s.Ok ? (s == fastest ? Fx.SecondAccent : Fx.Text) : Fx.Muted,
                     new RectangleF(bar.Right + 14, rr.Y, 90, rh), StringAlignment.Near);
                 bool used = cur == s.Primary;
                 var use = new RectangleF(rr.Right - 24f - 150f, rr.Y + rh / 2 - 17, 150, 34);
@@ -324,16 +324,16 @@ namespace EvraBex
                 var pick = s;
                 if (used)
                 {
-                    Icons.Draw(g, "check", new RectangleF(use.X + 26, use.Y + 9, 16, 16), Fx.Green, 2);
-                    Fx.Line(g, "Используется", Fx.Semi(13), Fx.Green, new RectangleF(use.X + 48, use.Y, use.Width - 48, use.Height), StringAlignment.Near);
+                    Icons.Draw(g, "check", new RectangleF(use.X + 26, use.Y + 9, 16, 16), Fx.SecondAccent, 2);
+                    Fx.Line(g, "Используется", Fx.Semi(13), Fx.SecondAccent, new RectangleF(use.X + 48, use.Y, use.Width - 48, use.Height), StringAlignment.Near);
                 }
                 else if (s.Ok) Pill(g, "dns:use:" + s.Name, use, s == fastest ? "Использовать" : "Выбрать", s == fastest ? 0 : 1, !TweakBusy(DnsTweak.Instance.Id), () => UseDns(pick));
                 if (s == fastest)
                 {
                     float wF = Fx.Width(g, s.Name, Fx.Bold(15));
                     var chip = new RectangleF(x + wF + 10, rr.Y + 10, 70, 19);
-                    Fx.Fill(g, chip, 9.5f, Fx.A(Fx.Green, 0.15f));
-                    Fx.Center(g, "быстрее всех", Fx.Semi(10.5f), Fx.Green, chip);
+                    Fx.Fill(g, chip, 9.5f, Fx.A(Fx.SecondAccent, 0.15f));
+                    Fx.Center(g, "быстрее всех", Fx.Semi(10.5f), Fx.SecondAccent, chip);
                 }
                 g.Restore(ss);
                 if (i < res.Count - 1) using (var pen = new Pen(Fx.A(Fx.Ink, 0.05f), 1)) g.DrawLine(pen, rr.X + 24, rr.Bottom, rr.Right - 24, rr.Bottom);
@@ -356,12 +356,12 @@ namespace EvraBex
             uint load;
             Ram.Status(out total, out free, out load);
             ToolCard(g, new RectangleF(a.X, y, w, h), "tool:ram", "ram", "Очистка ОЗУ", "Занято " + load + " % · свободно " + Gb(free),
-                total == 0 ? 0 : (float)load / 100, load >= 75 ? Fx.Amber : Fx.A1, () => Go("ram"));
+                total == 0 ? 0 : (float)load / 100, load >= 75 ? Fx.Amber : Fx.Accent, () => Go("ram"));
             // This shares the 5-second cache with DrawDns through dnsCurAt, so both screens show
             // the same reading.
-            if ((DateTime.Now - dnsCurAt).TotalSeconds > 5) { dnsCurText = Dns2.CurrentText(out dnsDhcp); dnsCurAt = DateTime.Now; }
+            if ((DateTime.Now - dnsCurAt).TotalSeconds > 5) { dnsCurText = DnsProbe.CurrentText(out dnsDhcp); dnsCurAt = DateTime.Now; }
             ToolCard(g, new RectangleF(a.X + w + Gap, y, w, h), "tool:dns", "globe", "DNS Optimizer",
-                "Сейчас: " + (dnsCurText ?? "…"), -1, Fx.A1, () => Go("dns"));
+                "Сейчас: " + (dnsCurText ?? "…"), -1, Fx.Accent, () => Go("dns"));
             return y + h;
         }
 
@@ -377,7 +377,7 @@ namespace EvraBex
             Icons.Draw(g, icon, new RectangleF(t.X + 12, t.Y + 12, 22, 22), Fx.Mix(c, Color.White, Fx.Light ? 0f : 0.15f), 2f);
             Fx.Line(g, title, Fx.Bold(17f), Fx.Text, new RectangleF(t.Right + Gap, r.Y + 22, r.Width - 140, 24), StringAlignment.Near);
             Fx.Line(g, sub, Fx.Reg(12.5f), Fx.Muted2, new RectangleF(t.Right + Gap, r.Y + 48, r.Width - 140, 20), StringAlignment.Near);
-            Icons.Draw(g, "chevright", new RectangleF(r.Right - 36 + 3 * h, r.Y + 30, 16, 16), Fx.Mix(Fx.Muted, Fx.A1, h), 1.8f);
+            Icons.Draw(g, "chevright", new RectangleF(r.Right - 36 + 3 * h, r.Y + 30, 16, 16), Fx.Mix(Fx.Muted, Fx.Accent, h), 1.8f);
             if (frac >= 0)
             {
                 var bar = new RectangleF(r.X + 22, r.Bottom - 30, r.Width - 44, 6);

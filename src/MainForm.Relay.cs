@@ -221,7 +221,7 @@ namespace EvraBex
                         if (pame != null && pame.Count > 0)
                         {
                             bool shown = bState == "on";
-                            string mine = bActive != null && bActive.Node != null ? BoostLib.ProcsIn(bActive.Node.WarpLines()).FirstOrDefault() : null;
+                            string mine = bActive != null && bActive.Node != null ? BoostLib.ProcsIn(bActive.Node.ConnectionLines()).FirstOrDefault() : null;
                             // Distinct because several processes can share a name.
                             bMsg = "Другое приложение через WARP: " + string.Join(", ", pame.Distinct().ToArray())
                                    + (shown ? ". Расчёт трафика этого ПК — по изменению счётчиков." : ((mine != null ? " Наш экземпляр: " + mine : "."))
@@ -280,7 +280,7 @@ namespace EvraBex
         {
             // The queue holds at most 4096 addresses; anything beyond that is discarded. The lock
             // is shared with the worker loop below.
-            lock (bNew) { if (bNew.Count < 4096) bNew.Enqueue(ip); }   // очередь ограничена
+            lock (bNewIps) { if (bNewIps.Count < 4096) bNewIps.Enqueue(ip); }   // очередь ограничена
             // Only one worker thread is ever started per run. It loops forever, and later calls
             // only enqueue.
             if (bNewThread != null) return;
@@ -290,7 +290,7 @@ namespace EvraBex
                 {
                     Thread.Sleep(150);
                     List<string> cidrs = new List<string>();
-                    lock (bNew) { while (bNew.Count > 0) cidrs.Add(BoostLib.Net24(bNew.Dequeue())); }
+                    lock (bNewIps) { while (bNewIps.Count > 0) cidrs.Add(BoostLib.Net24(bNewIps.Dequeue())); }
                     // When the tunnel is down the drained addresses are dropped, not kept for
                     // later. Duplicate /24 prefixes are not removed here.
                     if (cidrs.Count > 0 && Relay.UpNode != null) Relay.AddPrefixes(cidrs);
@@ -377,7 +377,7 @@ namespace EvraBex
             {
                 float w = ChipW(g, cnt.ToString());
                 int captured = cnt;
-                Chip(g, "cnt:" + cnt, new RectangleF(x, ty, w, 30), cnt.ToString(), Count == cnt,
+                Chip(g, "cnt:" + cnt, new RectangleF(x, ty, w, 30), cnt.ToString(), ProbeCount == cnt,
                      delegate { cfg.Set("net.count", captured); cfg.Save(); });
                 x += w + 8;
             }
@@ -437,7 +437,7 @@ namespace EvraBex
                     Color c = i == 0 ? Fx.Text : Fx.Body;
                     // Only the loss cell is coloured: A1 when every request went unanswered, amber
                     // when some did.
-                    if (i == cells.Count - 1 && !lost && p.Lost > 0) c = p.Lost == p.Sent ? Fx.A1 : Fx.Amber;
+                    if (i == cells.Count - 1 && !lost && p.Lost > 0) c = p.Lost == p.Sent ? Fx.Accent : Fx.Amber;
                     Fx.Line(g, cells[i], i == 0 ? Fx.Semi(13f) : Fx.Reg(13f), c,
                             new RectangleF(xs[i], ty2, xs[i + 1] - xs[i] - 6f, 22f),
                             i == 0 ? StringAlignment.Near : StringAlignment.Far);
@@ -501,12 +501,12 @@ namespace EvraBex
                     string verdict = NetProbe.Summary(diffs);
                     // Colour depends on the exact wording returned by Summary; changing that text
                     // changes the colouring.
-                    Fx.Line(g, verdict, Fx.Semi(15.5f), verdict == "Стало лучше" ? Fx.Green : verdict == "Стало хуже" ? Fx.A1 : Fx.Text,
+                    Fx.Line(g, verdict, Fx.Semi(15.5f), verdict == "Стало лучше" ? Fx.SecondAccent : verdict == "Стало хуже" ? Fx.Accent : Fx.Text,
                             new RectangleF(hx, cmp.Y + 68, hw, 24f), StringAlignment.Near);
                     float yy = cmp.Y + 98;
                     foreach (NetProbe.Delta d in diffs)
                     {
-                        Color c = d.Verdict == "better" ? Fx.Green : d.Verdict == "worse" ? Fx.A1 : Fx.Muted2;
+                        Color c = d.Verdict == "better" ? Fx.SecondAccent : d.Verdict == "worse" ? Fx.Accent : Fx.Muted2;
                         // Metrics in % show one decimal; everything else is formatted as
                         // milliseconds.
                         string cell = d.Unit == "%" ? Num(d.A, 1) + " → " + Num(d.B, 1) + " %"

@@ -552,7 +552,7 @@ namespace EvraBex
         // если зелёный темы слишком блёклый, статус рисуется своим зелёным
         static Color StatusGreen()
         {
-            Color c = Fx.Green;
+            Color c = Fx.SecondAccent;
             int max = Math.Max(c.R, Math.Max(c.G, c.B));
             int min = Math.Min(c.R, Math.Min(c.G, c.B));
             // Saturation is (max − min) / max. For example, (120, 140, 120) gives 20/140 ≈ 0.14,
@@ -565,17 +565,17 @@ namespace EvraBex
 
         float DrawRelay(Graphics g, RectangleF r)
         {
-            Color keep = Fx.Green;
+            Color keep = Fx.SecondAccent;
             // The theme green is swapped only while drawing. The finally block restores it even if
             // drawing throws.
-            Fx.Green = StatusGreen();
+            Fx.SecondAccent = StatusGreen();
             try
             {
                 return DrawRelayInner(g, r);
             }
             finally
             {
-                Fx.Green = keep;
+                Fx.SecondAccent = keep;
             }
         }
 
@@ -583,8 +583,8 @@ namespace EvraBex
         {
             RectangleF r = new RectangleF(x, y, d, d);
             // The halo is 3 px wider on each side at 14% opacity.
-            Fx.Fill(g, new RectangleF(x - 3, y - 3, d + 6, d + 6), d / 2 + 3, Fx.A(Fx.Green, 0.14f));
-            Fx.Fill(g, r, d / 2, Fx.Green);
+            Fx.Fill(g, new RectangleF(x - 3, y - 3, d + 6, d + 6), d / 2 + 3, Fx.A(Fx.SecondAccent, 0.14f));
+            Fx.Fill(g, r, d / 2, Fx.SecondAccent);
             // The check mark is centred at 52% of the diameter, with 0.24 + 0.52 + 0.24 = 1.
             Icons.Draw(g, "check", new RectangleF(x + d * 0.24f, y + d * 0.24f, d * 0.52f, d * 0.52f), Color.FromArgb(14, 22, 16), 2.6f);
         }

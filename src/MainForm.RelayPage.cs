@@ -37,7 +37,7 @@ namespace EvraBex {
       // stronger. The color comes from the dominant one.
       float tint = Math.Max(onT, stT);
       if (tint > 0.01f) {
-        Color tintColor = onT >= stT ? Fx.Green : Fx.Amber;
+        Color tintColor = onT >= stT ? Fx.SecondAccent : Fx.Amber;
         using (GraphicsPath path = Fx.Round(card, 16f))
         using (LinearGradientBrush fill = new LinearGradientBrush(new RectangleF(card.X - 1f, card.Y, card.Width + 2f, card.Height), Fx.A(tintColor, 0.16f * tint), Fx.A(tintColor, 0.025f * tint), 20f))
           g.FillPath(fill, path);
@@ -68,11 +68,11 @@ namespace EvraBex {
       } else if (on && !viaNode) {
         title = "Подключено";
         sub = "Напрямую быстрее узлов — " + AppsText() + " через вашего провайдера";
-        dot = Fx.Green;
+        dot = Fx.SecondAccent;
       } else if (on) {
         title = "Подключено";
         sub = AppsText() + " через узел " + bActive.Node.Title + (RoutedNow > 0 ? " · сетей в маршруте: " + RoutedNow : "");
-        dot = Fx.Green;
+        dot = Fx.SecondAccent;
       } else {
         title = "Не подключено";
         // A stored message from the last attempt outranks the hints while off. It is also drawn in
@@ -105,7 +105,7 @@ namespace EvraBex {
       // the tunnel is raised, 1 when on and 0 otherwise.
       float progress = Anim("rl:prog", on ? 1f : starting ? (bRouteBusy ? 0.33f : 0.72f) : 0f, on || starting ? 3f : 8f);
       if (progress > 0.005f) {
-        Color barColor = on ? Fx.A(Fx.Green, 0.4f) : Fx.Amber;
+        Color barColor = on ? Fx.A(Fx.SecondAccent, 0.4f) : Fx.Amber;
         RectangleF bar = new RectangleF(left, barY - 1f, inner * progress, 2f);
         using (LinearGradientBrush barBrush = new LinearGradientBrush(new RectangleF(bar.X - 1f, bar.Y, Math.Max(2f, bar.Width + 2f), 2f), Fx.A(barColor, 0.25f), barColor, 0f))
           g.FillRectangle(barBrush, bar);
@@ -184,7 +184,7 @@ namespace EvraBex {
           DashedCircle(g, stageX, stageY + 2f, 28f);
         } else if (st == "run") {
           DashedCircle(g, stageX, stageY + 2f, 28f);
-          Spinner(g, stageX + 5f, stageY + 7f, 18f, Fx.A1);
+          Spinner(g, stageX + 5f, stageY + 7f, 18f, Fx.Accent);
           animating = true;
         } else if (st == "ok") {
           StageDone(g, stageX, stageY + 2f, 28f);
@@ -192,7 +192,7 @@ namespace EvraBex {
           StageIcon(g, st, stageX, stageY + 2f, 28f);
         }
         Fx.Line(g, stageNames[i], Fx.Bold(14f), Fx.Text, new RectangleF(stageX + 38f, stageY - 1f, stageW - 46f, 20f), StringAlignment.Near);
-        Color detailColor = st == "fail" ? Fx.FailText : st == "ok" ? Fx.Green : st == "warn" ? Fx.Amber : Fx.Muted2;
+        Color detailColor = st == "fail" ? Fx.FailText : st == "ok" ? Fx.SecondAccent : st == "warn" ? Fx.Amber : Fx.Muted2;
         // Once connected, every finished stage reads "Готово", hiding its detail (address, path
         // count).
         Fx.Line(g, st == "ok" && on ? "Готово" : stageDetails[i], Fx.Reg(12.5f), detailColor, new RectangleF(stageX + 38f, stageY + 18f, stageW - 46f, 18f), StringAlignment.Near);
@@ -247,7 +247,7 @@ namespace EvraBex {
       }
       var slotIds = Slots();
       bool[] slotOn = SlotOn();
-      Color flow = on ? Fx.Green : Fx.Amber;
+      Color flow = on ? Fx.SecondAccent : Fx.Amber;
       double now = DateTime.Now.TimeOfDay.TotalSeconds;
 
       // линия «Вы → узел»
@@ -275,14 +275,14 @@ namespace EvraBex {
         bool active = filled && slotOn[i];
         // The curve is colored for any active slot, but the glow needs the connection to be on.
         float glow = Anim("rl:sl" + i, on && active ? 1f : 0f, 4f);
-        Color curveColor = active ? Fx.A(Fx.Green, 0.4f) : filled ? Fx.A(Fx.Ink, 0.14f) : Fx.A(Fx.Ink, 0.07f);
+        Color curveColor = active ? Fx.A(Fx.SecondAccent, 0.4f) : filled ? Fx.A(Fx.Ink, 0.14f) : Fx.A(Fx.Ink, 0.07f);
         using (Pen pen = new Pen(curveColor, active ? 2f : 1.5f)) {
           if (!filled)
             pen.DashPattern = new float[] { 3f, 3f };
           g.DrawBezier(pen, curves[i][0], curves[i][1], curves[i][2], curves[i][3]);
         }
         if (glow > 0.01f)
-          GlowBezier(g, curves[i], glow, Fx.Green);
+          GlowBezier(g, curves[i], glow, Fx.SecondAccent);
       }
 
       if (starting && animOn) {
@@ -303,12 +303,12 @@ namespace EvraBex {
         animating = true;
       }
       if (on && animOn) {
-        Color back = Fx.Mix(Fx.Green, Color.White, 0.35f);
+        Color back = Fx.Mix(Fx.SecondAccent, Color.White, 0.35f);
         for (int k = 0; k < 3; k++) {
           // Three comets, 1/3 of a cycle apart. Outgoing ones run 3.5 px above the line and return
           // traffic 3.5 px below in the opposite direction, more slowly and dimmer.
           float tOut = (float)((now * 0.75 + k / 3d) % 1d);
-          Comet(g, lineFrom + (lineTo - lineFrom) * tOut, midY - 3.5f, 1, Fx.Green, (float)Math.Sin(Math.PI * tOut));
+          Comet(g, lineFrom + (lineTo - lineFrom) * tOut, midY - 3.5f, 1, Fx.SecondAccent, (float)Math.Sin(Math.PI * tOut));
           float tIn = (float)((now * 0.55 + k / 3d + 0.2) % 1d);
           Comet(g, lineTo - (lineTo - lineFrom) * tIn, midY + 3.5f, -1, back, 0.8f * (float)Math.Sin(Math.PI * tIn));
         }
@@ -320,7 +320,7 @@ namespace EvraBex {
             // lockstep.
             float tOut = (float)((now * 0.7 + k / 2d + i * 0.23) % 1d);
             PointF pOut = Bez(curves[i], tOut);
-            Comet(g, pOut.X, pOut.Y - 2.5f, 1, Fx.Green, (float)Math.Sin(Math.PI * tOut));
+            Comet(g, pOut.X, pOut.Y - 2.5f, 1, Fx.SecondAccent, (float)Math.Sin(Math.PI * tOut));
             float tIn = (float)((now * 0.5 + k / 2d + i * 0.37) % 1d);
             PointF pIn = Bez(curves[i], 1f - tIn);
             Comet(g, pIn.X, pIn.Y + 2.5f, -1, back, 0.8f * (float)Math.Sin(Math.PI * tIn));
@@ -331,7 +331,7 @@ namespace EvraBex {
           // the hub while fading to nothing.
           float wave = (float)((now / 1.8 + k * 0.5) % 1d);
           float grow = 3f + wave * 16f;
-          Fx.Stroke(g, new RectangleF(hub.X - grow, hub.Y - grow, hub.Width + 2f * grow, hub.Height + 2f * grow), 16f + grow, Fx.A(Fx.Green, 0.32f * (1f - wave)), 1.4f);
+          Fx.Stroke(g, new RectangleF(hub.X - grow, hub.Y - grow, hub.Width + 2f * grow, hub.Height + 2f * grow), 16f + grow, Fx.A(Fx.SecondAccent, 0.32f * (1f - wave)), 1.4f);
         }
         animating = true;
       }
@@ -342,9 +342,9 @@ namespace EvraBex {
       // card's green wash fades.
       if (on && sinceOn < 1.2 && animOn) {
         float flash = (float)(sinceOn / 1.2);
-        Fx.Fill(g, route, 18f, Fx.A(Fx.Green, 0.07f * (1f - flash)));
+        Fx.Fill(g, route, 18f, Fx.A(Fx.SecondAccent, 0.07f * (1f - flash)));
         float ring = 4f + flash * 34f;
-        Fx.Stroke(g, new RectangleF(hub.X - ring, hub.Y - ring, hub.Width + 2f * ring, hub.Height + 2f * ring), 16f + ring, Fx.A(Fx.Green, 0.6f * (1f - flash)), 2.2f);
+        Fx.Stroke(g, new RectangleF(hub.X - ring, hub.Y - ring, hub.Width + 2f * ring, hub.Height + 2f * ring), 16f + ring, Fx.A(Fx.SecondAccent, 0.6f * (1f - flash)), 2.2f);
         animating = true;
       }
 
@@ -364,10 +364,10 @@ namespace EvraBex {
       float hubHot = Anim("h:rl:mid", Hot("rl:mid") ? 1f : 0f, 16f);
       if (on && viaNode && animOn) {
         float breath = 0.5f + 0.5f * pulse;
-        Fx.Fill(g, new RectangleF(hub.X - 4f, hub.Y - 4f, hub.Width + 8f, hub.Height + 8f), 20f, Fx.A(Fx.Green, 0.06f * breath));
+        Fx.Fill(g, new RectangleF(hub.X - 4f, hub.Y - 4f, hub.Width + 8f, hub.Height + 8f), 20f, Fx.A(Fx.SecondAccent, 0.06f * breath));
       }
       Fx.Fill(g, hub, 16f, Fx.Mix(Fx.CardHi, Fx.Inset, hubHot));
-      Fx.Stroke(g, hub, 16f, viaNode ? Fx.A(Fx.Green, 0.45f) : Fx.A(Fx.Ink, 0.08f + 0.08f * hubHot), 1f);
+      Fx.Stroke(g, hub, 16f, viaNode ? Fx.A(Fx.SecondAccent, 0.45f) : Fx.A(Fx.Ink, 0.08f + 0.08f * hubHot), 1f);
       Fx.Center(g, node.Name, Fx.Bold(15f), Fx.Text, new RectangleF(hub.X + 6f, hub.Y + 10f, hub.Width - 12f, 22f));
       DrawFlag(g, new RectangleF(hubX - 15f, hub.Y + 38f, 30f, 20f), node.Country);
       // Only a real number is smoothed; it is then rounded to 0.1 ms for display.
@@ -443,8 +443,8 @@ namespace EvraBex {
           float gainW = Fx.Width(g, gainText, gainFont) + 16f;
           if (gainX + gainW < left + (i + 1) * statW - 6f) {
             RectangleF pill = new RectangleF(gainX, statsY + 22f, gainW, 22f);
-            Fx.Fill(g, pill, 11f, Fx.A(Fx.Green, 0.16f));
-            Fx.Center(g, gainText, gainFont, Fx.Green, pill);
+            Fx.Fill(g, pill, 11f, Fx.A(Fx.SecondAccent, 0.16f));
+            Fx.Center(g, gainText, gainFont, Fx.SecondAccent, pill);
           }
         }
       }

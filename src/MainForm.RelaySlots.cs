@@ -69,18 +69,18 @@ namespace EvraBex {
       var side = new RectangleF(r.Right - sideW, r.Y, sideW, r.Height);
       bool prim = !on && !busy;
       Color red = Fx.Light ? Color.FromArgb(214, 48, 49) : Color.FromArgb(255, 99, 99);
-      Color bg = prim ? Fx.Green : (on ? Fx.Mix(Fx.CardC, red, 0.2f) : Fx.Inset);
+      Color bg = prim ? Fx.SecondAccent : (on ? Fx.Mix(Fx.CardC, red, 0.2f) : Fx.Inset);
       // Text on the green button turns dark when the green is light (luma above 0.62), to keep
       // contrast.
-      Color fgc = prim ? (Fx.Luma(Fx.Green) > 0.62f ? Color.FromArgb(16, 16, 18) : Color.White) : (on ? red : Fx.Text);
+      Color fgc = prim ? (Fx.Luma(Fx.SecondAccent) > 0.62f ? Color.FromArgb(16, 16, 18) : Color.White) : (on ? red : Fx.Text);
       float mh = Anim("h:rl:go", Hot("rl:go") ? 1f : 0f, 18);
       float sh = Anim("h:rl:side", Hot("rl:side") ? 1f : 0f, 18);
       var rr = Pressed("rl:go", r, !busy && bSel != null);
       // мягкое зелёное «дыхание» у основной кнопки, когда она не нажата
       if (prim) for (int i = 3; i >= 1; i--)
         using (var path2 = Fx.Round(new RectangleF(rr.X - i * 3, rr.Y - i * 2 + 4, rr.Width + i * 6, rr.Height + i * 4), 16 + i * 3))
-          using (var br = new SolidBrush(Fx.A(Fx.Green, 0.05f + 0.03f * mh))) g.FillPath(br, path2);
-      Fx.Fill(g, rr, 14, bSel == null && prim ? Fx.A(Fx.Green, 0.4f) : bg);
+          using (var br = new SolidBrush(Fx.A(Fx.SecondAccent, 0.05f + 0.03f * mh))) g.FillPath(br, path2);
+      Fx.Fill(g, rr, 14, bSel == null && prim ? Fx.A(Fx.SecondAccent, 0.4f) : bg);
       if (on) Fx.Stroke(g, rr, 14, Fx.A(red, 0.28f), 1f);
       if (mh > 0.01f) using (var path = Fx.Round(new RectangleF(rr.X, rr.Y, rr.Width - sideW, rr.Height), 14f))
         using (var br = new SolidBrush(Fx.A(prim ? Color.White : Fx.Ink, 0.08f * mh)))
@@ -135,7 +135,7 @@ namespace EvraBex {
       float y = m.Y + 6;
       var rAuto = new RectangleF(m.X + 6, y, m.Width - 12, rh);
       if (Hot("rm:auto")) Fx.Fill(g, rAuto, 9f, Fx.A(Fx.Ink, 0.06f));
-      if (auto) Icons.Draw(g, "check", new RectangleF(rAuto.X + 10, rAuto.Y + 12, 16, 16), Fx.Green, 2f);
+      if (auto) Icons.Draw(g, "check", new RectangleF(rAuto.X + 10, rAuto.Y + 12, 16, 16), Fx.SecondAccent, 2f);
       Fx.Line(g, "Авто — самый быстрый", Fx.Semi(13.5f), Fx.Text, new RectangleF(rAuto.X + 34, rAuto.Y, rAuto.Width - 110, rh), StringAlignment.Near);
       var best = BestRoute();
       Fx.Line(g, best != null ? (best.Node == null ? "напрямую" : best.Node.Name) : "", Fx.Reg(12f), Fx.Muted2, new RectangleF(rAuto.Right - 100, rAuto.Y, 90, rh), StringAlignment.Far);
@@ -152,7 +152,7 @@ namespace EvraBex {
         string key = "rm:" + row.Key;
         if (Hot(key)) Fx.Fill(g, r, 9f, Fx.A(Fx.Ink, 0.06f));
         // Row check marks appear only in manual mode. In auto mode the check sits on the Auto row.
-        if (!auto && chosen == row.Key) Icons.Draw(g, "check", new RectangleF(r.X + 10, r.Y + 12, 16, 16), Fx.Green, 2f);
+        if (!auto && chosen == row.Key) Icons.Draw(g, "check", new RectangleF(r.X + 10, r.Y + 12, 16, 16), Fx.SecondAccent, 2f);
         Fx.Line(g, row.Node == null ? "Напрямую" : row.Node.Title, Fx.Semi(13.5f), Fx.Text, new RectangleF(r.X + 34, r.Y, r.Width - 150, rh), StringAlignment.Near);
         Fx.Line(g, NodeCode(row.Node), Fx.Reg(12f), Fx.Muted2, new RectangleF(r.Right - 112, r.Y, 46, rh), StringAlignment.Near);
         Fx.Line(g, row.Ok ? Ms(row.Total) : "—", Fx.Semi(13f), row.Ok ? PingColor(row.Total) : Fx.Muted2, new RectangleF(r.Right - 66, r.Y, 56, rh), StringAlignment.Far);
@@ -274,8 +274,8 @@ namespace EvraBex {
       var save = g.Save(); g.TranslateTransform(bGhost.X, bGhost.Y); g.RotateTransform(Math.Max(-8f, Math.Min(8f, tilt * 0.35f))); g.ScaleTransform(0.85f + 0.2f * grow, 0.85f + 0.2f * grow);
       var r = new RectangleF(-28, -28, 56, 56);
       for (int i = 3; i >= 1; i--) Fx.Fill(g, new RectangleF(r.X - i * 3, r.Y - i * 2 + 8, r.Width + i * 6, r.Height + i * 4), 16 + i * 3, Color.FromArgb((int)(30 * grow), 0, 0, 0));
-      Fx.Fill(g, r, 14, Fx.CardHi); Fx.Stroke(g, r, 14, Fx.A(Fx.A1, 0.8f * grow), 1.5f);
-      DrawAppIconAlpha(g, ap, new RectangleF(r.X + 6, r.Y + 6, 44, 44), 11f, 0.6f + 0.4f * grow);
+      Fx.Fill(g, r, 14, Fx.CardHi); Fx.Stroke(g, r, 14, Fx.A(Fx.Accent, 0.8f * grow), 1.5f);
+      DrawAppIconColor(g, ap, new RectangleF(r.X + 6, r.Y + 6, 44, 44), 11f, 0.6f + 0.4f * grow);
       g.Restore(save);
       animating = true;
     }

@@ -26,15 +26,15 @@ namespace EvraBex
 
             if (app == null)
             {   // ── свободный сокет ──
-                Fx.Fill(g, r, 15, Fx.A(Fx.Mix(Fx.Ink, Fx.A1, drop), 0.03f + 0.04f * ha + 0.1f * drop));
-                using (var pen = new Pen(Fx.A(Fx.Mix(Fx.Ink, Fx.A1, Math.Max(ha, drop)), 0.2f + 0.3f * Math.Max(ha, drop)), 1.4f))
+                Fx.Fill(g, r, 15, Fx.A(Fx.Mix(Fx.Ink, Fx.Accent, drop), 0.03f + 0.04f * ha + 0.1f * drop));
+                using (var pen = new Pen(Fx.A(Fx.Mix(Fx.Ink, Fx.Accent, Math.Max(ha, drop)), 0.2f + 0.3f * Math.Max(ha, drop)), 1.4f))
                 {
                     pen.DashStyle = DashStyle.Dash; pen.DashPattern = new float[] { 3.5f, 3f };
                     using (var path = Fx.Round(r, 15)) g.DrawPath(pen, path);
                 }
                 Icons.Draw(g, "plus", new RectangleF(r.X + r.Width / 2 - 9, r.Y + r.Height / 2 - 9, 18, 18),
-                           Fx.A(Fx.Mix(Fx.Muted2, Fx.A1, Math.Max(ha, drop)), 1f), 2f);
-                Fx.Center(g, hot ? "Отпустите" : "Свободно", Fx.Reg(11.5f), hot ? Fx.A1 : Fx.Muted,
+                           Fx.A(Fx.Mix(Fx.Muted2, Fx.Accent, Math.Max(ha, drop)), 1f), 2f);
+                Fx.Center(g, hot ? "Отпустите" : "Свободно", Fx.Reg(11.5f), hot ? Fx.Accent : Fx.Muted,
                           new RectangleF(r.X - 50, r.Bottom + 6, r.Width + 100, Gap));
                 // Clicking the same empty slot again closes its menu; clicking another slot moves
                 // the menu there.
@@ -45,9 +45,9 @@ namespace EvraBex
             // включённый — зелёное свечение (дыхание при работе)
             if (engaged && enabled)
                 Fx.Stroke(g, new RectangleF(r.X - 4, r.Y - 4, r.Width + 8, r.Height + 8), 18,
-                          Fx.A(Fx.Green, 0.3f + 0.25f * pulse), 2f);
+                          Fx.A(Fx.SecondAccent, 0.3f + 0.25f * pulse), 2f);
             if (drop > 0.01f)
-                Fx.Stroke(g, new RectangleF(r.X - 5, r.Y - 5, r.Width + 10, r.Height + 10), 19, Fx.A(Fx.A1, 0.8f * drop), 2f);
+                Fx.Stroke(g, new RectangleF(r.X - 5, r.Y - 5, r.Width + 10, r.Height + 10), 19, Fx.A(Fx.Accent, 0.8f * drop), 2f);
 
             // иконка: серая ⇄ цветная
             float colT = Anim("rl:en" + i, enabled ? 1f : 0f, 7f);
@@ -68,7 +68,7 @@ namespace EvraBex
                 // from 0.55 to 0.
                 float k = (float)(dt / 0.6), s2 = 2 + k * 18;
                 Fx.Stroke(g, new RectangleF(r.X - s2, r.Y - s2, r.Width + 2 * s2, r.Height + 2 * s2), 15 + s2,
-                          Fx.A(Fx.Green, 0.55f * (1 - k)), 2f);
+                          Fx.A(Fx.SecondAccent, 0.55f * (1 - k)), 2f);
             }
             var state = g.Save();
             float cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
@@ -79,7 +79,7 @@ namespace EvraBex
             // Both layers are drawn during the cross-fade; the thresholds skip a layer that would
             // be invisible.
             if (colT < 0.995f) DrawAppIconGray(g, app, r, 15, 1f - colT);
-            if (colT > 0.005f) DrawAppIconAlpha(g, app, r, 15, colT);
+            if (colT > 0.005f) DrawAppIconColor(g, app, r, 15, colT);
             g.Restore(state);
 
             string nm = (i == 0 && bTargetName != null && app == bSel) ? bTargetName : app.Name;
@@ -94,7 +94,7 @@ namespace EvraBex
             var tog = new RectangleF(r.Right - 13, r.Y - 7, 20, 20);
             bool togH = Hot("rl:tog:" + i);
             Color togC = enabled ? Fx.Mix(Fx.CardHi, Fx.FailText, togH ? .5f : .25f)
-                                 : Fx.Mix(Fx.Green, Color.White, togH ? .15f : 0f);
+                                 : Fx.Mix(Fx.SecondAccent, Color.White, togH ? .15f : 0f);
             Fx.Fill(g, new RectangleF(tog.X - 2, tog.Y - 2, tog.Width + 4, tog.Height + 4), 12, Fx.CardC);
             Fx.Fill(g, tog, 10, togC);
             Icons.Draw(g, enabled ? "dash" : "plus", new RectangleF(tog.X + 4, tog.Y + 4, 12, 12),
@@ -155,7 +155,7 @@ namespace EvraBex
             }
             var addRow = new RectangleF(box.X + 6, y, box.Width - 12, rowH);
             if (Hot("sm:add")) Fx.Fill(g, addRow, 9, Fx.A(Fx.Ink, .06f));
-            Icons.Draw(g, "plus", new RectangleF(addRow.X + 13, addRow.Y + 11, 18, 18), Fx.A1, 2f);
+            Icons.Draw(g, "plus", new RectangleF(addRow.X + 13, addRow.Y + 11, 18, 18), Fx.Accent, 2f);
             Fx.Line(g, "Добавить в библиотеку…", Fx.Semi(13.5f), Fx.Text,
                     new RectangleF(addRow.X + 44, addRow.Y, addRow.Width - 60, rowH));
             Reg("sm:add", addRow, () => { bSlotMenu = -1; OpenAddMenu(); });
@@ -285,7 +285,7 @@ namespace EvraBex
         {
             DrawIconCached(g, app, r, rad, true, alpha);       // готовый кружок из кэша, целиком в сером
         }
-        void DrawAppIconAlpha(Graphics g, BoostApp app, RectangleF r, float rad, float alpha)
+        void DrawAppIconColor(Graphics g, BoostApp app, RectangleF r, float rad, float alpha)
         {
             DrawIconCached(g, app, r, rad, false, alpha);
         }

@@ -132,10 +132,10 @@ namespace EvraBex
                 float cx = Anim("tabplate.x", boxes[ai].X, 16), cw = Anim("tabplate.w", boxes[ai].Width, 16);
                 var plate = new RectangleF(cx, boxes[ai].Y, cw, 32);
                 using (var sh = Fx.Round(new RectangleF(plate.X + 2, plate.Y + 4, plate.Width - 4, plate.Height), 16))
-                using (var sb = new SolidBrush(Fx.A(Fx.A1, 0.30f))) g.FillPath(sb, sh);
+                using (var sb = new SolidBrush(Fx.A(Fx.Accent, 0.30f))) g.FillPath(sb, sh);
                 using (var p = Fx.Round(plate, 16))
                 using (var lb = new LinearGradientBrush(new RectangleF(plate.X, plate.Y - 1, plate.Width, plate.Height + 2),
-                    Fx.Mix(Fx.A1, Color.White, 0.14f), Fx.A1, 90f)) g.FillPath(lb, p);
+                    Fx.Mix(Fx.Accent, Color.White, 0.14f), Fx.Accent, 90f)) g.FillPath(lb, p);
             }
             for (int i = 0; i < Tabs.Length; i++)
             {
@@ -163,7 +163,7 @@ namespace EvraBex
             using (var p = Fx.Round(sr, 18))
             {
                 using (var sb = new SolidBrush(Fx.A(Fx.Ink, 0.06f + 0.05f * sh2))) g.FillPath(sb, p);
-                using (var pen = new Pen(page == "profile" ? Fx.A(Fx.A1, 0.7f) : Fx.A(Fx.Ink, 0.08f), 1)) g.DrawPath(pen, p);
+                using (var pen = new Pen(page == "profile" ? Fx.A(Fx.Accent, 0.7f) : Fx.A(Fx.Ink, 0.08f), 1)) g.DrawPath(pen, p);
             }
             Icons.Draw(g, "settings", new RectangleF(sr.X + 9, sr.Y + 9, 18, 18), Fx.Mix(Fx.Text2, Fx.Text, sh2), 1.8f);
             Reg("topset", sr, delegate { Go("profile"); });
@@ -179,7 +179,7 @@ namespace EvraBex
                 using (var sb = new SolidBrush(Fx.A(Fx.Ink, 0.06f))) g.FillPath(sb, p);
                 using (var pen = new Pen(Fx.A(Fx.Ink, 0.08f), 1)) g.DrawPath(pen, p);
             }
-            Color dc = offlineMode ? Fx.Amber : Fx.Green;
+            Color dc = offlineMode ? Fx.Amber : Fx.SecondAccent;
             using (var sb = new SolidBrush(Fx.A(dc, 0.25f))) g.FillEllipse(sb, lr.X + 11, lr.Y + 13, 10, 10);
             using (var sb = new SolidBrush(dc)) g.FillEllipse(sb, lr.X + 13, lr.Y + 15, 6, 6);
             Fx.Line(g, ls, lf, Fx.Text2, new RectangleF(lr.X + 28, lr.Y, lr.Width - 32, lr.Height), StringAlignment.Near);
@@ -194,9 +194,9 @@ namespace EvraBex
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.ScaleTransform(Sc, Sc);
                 float lk = Fx.Light ? 0.45f : 1f;
-                Glow(g, W * 0.88f, -40, 520, Fx.A1, 0.26f * lk);
-                Glow(g, -60, H * 0.92f, 480, Fx.Green, 0.12f * lk);
-                Glow(g, W * 0.55f, H * 0.95f, 380, Fx.A1, 0.07f * lk);
+                Glow(g, W * 0.88f, -40, 520, Fx.Accent, 0.26f * lk);
+                Glow(g, -60, H * 0.92f, 480, Fx.SecondAccent, 0.12f * lk);
+                Glow(g, W * 0.55f, H * 0.95f, 380, Fx.Accent, 0.07f * lk);
                 float s = H * 0.66f;
                 // The mark path is 40 units high and 54.67 wide, so ls is its width at height s.
                 // For example, H = 600 gives s = 396 and ls ≈ 541.
@@ -337,8 +337,8 @@ namespace EvraBex
                 if (style == 0 && enabled)
                 {
                     using (var sh = Fx.Round(new RectangleF(r.X + 3, r.Y + 4, r.Width - 6, r.Height), rr))
-                    using (var sb = new SolidBrush(Fx.A(Fx.A1, 0.22f + 0.15f * h))) g.FillPath(sb, sh);
-                    using (var lb = new LinearGradientBrush(new RectangleF(r.X, r.Y - 1, r.Width, r.Height + 2), Fx.Mix(Fx.A1, Color.White, 0.16f + 0.08f * h), Fx.Mix(Fx.A1, Color.Black, 0.05f), 90)) g.FillPath(lb, p);
+                    using (var sb = new SolidBrush(Fx.A(Fx.Accent, 0.22f + 0.15f * h))) g.FillPath(sb, sh);
+                    using (var lb = new LinearGradientBrush(new RectangleF(r.X, r.Y - 1, r.Width, r.Height + 2), Fx.Mix(Fx.Accent, Color.White, 0.16f + 0.08f * h), Fx.Mix(Fx.Accent, Color.Black, 0.05f), 90)) g.FillPath(lb, p);
                 }
                 else
                 {

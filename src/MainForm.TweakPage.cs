@@ -40,7 +40,7 @@ namespace EvraBex {
       // title instead of sinking to the middle.
       var box = new RectangleF(r.X + 20, r.Y + (Math.Min(r.Height, 66f) - size) / 2f,
       size, size);
-      Color tone = applied || done ? Fx.Green : partial ? Fx.Amber : Fx.A1;
+      Color tone = applied || done ? Fx.SecondAccent : partial ? Fx.Amber : Fx.Accent;
       if (applied || done || partial) Fx.Tile(g, box, 11, tone, 1);
       else {
         Fx.Fill(g, box, 11, Fx.Inset);
@@ -92,8 +92,8 @@ namespace EvraBex {
           float cw = Fx.Width(g, seen, sf);
           float right = ar.Right - 8;
           Icons.Draw(g, "check", new RectangleF(right - cw - 22, ar.Y + 10, 15, 15),
-          Fx.Green, 2.2f);
-          Fx.Line(g, seen, sf, Fx.Green,
+          Fx.SecondAccent, 2.2f);
+          Fx.Line(g, seen, sf, Fx.SecondAccent,
           new RectangleF(right - cw, ar.Y, cw + 6, bh), StringAlignment.Near);
           if (applied && t.Note != null && !Compact)
             Fx.Line(g, t.Note, Fx.Reg(11.5f), Fx.Muted2,
@@ -170,7 +170,7 @@ namespace EvraBex {
       var ar = new RectangleF(r.Right - 24 - 124, r.Y + (r.Height - abh) / 2f,
       124, abh);
       if (actionBusy == qa.Id)
-        Spinner(g, ar.X + 54, ar.Y + 10, 16, Fx.A1);
+        Spinner(g, ar.X + 54, ar.Y + 10, 16, Fx.Accent);
       else {
         if (qa.NeedsAdmin && !FrameCapture.Elevated() && !Compact)
           Fx.Line(g, "нужен админ", Fx.Reg(12f), Fx.Muted,

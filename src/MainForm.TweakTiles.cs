@@ -34,19 +34,19 @@ partial class MainForm : Form
             string me = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
             // The task starts the app with --tray 5 s after the current user logs on, at the
             // highest available level, so no UAC prompt appears. IgnoreNew stops a second copy,
-            // and PT0S removes the run-time limit. Xml() is applied to the user name and the path
+            // and PT0S removes the run-time limit. XmlEscape() is applied to the user name and the path
             // because both are spliced into markup.
             string xml =
 "<?xml version=\"1.0\" encoding=\"UTF-16\"?>\r\n" +
 "<Task version=\"1.2\" xmlns=\"http://schemas.microsoft.com/windows/2004/02/mit/task\">" +
 "<RegistrationInfo><Description>EvraBex: запуск в трее при входе в Windows</Description></RegistrationInfo>" +
-"<Triggers><LogonTrigger><Enabled>true</Enabled><UserId>" + Xml(me) + "</UserId><Delay>PT5S</Delay></LogonTrigger></Triggers>" +
-"<Principals><Principal id=\"Author\"><UserId>" + Xml(me) + "</UserId><LogonType>InteractiveToken</LogonType><RunLevel>HighestAvailable</RunLevel></Principal></Principals>" +
+"<Triggers><LogonTrigger><Enabled>true</Enabled><UserId>" + XmlEscape(me) + "</UserId><Delay>PT5S</Delay></LogonTrigger></Triggers>" +
+"<Principals><Principal id=\"Author\"><UserId>" + XmlEscape(me) + "</UserId><LogonType>InteractiveToken</LogonType><RunLevel>HighestAvailable</RunLevel></Principal></Principals>" +
 "<Settings><MultipleInstancesPolicy>IgnoreNew</MultipleInstancesPolicy><DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries><StopIfGoingOnBatteries>false</StopIfGoingOnBatteries><AllowHardTerminate>true</AllowHardTerminate>" +
 "<StartWhenAvailable>false</StartWhenAvailable><RunOnlyIfNetworkAvailable>false</RunOnlyIfNetworkAvailable>" +
 "<IdleSettings><StopOnIdleEnd>false</StopOnIdleEnd><RestartOnIdle>false</RestartOnIdle></IdleSettings>" +
 "<AllowStartOnDemand>true</AllowStartOnDemand><Enabled>true</Enabled><Hidden>false</Hidden><RunOnlyIfIdle>false</RunOnlyIfIdle><WakeToRun>false</WakeToRun><ExecutionTimeLimit>PT0S</ExecutionTimeLimit><Priority>7</Priority></Settings>" +
-"<Actions Context=\"Author\"><Exec><Command>" + Xml(Application.ExecutablePath) + "</Command><Arguments>--tray</Arguments></Exec></Actions></Task>";
+"<Actions Context=\"Author\"><Exec><Command>" + XmlEscape(Application.ExecutablePath) + "</Command><Arguments>--tray</Arguments></Exec></Actions></Task>";
             string tmp = Path.Combine(Path.GetTempPath(), "evrabex-task.xml");
             // The file is written as UTF-16 to match the encoding="UTF-16" declared in the XML
             // header. Task Scheduler rejects the file if the two differ.
@@ -135,7 +135,7 @@ partial class MainForm : Form
         float paA = Anim("pa:" + t.Id, partial ? 1f : 0f, 10f);
         RectangleF tile = new RectangleF(r.X + 20, r.Y + 20, 46, 46);
         // Whichever of the on/partial animations is further along picks green or amber.
-        if (onA > 0.02f || paA > 0.02f) Fx.Tile(g, tile, 13f, paA > onA ? Fx.Amber : Fx.Green, Math.Max(onA, paA));
+        if (onA > 0.02f || paA > 0.02f) Fx.Tile(g, tile, 13f, paA > onA ? Fx.Amber : Fx.SecondAccent, Math.Max(onA, paA));
         if (onA < 0.98f && paA < 0.98f)
         {
             float off = 1f - Math.Max(onA, paA);
@@ -145,7 +145,7 @@ partial class MainForm : Form
                 using (var tp2 = new Pen(Fx.A(Fx.Ink, 0.1f * off), 1f)) g.DrawPath(tp2, tp);
             }
         }
-        Color ic = Fx.Mix(Fx.Mix(Fx.Text, Fx.Green, onA), Fx.Amber, paA);
+        Color ic = Fx.Mix(Fx.Mix(Fx.Text, Fx.SecondAccent, onA), Fx.Amber, paA);
         Icons.Draw(g, TweakIcon(t), new RectangleF(tile.X + 12, tile.Y + 12, 22, 22), ic, 1.9f);
 
         // ⓘ о последствиях
@@ -194,14 +194,14 @@ partial class MainForm : Form
         string status; Color sc0; bool toggleOn = applied || offer;
         // Precedence runs applied → already → partial → offer → unavailable. A null cur with
         // nothing else known shows "checking".
-        if (applied) { status = "Включено" + (t.Note != null ? " · " + t.Note : ""); sc0 = Fx.Green; }
-        else if (already) { status = "Уже так в Windows"; sc0 = Fx.Green; }
+        if (applied) { status = "Включено" + (t.Note != null ? " · " + t.Note : ""); sc0 = Fx.SecondAccent; }
+        else if (already) { status = "Уже так в Windows"; sc0 = Fx.SecondAccent; }
         else if (partial) { status = "Включено частично"; sc0 = Fx.Amber; }
         else if (offer) { status = needsAdmin ? "Нужен админ" : "Выключено"; sc0 = Fx.Muted2; }
         else if (unav != null) { status = "Недоступно"; sc0 = Fx.Muted; }
         else { status = "Проверяем…"; sc0 = Fx.Muted; }
         float ond = Anim("dot:" + t.Id, on ? 1f : 0f, 10f);
-        Color dotC = partial ? Fx.Amber : Fx.Mix(Fx.Muted, Fx.Green, ond);
+        Color dotC = partial ? Fx.Amber : Fx.Mix(Fx.Muted, Fx.SecondAccent, ond);
         if (ond > 0.05f) using (var glow = new SolidBrush(Fx.A(dotC, 0.22f * ond))) g.FillEllipse(glow, sr.X + 12, sr.Y + 12, 18, 18);
         using (var dot = new SolidBrush(dotC)) g.FillEllipse(dot, sr.X + Gap, sr.Y + Gap, 10, 10);
         Fx.Line(g, status, Fx.Semi(13f), on || partial ? Fx.Text : sc0, new RectangleF(sr.X + 36, sr.Y, sr.Width - 36 - 64, sr.Height), StringAlignment.Near);
@@ -228,10 +228,10 @@ partial class MainForm : Form
         Fx.Card(g, r, hv);
 
         RectangleF tile = new RectangleF(r.X + 20, r.Y + 20, 46, 46);
-        Fx.Tile(g, tile, 13f, Fx.A1, 0.9f);
+        Fx.Tile(g, tile, 13f, Fx.Accent, 0.9f);
         string ico;
         if (!TweakIcons.TryGetValue(qa.Id, out ico)) ico = "settings";
-        Icons.Draw(g, ico, new RectangleF(tile.X + 12, tile.Y + 12, 22, 22), Fx.Mix(Fx.A1, Color.White, Fx.Light ? 0f : 0.12f), 1.9f);
+        Icons.Draw(g, ico, new RectangleF(tile.X + 12, tile.Y + 12, 22, 22), Fx.Mix(Fx.Accent, Color.White, Fx.Light ? 0f : 0.12f), 1.9f);
 
         float wd = r.Width - 40;
         Fx.Line(g, qa.Title, Fx.Semi(15f), Fx.Text, new RectangleF(r.X + 20, r.Y + 78, wd, 22), StringAlignment.Near);
@@ -248,7 +248,7 @@ partial class MainForm : Form
             Fx.Semi(13f), Fx.Muted2, new RectangleF(sr.X + 18, sr.Y, sr.Width - 130, sr.Height), StringAlignment.Near);
         RectangleF br = new RectangleF(sr.Right - 112, sr.Y + 5, 106, 32);
         QuickAction qa2 = qa;
-        if (actionBusy == qa.Id) Spinner(g, br.X + 44, br.Y + 7, 18, Fx.A1);
+        if (actionBusy == qa.Id) Spinner(g, br.X + 44, br.Y + 7, 18, Fx.Accent);
         else Button(g, "qa:" + qa.Id, br, qa.Button, null, 0, actionBusy == null, delegate { RunAction(qa2); });
     }
 
@@ -357,8 +357,8 @@ partial class MainForm : Form
     float ToolHeader(Graphics g, RectangleF a, float y, string icon, string title, string sub)
     {
         RectangleF tile = new RectangleF(a.X, y, 52, 52);
-        Fx.Tile(g, tile, 15f, Fx.A1, 1f);
-        Icons.Draw(g, icon, new RectangleF(tile.X + 14, tile.Y + 14, 24, 24), Fx.Mix(Fx.A1, Color.White, Fx.Light ? 0f : 0.15f), 2f);
+        Fx.Tile(g, tile, 15f, Fx.Accent, 1f);
+        Icons.Draw(g, icon, new RectangleF(tile.X + 14, tile.Y + 14, 24, 24), Fx.Mix(Fx.Accent, Color.White, Fx.Light ? 0f : 0.15f), 2f);
         Fx.Line(g, title, Fx.Bold(Compact ? 24f : 28f), Fx.Text, new RectangleF(tile.Right + 16, y - 4, a.Width - 400, 36), StringAlignment.Near);
         Fx.Line(g, sub, Fx.Reg(13.5f), Fx.Muted2, new RectangleF(tile.Right + 16, y + 32, a.Width - 420, 20), StringAlignment.Near);
         // 52 px tile plus a 20 px gap.

@@ -24,7 +24,7 @@ namespace EvraBex
 
         public bool animOn = true;      // view motion only: count-up + replay
         public bool rippleOn = true;    // click ripple only — never progress
-        readonly Dictionary<string, float> av = new Dictionary<string, float>();
+        readonly Dictionary<string, float> animValues = new Dictionary<string, float>();
         DateTime lastFrame = DateTime.Now;
         readonly List<Ripple> ripples = new List<Ripple>();
         // Wakes the drawing pacer thread.
@@ -88,7 +88,7 @@ namespace EvraBex
         // ------------------------------------------------------ boost card state
         string bState = "off";   // off | on
         readonly List<double> bPing = new List<double>();  // last pings, for the live graph
-        readonly Queue<uint> bNew = new Queue<uint>();     // relay output, freshest last
+        readonly Queue<uint> bNewIps = new Queue<uint>();  // addresses seen by the connection watch, freshest last
         Dictionary<string, bool> bRunning = new Dictionary<string, bool>(); // key → deps running
         DateTime bOnAt = DateTime.MinValue;                // when the card reached On
 
@@ -191,9 +191,9 @@ namespace EvraBex
             using (var bg = new SolidBrush(Fx.Content)) g.FillRectangle(bg, 0, 0, W * Sc + 2, H * Sc + 2);
             g.CompositingMode = CompositingMode.SourceOver;
             g.CompositingQuality = CompositingQuality.HighSpeed;
-            Light(g, W * (0.82f + 0.1f * (float)Math.Sin(t * 0.13)), -30 + 70 * (float)Math.Sin(t * 0.17 + 1), 540, Fx.A1, 0.32f * k);
-            Light(g, W * (0.04f + 0.1f * (float)Math.Sin(t * 0.11 + 2)), H * (0.92f + 0.07f * (float)Math.Cos(t * 0.15)), 500, Fx.Green, 0.16f * k);
-            Light(g, W * (0.52f + 0.2f * (float)Math.Sin(t * 0.08 + 4)), H * (0.8f + 0.1f * (float)Math.Sin(t * 0.12)), 420, Fx.A1, 0.1f * k);
+            Light(g, W * (0.82f + 0.1f * (float)Math.Sin(t * 0.13)), -30 + 70 * (float)Math.Sin(t * 0.17 + 1), 540, Fx.Accent, 0.32f * k);
+            Light(g, W * (0.04f + 0.1f * (float)Math.Sin(t * 0.11 + 2)), H * (0.92f + 0.07f * (float)Math.Cos(t * 0.15)), 500, Fx.SecondAccent, 0.16f * k);
+            Light(g, W * (0.52f + 0.2f * (float)Math.Sin(t * 0.08 + 4)), H * (0.8f + 0.1f * (float)Math.Sin(t * 0.12)), 420, Fx.Accent, 0.1f * k);
             // Restore brings back the transform cleared above, so everything after this is drawn
             // in the caller's coordinate space.
             g.Restore(state);
@@ -240,7 +240,7 @@ namespace EvraBex
             using (var lg = new LinearGradientBrush(band, Color.Transparent, Color.Transparent, 0f))
             {
                 var blend = new ColorBlend(3);
-                blend.Colors = new[] { Fx.A(Fx.A1, 0), Fx.A(Fx.Mix(Fx.A1, Color.White, 0.4f), Fx.Light ? 0.14f : 0.22f), Fx.A(Fx.A1, 0) };
+                blend.Colors = new[] { Fx.A(Fx.Accent, 0), Fx.A(Fx.Mix(Fx.Accent, Color.White, 0.4f), Fx.Light ? 0.14f : 0.22f), Fx.A(Fx.Accent, 0) };
                 blend.Positions = new float[] { 0, 0.5f, 1 };
                 lg.InterpolationColors = blend;
                 g.FillRectangle(lg, band);
@@ -251,7 +251,7 @@ namespace EvraBex
             float gx = mx + 51 * mh / 40;
             float gy = my + 0.5f * mh / 40;
             float pulse = 0.5f + 0.5f * (float)Math.Sin(t * 1.6);
-            Glow(g, gx, gy, 70 + 60 * pulse, Fx.A1, 0.3f * k);
+            Glow(g, gx, gy, 70 + 60 * pulse, Fx.Accent, 0.3f * k);
 
             // diagonal streaks
             double ang = -0.9075712110370514;   // -52°
@@ -275,7 +275,7 @@ namespace EvraBex
                 float alpha = (float)Math.Sin(Math.PI * u) * (Fx.Light ? 0.14f : 0.26f);
                 var tail = new PointF(hx - dx * len, hy - dy * len);
                 var head = new PointF(hx, hy);
-                using (var lg = new LinearGradientBrush(tail, head, Fx.A(Fx.A1, 0), Fx.A(Fx.Mix(Fx.A1, Color.White, 0.35f), alpha)))
+                using (var lg = new LinearGradientBrush(tail, head, Fx.A(Fx.Accent, 0), Fx.A(Fx.Mix(Fx.Accent, Color.White, 0.35f), alpha)))
                 using (var pen = new Pen(lg, 1.4f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                     g.DrawLine(pen, tail, head);
             }
@@ -295,7 +295,7 @@ namespace EvraBex
                 if (fade <= 0) continue;
                 // p[4] picks the colour: below 0.3 accent, 0.3–0.45 green, otherwise ink. Coloured
                 // dots are drawn about twice as opaque as ink ones.
-                Color col = p[4] < 0.3f ? Fx.A1 : p[4] < 0.45f ? Fx.Green : Fx.Ink;
+                Color col = p[4] < 0.3f ? Fx.Accent : p[4] < 0.45f ? Fx.SecondAccent : Fx.Ink;
                 float a = fade * (p[4] < 0.45f ? 0.55f : 0.24f) * (Fx.Light ? 0.6f : 1f);
                 using (var dot = new SolidBrush(Fx.A(col, a)))
                     g.FillEllipse(dot, px - p[3] / 2, py - p[3] / 2, p[3], p[3]);
@@ -329,7 +329,7 @@ namespace EvraBex
             else if (NetProbe.Stable(ex)) { v.Text = "Соединение стабильно"; v.Level = "good"; }
             else { v.Text = "Небольшие колебания"; v.Level = "info"; }
             // "info" and any unknown level fall through to plain text colour.
-            v.C = v.Level == "good" ? Fx.Green : v.Level == "bad" ? Fx.A1 : v.Level == "warn" ? Fx.Amber : v.Level == "none" ? Fx.Muted2 : Fx.Text;
+            v.C = v.Level == "good" ? Fx.SecondAccent : v.Level == "bad" ? Fx.Accent : v.Level == "warn" ? Fx.Amber : v.Level == "none" ? Fx.Muted2 : Fx.Text;
             return v;
         }
 
@@ -388,7 +388,7 @@ namespace EvraBex
             else if (live && !r.Finished)
             {
                 ext.State = stopping ? "cancel" : "run";
-                ext.Note = ex.Address + " · " + ex.Sent + " из " + Count;
+                ext.Note = ex.Address + " · " + ex.Sent + " из " + ProbeCount;
             }
             else if (r.Cancelled) { ext.State = "cancel"; ext.Note = "Остановлено: " + ex.Sent + " запросов"; }
             else if (ex.Sent > 0 && ex.Lost == ex.Sent) { ext.State = "fail"; ext.Note = "Нет ответа от " + ex.Address; }
@@ -420,19 +420,19 @@ namespace EvraBex
             {
                 case "run":
                     Fx.Fill(g, box, d / 2, Fx.Inset);
-                    Spinner(g, x + 4, y + 4, d - 8, Fx.A1);
+                    Spinner(g, x + 4, y + 4, d - 8, Fx.Accent);
                     return;
                 case "ok":
-                    Fx.Fill(g, box, d / 2, Fx.A(Fx.Green, 0.18f));
-                    Icons.Draw(g, "check", glyph, Fx.Green, 2);
+                    Fx.Fill(g, box, d / 2, Fx.A(Fx.SecondAccent, 0.18f));
+                    Icons.Draw(g, "check", glyph, Fx.SecondAccent, 2);
                     return;
                 case "warn":
                     Fx.Fill(g, box, d / 2, Fx.A(Fx.Amber, 0.18f));
                     Fx.Center(g, "!", Fx.Bold(d * 0.55f), Fx.Amber, box);
                     return;
                 case "fail":
-                    Fx.Fill(g, box, d / 2, Fx.A(Fx.A1, 0.2f));
-                    Icons.Draw(g, "x", glyph, Fx.A1, 2);
+                    Fx.Fill(g, box, d / 2, Fx.A(Fx.Accent, 0.2f));
+                    Icons.Draw(g, "x", glyph, Fx.Accent, 2);
                     return;
                 case "cancel":
                     Fx.Fill(g, box, d / 2, Fx.Inset);
@@ -470,7 +470,7 @@ namespace EvraBex
             max = Math.Ceiling(max / step) * step;
             // The x-axis spans at least Count samples, so a partial or previous run is drawn at
             // the same horizontal scale as a full one.
-            int n = Math.Max(Count, Math.Max(ex != null ? ex.Sent : 0, prev != null ? prev.Sent : 0));
+            int n = Math.Max(ProbeCount, Math.Max(ex != null ? ex.Sent : 0, prev != null ? prev.Sent : 0));
 
             using (var grid = new Pen(Fx.A(Fx.Ink, 0.05f), 1))
             {
@@ -491,9 +491,9 @@ namespace EvraBex
             }
             // Draw order puts the previous run behind, then the gateway, with the external run on
             // top. Only the external series marks lost packets.
-            if (prev != null) Series(g, plot, prev, n, max, Fx.A(Fx.Mix(Fx.A1, Fx.Gateway, 0.5f), 0.75f), true, false);
+            if (prev != null) Series(g, plot, prev, n, max, Fx.A(Fx.Mix(Fx.Accent, Fx.Gateway, 0.5f), 0.75f), true, false);
             if (gw != null) Series(g, plot, gw, n, max, Fx.Gateway, false, false);
-            if (ex != null) Series(g, plot, ex, n, max, Fx.A1, false, true);
+            if (ex != null) Series(g, plot, ex, n, max, Fx.Accent, false, true);
         }
 
         public void DrawSpark(Graphics g, RectangleF r, Probe ex)
@@ -504,7 +504,7 @@ namespace EvraBex
             double max = Math.Max(5, ex.Answered.Max() * 1.1);
             var pts = new List<PointF>();
             float step = r.Width / Math.Max(1, ex.Rtt.Count - 1);
-            using (var pen = new Pen(Fx.A1, 2) { LineJoin = LineJoin.Round })
+            using (var pen = new Pen(Fx.Accent, 2) { LineJoin = LineJoin.Round })
             {
                 Action flush = () =>
                 {
@@ -561,7 +561,7 @@ namespace EvraBex
                         if (marks)
                         {
                             // lost packet: a small cross at the top of the plot
-                            using (var cross = new Pen(Fx.A1, 2))
+                            using (var cross = new Pen(Fx.Accent, 2))
                             {
                                 g.DrawLine(cross, x - 3, plot.Y + 2, x + 3, plot.Y + 8);
                                 g.DrawLine(cross, x + 3, plot.Y + 2, x - 3, plot.Y + 8);
@@ -601,7 +601,7 @@ namespace EvraBex
         {
             foreach (var row in d)
             {
-                Color col = row.Verdict == "better" ? Fx.Green : row.Verdict == "worse" ? Fx.A1 : Fx.Muted2;
+                Color col = row.Verdict == "better" ? Fx.SecondAccent : row.Verdict == "worse" ? Fx.Accent : Fx.Muted2;
                 string word = row.Verdict == "better" ? "лучше" : row.Verdict == "worse" ? "хуже" : row.Verdict == "same" ? "без заметной разницы" : "нет данных";
                 string vals = row.Unit == "%" ? Num(row.A, 1) + " → " + Num(row.B, 1) + " %" : Ms(row.A) + " → " + Ms(row.B);
                 Fx.Line(g, row.Metric, Fx.Reg(13), Fx.Body, new RectangleF(x, y, w * 0.34f, 22), StringAlignment.Near);

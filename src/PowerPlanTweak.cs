@@ -12,7 +12,7 @@ namespace EvraBex
     class PowerPlanTweak : Tweak
     {
         static readonly Dictionary<string, string> cache = new Dictionary<string, string>();
-        static readonly Regex Guid_ = new Regex(@"([0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12})\s*(?:\(([^)]*)\))?");
+        static readonly Regex SchemeGuid = new Regex(@"([0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12})\s*(?:\(([^)]*)\))?");
 
         public static void ResetCache() { lock (cache) cache.Clear(); }
 
@@ -39,7 +39,7 @@ namespace EvraBex
         {
             try
             {
-                var m = Guid_.Match(Run("/getactivescheme"));
+                var m = SchemeGuid.Match(Run("/getactivescheme"));
                 return m.Success ? m.Groups[1].Value.ToLowerInvariant() : null;
             }
             catch { return null; }
@@ -47,13 +47,13 @@ namespace EvraBex
         public override string Target => scheme;
         public override void Write(string value)
         {
-            if (!Guid_.IsMatch(value ?? "")) throw new ArgumentException("Недопустимая схема: " + value);
+            if (!SchemeGuid.IsMatch(value ?? "")) throw new ArgumentException("Недопустимая схема: " + value);
             if (baseScheme != null && value == scheme && Name(scheme) == null) Run("-duplicatescheme " + baseScheme + " " + scheme);
             Run("/setactive " + value);
         }
         static string Name(string guid)
         {
-            foreach (Match m in Guid_.Matches(Run("/list")))
+            foreach (Match m in SchemeGuid.Matches(Run("/list")))
                 if (string.Equals(m.Groups[1].Value, guid, StringComparison.OrdinalIgnoreCase)) return m.Groups[2].Value;
             return null;
         }

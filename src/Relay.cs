@@ -24,7 +24,7 @@ namespace EvraBex
         public static Ticket LastTicket;
         public static volatile RelayNode UpNode;
         public static string UpAddress;
-        static string peer;
+        static string peerKey;
         static volatile int routed;
         /// <summary>Подсетей в туннеле по последнему чтению GetStats.</summary>
         public static int RoutedCount { get { return routed; } }
@@ -183,7 +183,7 @@ namespace EvraBex
                 int rc;
                 Run("amneziawg.exe", "/installtunnelservice \"" + file + "\"", out rc);
                 if (rc != 0) { err = rc < 0 ? "AmneziaWG не установлен" : "служба туннеля не запустилась (" + rc + ")"; return false; }
-                peer = Regex.Match(conf, @"PublicKey\s*=\s*(\S+)").Groups[1].Value;
+                peerKey = Regex.Match(conf, @"PublicKey\s*=\s*(\S+)").Groups[1].Value;
                 UpAddress = Regex.Match(conf, @"Address\s*=\s*([0-9.]+)").Groups[1].Value;
                 UpNode = node;
                 return true;
@@ -225,9 +225,9 @@ namespace EvraBex
         public static void AddPrefixes(IEnumerable<string> cidrs)
         {
             var l = cidrs.Distinct().Select(c => "+" + c).ToList();
-            if (UpNode == null || peer == null || l.Count == 0) return;
+            if (UpNode == null || peerKey == null || l.Count == 0) return;
             int rc;
-            Run("awg.exe", "set " + Tunnel + " peer " + peer + " allowed-ips " + string.Join(",", l), out rc);
+            Run("awg.exe", "set " + Tunnel + " peer " + peerKey + " allowed-ips " + string.Join(",", l), out rc);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace EvraBex
         public string Id, Name, Country, Host;
         public int Port = 51820, Api = 51821;
         /// <summary>Строки таблицы соединений (netstat -ano) с адресом этого узла.</summary>
-        public IEnumerable<string> WarpLines()
+        public IEnumerable<string> ConnectionLines()
         {
             string o;
             try { Catalog.Exec("netstat.exe", "-ano", out o); } catch { return new string[0]; }

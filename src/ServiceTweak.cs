@@ -117,9 +117,9 @@ namespace EvraBex
         /// One text file per binding name. Set(null) deletes the file, so Get returns null again.
         /// Read and write errors are swallowed, and a failed write keeps the old binding.
         /// </summary>
-        private static string F(string name) { return Store.P("bind_" + name + ".txt"); }
-        public static string Get(string name) { try { string f = F(name); return System.IO.File.Exists(f) ? System.IO.File.ReadAllText(f, System.Text.Encoding.UTF8).Trim() : null; } catch { return null; } }
-        public static void Set(string name, string v) { try { if (v == null) System.IO.File.Delete(F(name)); else System.IO.File.WriteAllText(F(name), v, System.Text.Encoding.UTF8); } catch { } }
+        private static string BindFile(string name) { return Store.P("bind_" + name + ".txt"); }
+        public static string Get(string name) { try { string f = BindFile(name); return System.IO.File.Exists(f) ? System.IO.File.ReadAllText(f, System.Text.Encoding.UTF8).Trim() : null; } catch { return null; } }
+        public static void Set(string name, string v) { try { if (v == null) System.IO.File.Delete(BindFile(name)); else System.IO.File.WriteAllText(BindFile(name), v, System.Text.Encoding.UTF8); } catch { } }
         /// <summary>Путь к EXE игры: запущенный процесс, иначе запомненный, иначе путь из описания игры.</summary>
         public static string GamePath()
         {

@@ -10,7 +10,7 @@ namespace EvraBex
     // несколько процентов CPU).
     internal static class SysProbe
     {
-        static readonly HashSet<string> System_ = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        static readonly HashSet<string> SystemProcesses = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "System","Idle","Registry","Memory Compression","smss","csrss","wininit","winlogon",
             "services","lsass","LsaIso","svchost","dwm","explorer","sihost","fontdrvhost","ctfmon",
@@ -122,7 +122,7 @@ namespace EvraBex
                     // the names match.
                     if (p.Id == mine) info.Keep = "EvraBex";
                     else if (p.Id == gamePid || (game != null && string.Equals(p.ProcessName, game.ProcessName, StringComparison.OrdinalIgnoreCase))) info.Keep = "Игра";
-                    else if (System_.Contains(p.ProcessName)) info.Keep = "Системный";
+                    else if (SystemProcesses.Contains(p.ProcessName)) info.Keep = "Системный";
                     else if (helpers.Any(n => string.Equals(n, p.ProcessName, StringComparison.OrdinalIgnoreCase))) info.Keep = "Нужен для игры";
                     else if (string.Equals(p.ProcessName, "WwMacro", StringComparison.OrdinalIgnoreCase) || string.Equals(p.ProcessName, "SelvalinMacro", StringComparison.OrdinalIgnoreCase)) info.Keep = "WW Macro";
                     list.Add(info);

@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Stand-in for the public DNS resolvers that Dns2.Measure queries (Cloudflare, Google, ... on UDP 53).
+# Stand-in for the public DNS resolvers that DnsProbe.Measure queries (Cloudflare, Google, ... on UDP 53).
 # A small resolver on loopback: with EVRABEX_DNS=<a.b.c> the program queries <a.b.c>.1, .3, .5 ... instead.
 # Usage: dns.py HOSTS [PORT]  (port 53 by default; binding it needs root)
 # HOSTS: "listen <addr> <delay ms>" lines say where to answer and how slowly (an address not listed is a

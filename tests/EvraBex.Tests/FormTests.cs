@@ -221,7 +221,7 @@ namespace EvraBex.Tests
                 Click(f, "set:accent:Синий");
                 Click(f, "set:anim");
                 Assert.True(Fx.Light);
-                Assert.Equal(Color.FromArgb(58, 122, 255).ToArgb(), Fx.A1.ToArgb());
+                Assert.Equal(Color.FromArgb(58, 122, 255).ToArgb(), Fx.Accent.ToArgb());
                 Assert.False(f.animOn);
                 Assert.Equal(Fx.Content, f.BackColor);
                 var ini = File.ReadAllText(Store.P("settings.ini"));
@@ -229,10 +229,10 @@ namespace EvraBex.Tests
                 Assert.Contains("ui.accent=#3A7AFF", ini);
                 Assert.Contains("ui.anim=0", ini);
                 // a new window starts with what was saved
-                Fx.ApplyTheme(false, Fx.Accents[0].C, Fx.Seconds[0].C);
+                Fx.ApplyTheme(false, Fx.Accents[0].C, Fx.SecondAccents[0].C);
                 var g = new MainForm();
                 Assert.True(Fx.Light);
-                Assert.Equal(Color.FromArgb(58, 122, 255).ToArgb(), Fx.A1.ToArgb());
+                Assert.Equal(Color.FromArgb(58, 122, 255).ToArgb(), Fx.Accent.ToArgb());
                 Assert.False(g.animOn);
                 g.Dispose(); ((IDisposable)Get(g, "poll")).Dispose();
             }

@@ -159,9 +159,9 @@ namespace EvraBex.Tests
             // Cloudflare .1 fast, Google .3 slow, Quad9 .5 silent, the rest .7–.13 in between
             WithDns("listen @1 2\nlisten @3 150\nlisten @7 40\nlisten @9 40\nlisten @11 40\nlisten @13 40\n", lo =>
             {
-                var list = Dns2.Providers();
+                var list = DnsProbe.Providers();
                 Assert.Equal(lo + "5", list.Single(s => s.Name == "Quad9").Primary);
-                Dns2.Measure(list);
+                DnsProbe.Measure(list);
                 var rank = list.OrderBy(s => s.Ok ? s.Ms : 99999).ToList();
                 Assert.Equal("Cloudflare", rank[0].Name);
                 Assert.Equal("Google", rank[5].Name);
