@@ -46,9 +46,9 @@ namespace EvraBex
                 new DnsServer { Name = "Яндекс", Primary = "77.88.8.8", Secondary = "77.88.8.1" },
                 new DnsServer { Name = "Comodo", Primary = "8.26.56.26", Secondary = "8.20.247.20" } };
             // EVRABEX_DNS=a.b.c (проверочный прогон): i-й провайдер → a.b.c.(2i+1) · a.b.c.(2i+2), наружу ничего не уходит
-            string lo = Environment.GetEnvironmentVariable("EVRABEX_DNS");
-            if (!string.IsNullOrEmpty(lo)) for (int i = 0; i < list.Count; i++)
-                { list[i].Primary = lo + "." + (2 * i + 1); list[i].Secondary = lo + "." + (2 * i + 2); }
+            string testPrefix = Environment.GetEnvironmentVariable("EVRABEX_DNS");
+            if (!string.IsNullOrEmpty(testPrefix)) for (int i = 0; i < list.Count; i++)
+                { list[i].Primary = testPrefix + "." + (2 * i + 1); list[i].Secondary = testPrefix + "." + (2 * i + 2); }
             return list;
         }
 
@@ -156,8 +156,8 @@ namespace EvraBex
             {
                 using (var k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + first.Item1))
                 {
-                    string stat = k == null ? "" : Convert.ToString(k.GetValue("NameServer") ?? "");
-                    if (stat.Trim().Length > 0) { fromDhcp = false; return stat.Replace(",", ", ").Replace(" ", " ").Trim(); }
+                    string staticServers = k == null ? "" : Convert.ToString(k.GetValue("NameServer") ?? "");
+                    if (staticServers.Trim().Length > 0) { fromDhcp = false; return staticServers.Replace(",", ", ").Replace(" ", " ").Trim(); }
                     string dhcp = k == null ? "" : Convert.ToString(k.GetValue("DhcpNameServer") ?? "");
                     return dhcp.Trim().Length > 0 ? dhcp.Trim().Replace(" ", ", ") : "автоматически (DHCP)";
                 }

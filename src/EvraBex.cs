@@ -21,9 +21,9 @@ namespace EvraBex
             bool on = bState == "on";
             // NaN means no relay ping is available yet, and every use below checks for it before
             // formatting.
-            double sel = RelayPingNow();
+            double relayPing = RelayPingNow();
             string headline = on && bSel != null
-                ? "Ускорение: " + bSel.Name + (bActive != null && bActive.Node != null ? " · " + bActive.Node.Name : " · напрямую") + (double.IsNaN(sel) ? "" : " · " + Ms(sel))
+                ? "Ускорение: " + bSel.Name + (bActive != null && bActive.Node != null ? " · " + bActive.Node.Name : " · напрямую") + (double.IsNaN(relayPing) ? "" : " · " + Ms(relayPing))
                 : (home != null && home.Ok ? GamePing.ShortName(game, home) + " · " + Ms(home.Median) : "Работает в фоне");
 
             // List order is menu order. Optimize-all stays disabled without a licence, while nothing
@@ -35,7 +35,7 @@ namespace EvraBex
                     Run = delegate { ShowFromTray(); Go("home"); ApplyAll(null); } },
                 new TrayMenu.Item { Text = "Оптимизация", Icon = "apps",
                     Run = delegate { ShowFromTray(); Go("optimize"); } },
-                new TrayMenu.Item { Text = on ? "Остановить ускорение" : "Ускорить " + (bSel != null ? bSel.Name : "игру"), Icon = on ? "stop" : "bolt", Enabled = on || licensed, Badge = on && !double.IsNaN(sel) ? Ms(sel) : null,
+                new TrayMenu.Item { Text = on ? "Остановить ускорение" : "Ускорить " + (bSel != null ? bSel.Name : "игру"), Icon = on ? "stop" : "bolt", Enabled = on || licensed, Badge = on && !double.IsNaN(relayPing) ? Ms(relayPing) : null,
                     Run = delegate { if (on) RelayStop(); else if (bSel != null) RelayStart(); else { ShowFromTray(); Go("booster"); } } },
                 new TrayMenu.Item { Text = "Выход", Icon = "power", Danger = true, SepBefore = true, Run = ExitApp }
             };

@@ -245,14 +245,14 @@ namespace EvraBex
             // Average FPS counts as the same when the gap is under 2 FPS or 3% of the higher run,
             // whichever is larger. For 100 and 104 FPS the threshold is 3.12 and the gap is 4, so
             // "better". For 50 and 51 FPS the threshold is 2, so "same".
-            double be = Math.Max(2, 0.03 * Math.Max(a.AvgFps, b.AvgFps));     // FPS ловится грубее, порог щедрее
+            double fpsThreshold = Math.Max(2, 0.03 * Math.Max(a.AvgFps, b.AvgFps));     // FPS ловится грубее, порог щедрее
             ds.Add(new FpsDelta { Metric = "Средний FPS", Unit = "", A = a.AvgFps, B = b.AvgFps,
-                Verdict = Math.Abs(b.AvgFps - a.AvgFps) < be ? "same" : (b.AvgFps > a.AvgFps ? "better" : "worse") });
+                Verdict = Math.Abs(b.AvgFps - a.AvgFps) < fpsThreshold ? "same" : (b.AvgFps > a.AvgFps ? "better" : "worse") });
             // Lower p95 is better. The threshold is 0.5 ms or 5% of the higher value. For 20 and
             // 19.2 ms the threshold is 1.0 and the gap is 0.8, so "same".
-            double bt = Math.Max(0.5, 0.05 * Math.Max(a.P95Ms, b.P95Ms));
+            double p95Threshold = Math.Max(0.5, 0.05 * Math.Max(a.P95Ms, b.P95Ms));
             ds.Add(new FpsDelta { Metric = "p95 времени кадра", Unit = "мс", A = a.P95Ms, B = b.P95Ms,
-                Verdict = Math.Abs(b.P95Ms - a.P95Ms) < bt ? "same" : (b.P95Ms < a.P95Ms ? "better" : "worse") });
+                Verdict = Math.Abs(b.P95Ms - a.P95Ms) < p95Threshold ? "same" : (b.P95Ms < a.P95Ms ? "better" : "worse") });
             return ds;
         }
     }

@@ -146,10 +146,10 @@ namespace EvraBex
                 {
                     IPAddress ip;
                     if (!IPAddress.TryParse(r.Host, out ip)) ip = Relay.Resolve(r.Host);
-                    using (var png = new Ping())
+                    using (var ping = new Ping())
                         for (int i = 0; i < rounds && !cancelled(); i++)
                         {
-                            try { var rep = png.Send(ip, 1000); if (rep.Status == IPStatus.Success) rtt.Add(rep.RoundtripTime); } catch { }
+                            try { var rep = ping.Send(ip, 1000); if (rep.Status == IPStatus.Success) rtt.Add(rep.RoundtripTime); } catch { }
                         }
                     if (rtt.Count == 0) err = "нет ответа";
                 }

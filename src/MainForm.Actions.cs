@@ -170,7 +170,7 @@ internal partial class MainForm : Form
     public int ProbeCount { get { return Math.Max(5, cfg.GetInt("net.count", 40)); } }
 
     // Сколько займёт замер, с
-    public double PlannedSeconds { get { return (12 + ProbeCount) * 250 / 1000.0; } }
+    public double PlannedSeconds { get { return (NetProbe.LocalRequests + ProbeCount) * NetProbe.IntervalMs / 1000.0; } }
 
     /// <summary>
     /// A second start while a run is active is ignored; netBusy is cleared only in NetDone.
@@ -234,7 +234,7 @@ internal partial class MainForm : Form
         int sent = s.Probes.Sum(p => p.Sent);
         // Example: ProbeCount 40 gives 12 + 80 = 92 expected probes; 46 sent gives 0.5. Without a
         // gateway only the 40 external probes go out. Min caps overshoot at 1.
-        double want = (s.Gateway != null && s.Gateway.Error == null ? 12 + ProbeCount : 0) + ProbeCount;
+        double want = (s.Gateway != null && s.Gateway.Error == null ? NetProbe.LocalRequests + ProbeCount : 0) + ProbeCount;
         return Math.Min(1, sent / want);
     }
 
@@ -458,10 +458,10 @@ internal partial class MainForm : Form
             string err = Journal.Apply(t);
             if (err == null) ok.Add(t.Title); else fail.Add(t.Title + ": " + err);
         }
-        foreach (string nl in procPicked.ToList())
+        foreach (string procName in procPicked.ToList())
         {
-            string err = SysProbe.CloseGracefully(nl, sess);
-            if (err == null) ok.Add("закрыть " + Pretty(nl)); else fail.Add(Pretty(nl) + ": " + err);
+            string err = SysProbe.CloseGracefully(procName, sess);
+            if (err == null) ok.Add("закрыть " + Pretty(procName)); else fail.Add(Pretty(procName) + ": " + err);
         }
         procPicked.Clear();
         // Applied tweaks leave the selection; failed ones stay ticked for another try.
@@ -522,12 +522,12 @@ internal partial class MainForm : Form
         GameDef g = game;
         new Thread(delegate()
         {
-            string why2;
-            FpsRun r = FrameCapture.Capture(exe, pid, secs, () => fpsCancel, out why2);
+            string captureError;
+            FpsRun r = FrameCapture.Capture(exe, pid, secs, () => fpsCancel, out captureError);
             SafeInvoke(delegate
             {
                 fpsBusy = false;
-                if (r == null) fpsError = why2;
+                if (r == null) fpsError = captureError;
                 else
                 {
                     r.GameId = g.Id; r.GameName = g.Name; r.Label = label;

@@ -136,38 +136,38 @@ namespace EvraBex
             RectangleF hero = new RectangleF(a.X, y, a.Width, hh);
             Fx.Card(g, hero, 0);
             float l = hero.X + 28, w = hero.Width - 56;
-            float bw = Compact ? 50 : 56;
-            float bwW = Compact ? 250 : 280;
-            RectangleF badge = new RectangleF(hero.Right - 28 - bwW, hero.Y + 24, bwW, bw);
+            float badgeH = Compact ? 50 : 56;
+            float badgeW = Compact ? 250 : 280;
+            RectangleF badge = new RectangleF(hero.Right - 28 - badgeW, hero.Y + 24, badgeW, badgeH);
 
-            string st2;
-            string sub2;
+            string statusText;
+            string statusSub;
             Color sc;
             // The branch order sets priority. A monitor error outranks a valid median, and
             // "connecting" covers both a pending start and a running monitor with no reply yet.
             if (game == null)
             {
-                st2 = "Выберите игру"; sub2 = "Регионы есть для Fortnite, CS2 и Dota 2"; sc = Fx.Muted;
+                statusText = "Выберите игру"; statusSub = "Регионы есть для Fortnite, CS2 и Dota 2"; sc = Fx.Muted;
             }
             else if (!supported)
             {
-                st2 = "Нет регионов"; sub2 = "Для своего EXE список регионов неизвестен — выберите Fortnite, CS2 или Dota 2"; sc = Fx.Muted;
+                statusText = "Нет регионов"; statusSub = "Для своего EXE список регионов неизвестен — выберите Fortnite, CS2 или Dota 2"; sc = Fx.Muted;
             }
             else if (monOn && monError != null)
             {
-                st2 = "Нет ответа"; sub2 = NodeTitle(monReg) + ": " + monError; sc = Fx.Accent;
+                statusText = "Нет ответа"; statusSub = NodeTitle(monReg) + ": " + monError; sc = Fx.Accent;
             }
             else if (conn)
             {
-                st2 = "Подключено"; sub2 = "Напрямую до " + GamePing.ShortName(game, monReg) + " · пинг проверяется каждую секунду"; sc = Fx.SecondAccent;
+                statusText = "Подключено"; statusSub = "Напрямую до " + GamePing.ShortName(game, monReg) + " · пинг проверяется каждую секунду"; sc = Fx.SecondAccent;
             }
             else if (monOn || monPending)
             {
-                st2 = "Подключение…"; sub2 = monPending ? "Получаем список регионов и пингуем их" : "Ждём ответ от " + NodeTitle(monReg); sc = Fx.Amber;
+                statusText = "Подключение…"; statusSub = monPending ? "Получаем список регионов и пингуем их" : "Ждём ответ от " + NodeTitle(monReg); sc = Fx.Amber;
             }
             else
             {
-                st2 = "Не подключено"; sub2 = "Трафик игры идёт напрямую через вашего провайдера"; sc = Fx.Muted;
+                statusText = "Не подключено"; statusSub = "Трафик игры идёт напрямую через вашего провайдера"; sc = Fx.Muted;
             }
 
             // Animated status glyph: a live dot with a halo.
@@ -180,9 +180,9 @@ namespace EvraBex
             }
             using (SolidBrush dot = new SolidBrush(sc))
                 g.FillEllipse(dot, l, hero.Y + 41 - 6, 12, 12);
-            Fx.Line(g, st2, Fx.Bold(Compact ? 25 : 28), Fx.Text,
+            Fx.Line(g, statusText, Fx.Bold(Compact ? 25 : 28), Fx.Text,
                 new RectangleF(l + 24, hero.Y + 22, badge.X - l - 40, 40), StringAlignment.Near);
-            Fx.Line(g, sub2, Fx.Reg(13), Fx.Muted2,
+            Fx.Line(g, statusSub, Fx.Reg(13), Fx.Muted2,
                 new RectangleF(l + 24, hero.Y + 62, badge.X - l - 40, 20), StringAlignment.Near);
 
             // Start / change-game button (top right)
@@ -210,8 +210,8 @@ namespace EvraBex
                     stepState[0] = regions.Count == 0 ? "fail" : (ok > 0 ? "ok" : "fail");
                     stepSub[0] = regions.Count == 0 ? "Нет списка (сеть?)" : ok + " из " + regions.Count + " отвечают";
                 }
-                int n2;
-                lock (monSamples) n2 = monSamples.Count;
+                int sampleCount;
+                lock (monSamples) sampleCount = monSamples.Count;
                 if (!monOn)
                 {
                     stepState[1] = "wait"; stepSub[1] = "Ожидание";
@@ -224,15 +224,15 @@ namespace EvraBex
                 }
                 else
                 {
-                    bool any2;
-                    lock (monSamples) any2 = monSamples.Any(v2 => !double.IsNaN(v2));
+                    bool anyReply;
+                    lock (monSamples) anyReply = monSamples.Any(v => !double.IsNaN(v));
                     // The access step fails after three samples with no reply. Before that it
                     // shows as in progress.
-                    stepState[1] = any2 ? "ok" : (n2 >= 3 ? "fail" : "run");
-                    stepSub[1] = any2 ? (monIp ?? "—") : (n2 >= 3 ? "Нет ответа" : "Подключение…");
+                    stepState[1] = anyReply ? "ok" : (sampleCount >= 3 ? "fail" : "run");
+                    stepSub[1] = anyReply ? (monIp ?? "—") : (sampleCount >= 3 ? "Нет ответа" : "Подключение…");
                     // Connection quality is judged only once there are five samples and at least
                     // one reply.
-                    if (!any2 || n2 < 5) { stepState[2] = any2 ? "run" : "wait"; stepSub[2] = any2 ? "Проверяем…" : "Ожидание"; }
+                    if (!anyReply || sampleCount < 5) { stepState[2] = anyReply ? "run" : "wait"; stepSub[2] = anyReply ? "Проверяем…" : "Ожидание"; }
                     else
                     {
                         // The route is marked unstable above 5 % loss or 12 ms jitter. The jitter
@@ -246,26 +246,26 @@ namespace EvraBex
                 stepSub[3] = route != null ? GamePing.ShortName(game, route) : "—";
             }
             float si = hero.Bottom - (Compact ? 48 : 54);
-            float cs = w / 4, x3 = l;
+            float cs = w / 4, stepX = l;
             for (int i = 0; i < 4; i++)
             {
                 // "wait" and "skip" draw an empty dashed circle, "run" adds a spinner, and any
                 // other state goes to StageIcon.
-                if (stepState[i] == "wait" || stepState[i] == "skip") DashedCircle(g, x3, si + 2, 28);
+                if (stepState[i] == "wait" || stepState[i] == "skip") DashedCircle(g, stepX, si + 2, 28);
                 else if (stepState[i] == "run")
                 {
-                    DashedCircle(g, x3, si + 2, 28);
-                    Spinner(g, x3 + 5, si + 7, 18, Fx.Accent);
+                    DashedCircle(g, stepX, si + 2, 28);
+                    Spinner(g, stepX + 5, si + 7, 18, Fx.Accent);
                     animating = true;
                 }
                 else
                 {
-                    StageIcon(g, stepState[i], x3, si + 2, 28);
+                    StageIcon(g, stepState[i], stepX, si + 2, 28);
                 }
-                Fx.Line(g, stepT[i], Fx.Semi(14), Fx.Text, new RectangleF(x3 + 38, si - 1, cs - 46, 20), StringAlignment.Near);
+                Fx.Line(g, stepT[i], Fx.Semi(14), Fx.Text, new RectangleF(stepX + 38, si - 1, cs - 46, 20), StringAlignment.Near);
                 Fx.Line(g, stepSub[i], Fx.Reg(12.5f), stepState[i] == "fail" ? Fx.FailText : Fx.Muted2,
-                    new RectangleF(x3 + 38, si + 18, cs - 46, 18), StringAlignment.Near);
-                x3 += cs;
+                    new RectangleF(stepX + 38, si + 18, cs - 46, 18), StringAlignment.Near);
+                stepX += cs;
             }
 
             // Connection (your ping) + Route cards
@@ -284,18 +284,18 @@ namespace EvraBex
                 delegate(int i) { if (i == 0) ShowNodeRouteHint(); });
             // connection diagram (you → region → game)
             float cyD = pan.Y + (Compact ? 100 : 108);
-            float r2 = Compact ? 60 : 66;
-            float x1 = l + r2 / 2 + 10;
-            float x3D = l + w - r2 / 2 - 10;
+            float nodeD = Compact ? 60 : 66;
+            float x1 = l + nodeD / 2 + 10;
+            float x3D = l + w - nodeD / 2 - 10;
             float x2D = (x1 + x3D) / 2;
-            RectangleF c1 = new RectangleF(x1 - r2 / 2, cyD, r2, r2);
-            RectangleF c2 = new RectangleF(x2D - 70, cyD - 10, 140, r2 + 20);
-            RectangleF c3 = new RectangleF(x3D - r2 / 2, cyD, r2, r2);
+            RectangleF c1 = new RectangleF(x1 - nodeD / 2, cyD, nodeD, nodeD);
+            RectangleF c2 = new RectangleF(x2D - 70, cyD - 10, 140, nodeD + 20);
+            RectangleF c3 = new RectangleF(x3D - nodeD / 2, cyD, nodeD, nodeD);
             Color lk = conn ? Fx.A(Fx.SecondAccent, 0.75f) : Fx.A(Fx.Ink, 0.16f);
             using (Pen p = new Pen(lk, 2))
             {
-                g.DrawLine(p, c1.Right + 6, cyD + r2 / 2, c2.X - 6, cyD + r2 / 2);
-                g.DrawLine(p, c2.Right + 6, cyD + r2 / 2, c3.X - 6, cyD + r2 / 2);
+                g.DrawLine(p, c1.Right + 6, cyD + nodeD / 2, c2.X - 6, cyD + nodeD / 2);
+                g.DrawLine(p, c2.Right + 6, cyD + nodeD / 2, c3.X - 6, cyD + nodeD / 2);
             }
             // animated packets flowing along the connection
             if (conn && animOn)
@@ -309,20 +309,20 @@ namespace EvraBex
                     float sxB = side == 0 ? c2.X - 6 : c3.X - 6;
                     for (int k = 0; k < 3; k++)
                     {
-                        float t2 = (ph + k / 3f) % 1f;
-                        float px = sxA + (sxB - sxA) * t2;
+                        float t = (ph + k / 3f) % 1f;
+                        float px = sxA + (sxB - sxA) * t;
                         // The alpha is sin(pi·t), so each dot fades in at the start of the link
                         // and out at the end.
-                        float al = (float)Math.Sin(Math.PI * t2);
+                        float al = (float)Math.Sin(Math.PI * t);
                         using (SolidBrush pb = new SolidBrush(Fx.A(Fx.SecondAccent, al)))
-                            g.FillEllipse(pb, px - 3, cyD + r2 / 2 - 3, 6, 6);
+                            g.FillEllipse(pb, px - 3, cyD + nodeD / 2 - 3, 6, 6);
                     }
                 }
                 animating = true;
             }
             using (SolidBrush cb = new SolidBrush(Fx.Inset)) g.FillEllipse(cb, c1);
             using (Pen bp = new Pen(Fx.A(Fx.Ink, 0.12f), 1.5f)) g.DrawEllipse(bp, c1);
-            Icons.Draw(g, "user", new RectangleF(c1.X + r2 * .30f, c1.Y + r2 * .30f, r2 * .40f, r2 * .40f), Fx.Text, 1.7f);
+            Icons.Draw(g, "user", new RectangleF(c1.X + nodeD * .30f, c1.Y + nodeD * .30f, nodeD * .40f, nodeD * .40f), Fx.Text, 1.7f);
             Fx.Center(g, "Вы", Fx.Semi(14), Fx.Text, new RectangleF(x1 - 80, c1.Bottom + 10, 160, 20));
             Fx.Fill(g, c2, Gap, Fx.CardHi);
             Fx.Stroke(g, c2, Gap, Fx.A(Fx.Ink, conn ? 0.14f : 0.08f), 1);
@@ -338,8 +338,8 @@ namespace EvraBex
             }
             // The badge shows the live median while connected. Otherwise it shows the median from
             // the last region scan, and only if that region answered.
-            double citPing = conn ? st.Item1 : (route != null && route.Ok ? route.Median : double.NaN);
-            Fx.Center(g, double.IsNaN(citPing) ? "—" : Ms(citPing), Fx.Bold(15), double.IsNaN(citPing) ? Fx.Muted2 : PingColor(citPing),
+            double shownPing = conn ? st.Item1 : (route != null && route.Ok ? route.Median : double.NaN);
+            Fx.Center(g, double.IsNaN(shownPing) ? "—" : Ms(shownPing), Fx.Bold(15), double.IsNaN(shownPing) ? Fx.Muted2 : PingColor(shownPing),
                 new RectangleF(c2.X, c2.Bottom - 30, c2.Width, 22));
             // The region can be picked only when the list for this game holds more than one region
             // and monitoring is off. The same rule applies to the info row and the split button.
@@ -353,9 +353,9 @@ namespace EvraBex
                     Fx.ImageRound(g, li, game.Logo, c3, Gap);
                 else
                     Fx.Center(g, string.IsNullOrEmpty(game.Name) ? "?" : game.Name.Substring(0, 1).ToUpper(),
-                        Fx.Bold(r2 * .42f), Fx.Text, c3);
+                        Fx.Bold(nodeD * .42f), Fx.Text, c3);
             }
-            else Icons.Draw(g, "target", new RectangleF(c3.X + r2 * .28f, c3.Y + r2 * .28f, r2 * .44f, r2 * .44f), Fx.Muted2, 1.7f);
+            else Icons.Draw(g, "target", new RectangleF(c3.X + nodeD * .28f, c3.Y + nodeD * .28f, nodeD * .44f, nodeD * .44f), Fx.Muted2, 1.7f);
             Fx.Center(g, route != null ? GamePing.ShortName(game, route) : (game != null ? game.Name : "Игра"),
                 Fx.Semi(14), Fx.Text, new RectangleF(x3D - 120, c3.Bottom + 10, 240, 20));
 
@@ -383,9 +383,9 @@ namespace EvraBex
 
             // Settings
             float y3 = pan.Bottom + (Compact ? 18 : 22);
-            string act = bstMore ? "Скрыть параметры" : "Регион, все регионы и параметры";
-            Fx.Width(g, act, Fx.Semi(13));
-            Link(g, "bst:more", a.X + 4, y3, act, delegate { bstMore = !bstMore; });
+            string moreText = bstMore ? "Скрыть параметры" : "Регион, все регионы и параметры";
+            Fx.Width(g, moreText, Fx.Semi(13));
+            Link(g, "bst:more", a.X + 4, y3, moreText, delegate { bstMore = !bstMore; });
             y3 += 34;
             if (!bstMore)
             {
@@ -417,16 +417,16 @@ namespace EvraBex
         /// This is only reached with a non-null, supported game, and game.Id is dereferenced here
         /// without a check.
         /// </summary>
-        void DrawStartButton(Graphics g, RectangleF r, GameRegion rr)
+        void DrawStartButton(Graphics g, RectangleF r, GameRegion route)
         {
             // The button is busy while a start is pending, or while a region scan runs and no list
             // for this game exists yet. A click on it while busy and stopped does nothing.
             bool busy = monPending || (regionBusy && (regions == null || regionsFor != game.Id));
             // The right 86 px form a separate region-code dropdown. The main hover fill excludes
             // it, so each half highlights on its own.
-            float side2 = 86;                       // width of the server part
-            RectangleF mainRect = new RectangleF(r.X, r.Y, r.Width - side2, r.Height);
-            RectangleF sideRect = new RectangleF(r.Right - side2, r.Y, side2, r.Height);
+            float sideW = 86;                       // width of the server part
+            RectangleF mainRect = new RectangleF(r.X, r.Y, r.Width - sideW, r.Height);
+            RectangleF sideRect = new RectangleF(r.Right - sideW, r.Y, sideW, r.Height);
 
             Color bgc = monOn ? Fx.Inset : Fx.SecondAccent;
             // Dark text is used when the green is light (luma above 0.62). Otherwise the text is
@@ -434,27 +434,27 @@ namespace EvraBex
             Color fgc = monOn ? Fx.Text : (Fx.Luma(Fx.SecondAccent) > .62f ? Color.FromArgb(16, 16, 18) : Color.White);
             float hm = Anim("h:bst:go", Hot("bst:go") ? 1f : 0f, 18);
             float hs = Anim("h:bst:side", Hot("bst:side") ? 1f : 0f, 18);
-            RectangleF rr2 = Pressed("bst:go", r, !busy);
+            RectangleF rr = Pressed("bst:go", r, !busy);
 
             // Soft green glow behind the button while the booster is off.
             if (!monOn)
                 for (int gi = 3; gi >= 1; gi--)
-                    using (GraphicsPath gp = Fx.Round(new RectangleF(rr2.X - gi * 3, rr2.Y - gi * 2 + 4, rr2.Width + gi * 6, rr2.Height + gi * 4), 16 + gi * 3))
+                    using (GraphicsPath gp = Fx.Round(new RectangleF(rr.X - gi * 3, rr.Y - gi * 2 + 4, rr.Width + gi * 6, rr.Height + gi * 4), 16 + gi * 3))
                     using (SolidBrush gb = new SolidBrush(Fx.A(Fx.SecondAccent, 0.05f + 0.03f * hm)))
                         g.FillPath(gb, gp);
 
-            Fx.Fill(g, rr2, 14, bgc);
+            Fx.Fill(g, rr, 14, bgc);
             if (hm > 0.01f)
-                using (GraphicsPath hp = Fx.Round(new RectangleF(rr2.X, rr2.Y, rr2.Width - side2, rr2.Height), 14))
+                using (GraphicsPath hp = Fx.Round(new RectangleF(rr.X, rr.Y, rr.Width - sideW, rr.Height), 14))
                 using (SolidBrush hb = new SolidBrush(Fx.A(monOn ? Fx.Ink : Color.White, 0.08f * hm)))
                     g.FillPath(hb, hp);
             if (hs > 0.01f)
                 using (SolidBrush hb = new SolidBrush(Fx.A(monOn ? Fx.Ink : Color.White, 0.08f * hs)))
-                    g.FillRectangle(hb, sideRect.X, rr2.Y, sideRect.Width - 8, rr2.Height);
-            DrawRipple(g, "bst:go", rr2, 14, fgc);
+                    g.FillRectangle(hb, sideRect.X, rr.Y, sideRect.Width - 8, rr.Height);
+            DrawRipple(g, "bst:go", rr, 14, fgc);
 
             using (Pen dv = new Pen(Fx.A(fgc, 0.22f), 1))
-                g.DrawLine(dv, sideRect.X, rr2.Y + 12, sideRect.X, rr2.Bottom - 12);
+                g.DrawLine(dv, sideRect.X, rr.Y + 12, sideRect.X, rr.Bottom - 12);
 
             string label = monOn ? "Остановить" : (busy ? "Подготовка…" : "Запустить");
             Font f = Fx.Semi(16);
@@ -462,21 +462,21 @@ namespace EvraBex
             float sx = mainRect.X + (mainRect.Width - cw) / 2;
             if (busy && !monOn)
             {
-                Spinner(g, sx, rr2.Y + rr2.Height / 2 - 9, 18, fgc);
+                Spinner(g, sx, rr.Y + rr.Height / 2 - 9, 18, fgc);
                 animating = true;
             }
             else
-                Icons.Draw(g, monOn ? "stop" : "play", new RectangleF(sx, rr2.Y + rr2.Height / 2 - 9, 18, 18), fgc, 2);
-            Fx.Line(g, label, f, fgc, new RectangleF(sx + 28, rr2.Y, mainRect.Right - sx - 28, rr2.Height), StringAlignment.Near);
+                Icons.Draw(g, monOn ? "stop" : "play", new RectangleF(sx, rr.Y + rr.Height / 2 - 9, 18, 18), fgc, 2);
+            Fx.Line(g, label, f, fgc, new RectangleF(sx + 28, rr.Y, mainRect.Right - sx - 28, rr.Height), StringAlignment.Near);
             Reg("bst:go", mainRect, delegate
             {
                 if (monOn) StopMonitor();
                 else if (!busy) StartMonitor();
             });
 
-            string code = rr != null ? NodeCode(rr) : "—";
-            Fx.Line(g, code, Fx.Bold(14), fgc, new RectangleF(sideRect.X + 16, rr2.Y, sideRect.Width - 40, rr2.Height), StringAlignment.Near);
-            Icons.Draw(g, "chevdown", new RectangleF(sideRect.Right - 28, rr2.Y + rr2.Height / 2 - 6, 12, 12), fgc, 1.8f);
+            string code = route != null ? NodeCode(route) : "—";
+            Fx.Line(g, code, Fx.Bold(14), fgc, new RectangleF(sideRect.X + 16, rr.Y, sideRect.Width - 40, rr.Height), StringAlignment.Near);
+            Icons.Draw(g, "chevdown", new RectangleF(sideRect.Right - 28, rr.Y + rr.Height / 2 - 6, 12, 12), fgc, 1.8f);
             if (regions != null && regionsFor == game.Id && regions.Count > 1 && !monOn)
                 Reg("bst:side", sideRect, delegate { regMenu = !regMenu; });
         }

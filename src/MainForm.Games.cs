@@ -93,9 +93,9 @@ namespace EvraBex
         void DrawFpsApps(Graphics g, RectangleF a)
         {
             float y = PageTitle(g, a, "Фоновые приложения", false);
-            float back = Fx.Width(g, "Назад", Fx.Semi(13f)) + 52;
-            Button(g, "apps:back", new RectangleF(a.Right - back, a.Y + 2, back, 34f), "Назад", "back", 1, true, delegate { fpsApps = false; scrollY = 0; });
-            Button(g, "apps:refresh", new RectangleF(a.Right - back - 150, a.Y + 2, 140, 34f), procBusy ? "Замер…" : "Обновить", null, 1, !procBusy, StartProcSample);
+            float backW = Fx.Width(g, "Назад", Fx.Semi(13f)) + 52;
+            Button(g, "apps:back", new RectangleF(a.Right - backW, a.Y + 2, backW, 34f), "Назад", "back", 1, true, delegate { fpsApps = false; scrollY = 0; });
+            Button(g, "apps:refresh", new RectangleF(a.Right - backW - 150, a.Y + 2, 140, 34f), procBusy ? "Замер…" : "Обновить", null, 1, !procBusy, StartProcSample);
             var closable = Closable();
             var heavy = Heavy();
             var card = new RectangleF(a.X, y, a.Width, 64 + 44 * Math.Max(1, heavy.Count));

@@ -25,7 +25,7 @@ namespace EvraBex
             int n = cards.Count;
             // Gaps are removed before splitting the width. Example: 1000 px, gap 16 and 4 cards
             // give (1000 - 48) / 4 = 238 px per card.
-            float gap = Gap, w = (content.Width - gap * (n - 1)) / n, footH = 54;
+            float w = (content.Width - Gap * (n - 1)) / n, footH = 54;
             // The card height stays between 240 and the cap (300 compact, 380 otherwise) whatever
             // space is left below the title.
             float cardH = Math.Min(Compact ? 300f : 380f, Math.Max(240f, H - y - HeaderH - 40));
@@ -36,7 +36,7 @@ namespace EvraBex
                 float hot = Anim("h:" + id, Hot(id) ? 1f : 0f, 12f);
                 // The hovered card rises by up to 6 px; the hit region registered below stays
                 // unlifted, so the lift does not move the target from under the pointer.
-                var card = new RectangleF(content.X + k * (w + gap), y - 6 * hot, w, cardH);
+                var card = new RectangleF(content.X + k * (w + Gap), y - 6 * hot, w, cardH);
                 using (var shadow = Fx.Round(new RectangleF(card.X + 2, card.Y + 8, card.Width - 4, card.Height), 18))
                 using (var sb = new SolidBrush(Color.FromArgb((int)(60 + 50 * hot), 0, 0, 0)))
                     g.FillPath(sb, shadow);
@@ -133,37 +133,37 @@ namespace EvraBex
                         g.DrawLine(p, sys.X + 24, ry + rowH, sys.Right - 24, ry + rowH);
             }
 
-            var pc = new RectangleF(sys.Right + Gap, y, content.Width - sysW - Gap, cardH);
-            Fx.Card(g, pc, 0f);
+            var pingCard = new RectangleF(sys.Right + Gap, y, content.Width - sysW - Gap, cardH);
+            Fx.Card(g, pingCard, 0f);
             var region = HomeRegion();
-            float px = pc.X + 24, pw = pc.Width - 48;
+            float px = pingCard.X + 24, pw = pingCard.Width - 48;
             // The live run is shown only while a check is running and has produced a run object.
             bool live = netBusy && liveRun != null;
             if (GamePing.Supported(game))
             {
-                Fx.Line(g, region != null ? "Пинг до " + GamePing.ShortName(game, region) : "Пинг до региона " + game.Name, Fx.Semi(13.5f), Fx.Text2, new RectangleF(px, pc.Y + 20, pw, 22), StringAlignment.Near);
-                if (region != null && region.Ok) BigPing(g, px, pc.Y + 46, region.Median);
+                Fx.Line(g, region != null ? "Пинг до " + GamePing.ShortName(game, region) : "Пинг до региона " + game.Name, Fx.Semi(13.5f), Fx.Text2, new RectangleF(px, pingCard.Y + 20, pw, 22), StringAlignment.Near);
+                if (region != null && region.Ok) BigPing(g, px, pingCard.Y + 46, region.Median);
                 else if (regionBusy)
                 {
-                    Spinner(g, px, pc.Y + 66, 26f, Fx.SecondAccent);
-                    Fx.Line(g, "Пингуем регионы…", Fx.Reg(13.5f), Fx.Muted2, new RectangleF(px + 40, pc.Y + 66, pw - 40, 26), StringAlignment.Near);
+                    Spinner(g, px, pingCard.Y + 66, 26f, Fx.SecondAccent);
+                    Fx.Line(g, "Пингуем регионы…", Fx.Reg(13.5f), Fx.Muted2, new RectangleF(px + 40, pingCard.Y + 66, pw - 40, 26), StringAlignment.Near);
                 }
                 else
-                    Fx.Line(g, regions != null && regionsFor == game.Id ? "Нет ответа" : "Замера ещё нет", Fx.Semi(22f), Fx.Muted2, new RectangleF(px, pc.Y + 62, pw, 34), StringAlignment.Near);
-                DrawPingLine(g, new RectangleF(px, pc.Bottom - 62, pw, 34));
-                Fx.Line(g, (game.Id == "fortnite" ? "Узел Epic" : "Точка Valve SDR") + " · обновляется каждые 30 с", Fx.Reg(11.5f), Fx.Muted, new RectangleF(px, pc.Bottom - 26, pw, 18), StringAlignment.Near);
-                Reg("home:ping", pc, () => Go("booster"));
+                    Fx.Line(g, regions != null && regionsFor == game.Id ? "Нет ответа" : "Замера ещё нет", Fx.Semi(22f), Fx.Muted2, new RectangleF(px, pingCard.Y + 62, pw, 34), StringAlignment.Near);
+                DrawPingLine(g, new RectangleF(px, pingCard.Bottom - 62, pw, 34));
+                Fx.Line(g, (game.Id == "fortnite" ? "Узел Epic" : "Точка Valve SDR") + " · обновляется каждые 30 с", Fx.Reg(11.5f), Fx.Muted, new RectangleF(px, pingCard.Bottom - 26, pw, 18), StringAlignment.Near);
+                Reg("home:ping", pingCard, () => Go("booster"));
             }
             else
             {
                 var run = live ? liveRun.Copy() : lastRun;
                 var ext = run == null ? null : run.External;
-                Fx.Line(g, "Пинг до тестового хоста " + Target().Address, Fx.Semi(13.5f), Fx.Text2, new RectangleF(px, pc.Y + 20, pw, 22), StringAlignment.Near);
-                if (ext != null && ext.Answered.Count > 0) BigPing(g, px, pc.Y + 46, ext.Median);
+                Fx.Line(g, "Пинг до тестового хоста " + Target().Address, Fx.Semi(13.5f), Fx.Text2, new RectangleF(px, pingCard.Y + 20, pw, 22), StringAlignment.Near);
+                if (ext != null && ext.Answered.Count > 0) BigPing(g, px, pingCard.Y + 46, ext.Median);
                 else
-                    Fx.Line(g, run != null && run.Offline ? "Нет сети" : "Замера ещё нет", Fx.Semi(22f), run != null && run.Offline ? Fx.Accent : Fx.Muted2, new RectangleF(px, pc.Y + 62, pw, 34), StringAlignment.Near);
-                if (ext != null) DrawSpark(g, new RectangleF(px, pc.Bottom - 62, pw, 34), ext);
-                Fx.Line(g, game == null ? "Выберите игру — для Fortnite, CS2 и Dota 2 покажем пинг до региона" : "Для своего EXE регионов игры нет — это не игровой пинг", Fx.Reg(11.5f), Fx.Muted, new RectangleF(px, pc.Bottom - 26, pw, 18), StringAlignment.Near);
+                    Fx.Line(g, run != null && run.Offline ? "Нет сети" : "Замера ещё нет", Fx.Semi(22f), run != null && run.Offline ? Fx.Accent : Fx.Muted2, new RectangleF(px, pingCard.Y + 62, pw, 34), StringAlignment.Near);
+                if (ext != null) DrawSpark(g, new RectangleF(px, pingCard.Bottom - 62, pw, 34), ext);
+                Fx.Line(g, game == null ? "Выберите игру — для Fortnite, CS2 и Dota 2 покажем пинг до региона" : "Для своего EXE регионов игры нет — это не игровой пинг", Fx.Reg(11.5f), Fx.Muted, new RectangleF(px, pingCard.Bottom - 26, pw, 18), StringAlignment.Near);
             }
 
             float cy = y + cardH + Gap;

@@ -57,16 +57,16 @@ namespace EvraBex
             // gives a 182 px ellipse.
             float th = 14f; var rr = new RectangleF(ringR.X + th / 2f, ringR.Y + th / 2f, ringR.Width - th, ringR.Height - th);
             using (var track = new Pen(Fx.A(Fx.Ink, 0.08f), th)) g.DrawEllipse(track, rr);
-            Color done100 = done >= total && total > 0 ? Fx.SecondAccent : Fx.Accent;
+            Color ringColor = done >= total && total > 0 ? Fx.SecondAccent : Fx.Accent;
             // Below 0.3 % the arc is skipped, so an empty ring shows no round-cap dot at the top.
             if (p > 0.003f)
-                using (var arc = new Pen(done100, th) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                using (var arc = new Pen(ringColor, th) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                     g.DrawArc(arc, rr, -90f, 360f * Math.Min(1f, p));
             Fx.Center(g, ((int)Math.Round(p * 100f)) + "%", Fx.Bold(compact ? 34 : 40), Fx.Text,
                 new RectangleF(ringR.X, ringR.Y + ring / 2f - 34f, ring, 48f));
             Fx.Center(g, "оптимизировано", Fx.Reg(13f), Fx.Muted2,
                 new RectangleF(ringR.X, ringR.Y + ring / 2f + 14f, ring, 20f));
-            float sy = status.Bottom + Gap, tw = (a.Width - 32f) / 3f;
+            float sy = status.Bottom + Gap, tw = (a.Width - 2 * Gap) / 3f;
             float tileH = compact ? 132f : 150f;
             var hTest = HomeRegion();
             // Ping value priority is the successful test median, then "…" while a supported game's
@@ -75,13 +75,13 @@ namespace EvraBex
             string pName = hTest != null ? (GamePing.ShortName(game, hTest) + (monOn ? " · проверка идёт" : " · обновляется каждые 30 с")) : (GamePing.Supported(game) ? "Пингуем регионы игры…" : "Пинг есть для Fortnite, CS2 и Dota 2");
             string fv = FrameCapture.ShortStatus(gamePid != 0);
             Color pc = hTest != null && hTest.Ok ? PingColor(hTest.Median) : Fx.Text;
-            string cv = ShortCpu(SysInfo.Cpu); string cg = ShortGpu(SysInfo.Gpu);
+            string cpuText = ShortCpu(SysInfo.Cpu); string gpuText = ShortGpu(SysInfo.Gpu);
             // Demo mode overrides all three cards with fixed values.
-            if (bDemo) { pv = Ms(DemoDirectMs); pc = PingColor(DemoDirectMs); pName = DemoPlace(game.Name) + (monOn ? " · проверка идёт" : " · обновляется каждые 30 с"); cv = "Ryzen 5 5600"; cg = "RTX 3060 Ti"; }
+            if (bDemo) { pv = Ms(DemoDirectMs); pc = PingColor(DemoDirectMs); pName = DemoPlace(game.Name) + (monOn ? " · проверка идёт" : " · обновляется каждые 30 с"); cpuText = "Ryzen 5 5600"; gpuText = "RTX 3060 Ti"; }
             StatusCard(g, new RectangleF(a.X, sy, tw, tileH), "home:c1", "net",
                 "Пинг", pv, pc, pName, () => Go("booster"));
             StatusCard(g, new RectangleF(a.X + tw + Gap, sy, tw, tileH), "home:c2", "pc",
-                "Компьютер", cv, Fx.Text, cg + " · " + SysInfo.Ram, null);
+                "Компьютер", cpuText, Fx.Text, gpuText + " · " + SysInfo.Ram, null);
             StatusCard(g, new RectangleF(a.X + 2 * (tw + Gap), sy, tw, tileH), "home:c3", "fps",
                 "Кадры", fv == null ? "Готово к замеру" : "Нет замера",
                 Fx.Text, fv ?? "PresentMon найден — замер в FPS Boost", () => Go("fps"));
@@ -161,7 +161,7 @@ namespace EvraBex
             else Button(g, "opt:all", applyR, rec > 0 ? ("Применить всё · " + rec) : "Всё применено",
                              rec > 0 ? "bolt" : "check", 0, rec > 0, () => ApplyAll(null));
 
-            float gy = a.Y + 90f, gw = (a.Width - 32f) / 3f, gh = Compact ? 210f : 236f;
+            float gy = a.Y + 90f, gw = (a.Width - 2 * Gap) / 3f, gh = Compact ? 210f : 236f;
             for (int i = 0; i < Catalog.Sections.Length; i++)
             {
                 string sec = Catalog.Sections[i];
@@ -220,33 +220,33 @@ namespace EvraBex
             Fx.Line(g, "Оптимизация", cf, Fx.Text2, new RectangleF(back.X + 34f, back.Y, crumbW - 36f, back.Height));
             Reg("catback", back, () => Go("optimize"));
 
-            float th2 = back.Bottom + 18f;
-            var tile = new RectangleF(a.X, th2, 52f, 52f);
+            float titleY = back.Bottom + 18f;
+            var tile = new RectangleF(a.X, titleY, 52f, 52f);
             Fx.Tile(g, tile, 15f, Fx.Accent);
             Icons.Draw(g, SectionIcons[idx], new RectangleF(tile.X + 14f, tile.Y + 14f, 24f, 24f), Fx.Mix(Fx.Accent, Color.White, Fx.Light ? 0f : 0.15f), 2f);
-            Fx.Line(g, Catalog.SectionNames[idx], Fx.Bold(Compact ? 24 : 28), Fx.Text, new RectangleF(tile.Right + 16f, th2 - 4f, a.Width - 400f, 36f));
+            Fx.Line(g, Catalog.SectionNames[idx], Fx.Bold(Compact ? 24 : 28), Fx.Text, new RectangleF(tile.Right + 16f, titleY - 4f, a.Width - 400f, 36f));
 
-            var tw_ = Catalog.All.Where(t => t.Section == sec).ToList();
-            var qac = Catalog.Actions.Where(q => q.Section == sec).ToList();
+            var tweaks = Catalog.All.Where(t => t.Section == sec).ToList();
+            var actions = Catalog.Actions.Where(q => q.Section == sec).ToList();
             int tot, don; don = SectionDone(sec, out tot);
             // The banner appears only when not elevated and some admin-only tweak is still on
             // offer.
-            bool needAdmin = !TweakAdmin && tw_.Any(t => t.NeedsAdmin && TweakOffer(t));
+            bool needAdmin = !TweakAdmin && tweaks.Any(t => t.NeedsAdmin && TweakOffer(t));
             string subText = tweakNow.Count == 0 ? "Проверяем текущие значения…"
                 : (don + " из " + tot + " применено · всё возвращается одной кнопкой");
-            Fx.Line(g, subText, Fx.Reg(13.5f), Fx.Muted2, new RectangleF(tile.Right + 16f, th2 + 32f, a.Width - 420f, 20f));
+            Fx.Line(g, subText, Fx.Reg(13.5f), Fx.Muted2, new RectangleF(tile.Right + 16f, titleY + 32f, a.Width - 420f, 20f));
             int rec = Recommended(sec).Count;
-            string botText = rec > 0 ? ("Применить всё · " + rec) : "Всё применено";
-            float botW = Fx.Width(g, botText, Fx.Semi(15.5f)) + 70f;
-            var botR = new RectangleF(a.Right - botW, th2 + 2f, botW, 48f);
+            string allText = rec > 0 ? ("Применить всё · " + rec) : "Всё применено";
+            float allW = Fx.Width(g, allText, Fx.Semi(15.5f)) + 70f;
+            var allR = new RectangleF(a.Right - allW, titleY + 2f, allW, 48f);
             if (applyBusy)
             {
-                Button(g, "cat:all", botR, "Применяем…", null, 0, false, null);
-                Spinner(g, botR.Right - 34f, botR.Y + 15f, 18f, Fx.Muted);
+                Button(g, "cat:all", allR, "Применяем…", null, 0, false, null);
+                Spinner(g, allR.Right - 34f, allR.Y + 15f, 18f, Fx.Muted);
             }
-            else Button(g, "cat:all", botR, botText, rec > 0 ? "bolt" : "check", 0, rec > 0,
+            else Button(g, "cat:all", allR, allText, rec > 0 ? "bolt" : "check", 0, rec > 0,
                              () => ApplyAll(sec));
-            float y = th2 + 72f;
+            float y = titleY + 72f;
             if (needAdmin)
             {
                 var nr = new RectangleF(a.X, y, a.Width, 44f);
@@ -263,7 +263,7 @@ namespace EvraBex
                 y += 58f;
             }
             float rowH = Compact ? 56f : 60f;
-            int rows = tw_.Count + qac.Count;
+            int rows = tweaks.Count + actions.Count;
             // The extra 12 px is 6 px of padding above and below the rows, matching the +6 start
             // of ly.
             var list = new RectangleF(a.X, y, a.Width, rows * rowH + 12f);
@@ -278,8 +278,8 @@ namespace EvraBex
                 var rowR = new RectangleF(list.X, ly, list.Width, rowH);
                 // Tweaks come first and one-off actions follow. Only the final row skips the
                 // divider.
-                if (ri < tw_.Count) ListRow(g, tw_[ri], rowR, ri == rows - 1);
-                else ActionListRow(g, qac[ri - tw_.Count], rowR, ri == rows - 1);
+                if (ri < tweaks.Count) ListRow(g, tweaks[ri], rowR, ri == rows - 1);
+                else ActionListRow(g, actions[ri - tweaks.Count], rowR, ri == rows - 1);
                 g.Restore(gs);
                 ly += rowH;
             }
@@ -301,16 +301,16 @@ namespace EvraBex
         {
             string v; tweakNow.TryGetValue(t.Id, out v);
             string unav = TweakUnavailable(t);
-            bool journal = Journal.IsApplied(t.Id);
+            bool applied = Journal.IsApplied(t.Id);
             bool offer = TweakOffer(t);
             // Set in Windows without a journal entry, and only when the tweak is available and a
             // current value has been read.
-            bool done = !journal && v != null && unav == null && IsDone(t, v);
+            bool done = !applied && v != null && unav == null && IsDone(t, v);
             // Partial state is never shown for journaled tweaks or in demo mode.
-            bool partial = !journal && offer && v != null && !bDemo && t.Partial(v);
+            bool partial = !applied && offer && v != null && !bDemo && t.Partial(v);
             // The toggle reads as on whether the change came from the journal or was already in
             // Windows.
-            bool on = journal || done;
+            bool on = applied || done;
             string rowKey = "lrow:" + t.Id;
             // The info area stops 160 px short of the right edge so it does not overlap the switch
             // or button hit area.
@@ -320,22 +320,22 @@ namespace EvraBex
 
             float tx = r.X + 24f;
             Font tf = Fx.Bold(15f);
-            float tw_ = Math.Min(r.Width - 360f, Fx.Width(g, t.Title, tf));
-            Fx.Line(g, t.Title, tf, Fx.Text, new RectangleF(tx, r.Y + 9f, tw_ + 6f, 22f));
-            float cx_ = tx + tw_ + 12f;
+            float titleW = Math.Min(r.Width - 360f, Fx.Width(g, t.Title, tf));
+            Fx.Line(g, t.Title, tf, Fx.Text, new RectangleF(tx, r.Y + 9f, titleW + 6f, 22f));
+            float tagX = tx + titleW + 12f;
             // The security tag overrides any custom tag and the experimental label.
             string ctag = !t.Security ? (t.Tag ?? (t.Experimental ? "эксперимент" : null)) : "снижает защиту";
             if (ctag != null)
             {
                 float cw = Fx.Width(g, ctag, Fx.Semi(11f)) + 16f;
-                var cr = new RectangleF(cx_, r.Y + 11f, cw, 19f);
+                var cr = new RectangleF(tagX, r.Y + 11f, cw, 19f);
                 Fx.Fill(g, cr, 9.5f, Fx.A(Fx.Amber, 0.15f));
                 Fx.Center(g, ctag, Fx.Semi(11f), Fx.Amber, cr);
             }
             // The unavailability reason replaces the description, except on journaled rows, which
             // stay restorable.
-            string ds = unav != null && !journal ? unav : t.Desc;
-            Fx.Line(g, ds, Fx.Reg(12.5f), (unav != null && !journal) ? Fx.Muted : Fx.Muted2,
+            string ds = unav != null && !applied ? unav : t.Desc;
+            Fx.Line(g, ds, Fx.Reg(12.5f), (unav != null && !applied) ? Fx.Muted : Fx.Muted2,
                 new RectangleF(tx, r.Y + 32f, r.Width - 230f, 19f));
 
             float sy = r.Y + r.Height / 2f;
@@ -344,7 +344,7 @@ namespace EvraBex
             if (TweakBusy(t.Id))
             {
                 Spinner(g, r.Right - 24f - 34f, sy - 9f, 18f, Fx.SecondAccent);
-                Fx.Line(g, journal ? "Возвращаем…" : "Применяем…", Fx.Reg(12.5f), Fx.Muted2,
+                Fx.Line(g, applied ? "Возвращаем…" : "Применяем…", Fx.Reg(12.5f), Fx.Muted2,
                     new RectangleF(r.Right - 260f, r.Y, 170f, r.Height), StringAlignment.Far);
                 animating = true;
             }
@@ -353,22 +353,22 @@ namespace EvraBex
                 var pr = new RectangleF(r.Right - 24f - 120f, sy - 17f, 120f, 34f);
                 Pill(g, "lsw:" + t.Id, pr, "Применить", 1, true, () => ApplyOne(t));
             }
-            else if (journal || offer || done)
+            else if (applied || offer || done)
             {
                 // Переключатель: внутри Windows уже наше значение, но записи об этом нет —
                 // ставим метку, значения не меняем (иначе инструмент молча бы затёр чужое).
                 var sw = new RectangleF(r.Right - 24f - 48f, sy - 13f, 48f, 26f);
-                float t_ = Anim("tg:" + t.Id, on ? 1f : 0f, 14f);
-                float th_ = Anim("th:" + t.Id, Hot("lsw:" + t.Id) ? 1f : 0f, 18f);
-                Fx.Toggle(g, sw, t_, th_);
+                float onAnim = Anim("tg:" + t.Id, on ? 1f : 0f, 14f);
+                float hoverAnim = Anim("th:" + t.Id, Hot("lsw:" + t.Id) ? 1f : 0f, 18f);
+                Fx.Toggle(g, sw, onAnim, hoverAnim);
                 // A journaled row restores, an offered row applies, and anything else only shows a
                 // toast.
-                if (journal) Reg("lsw:" + t.Id, new RectangleF(sw.X - 10f, r.Y, sw.Width + 20f, r.Height), () => RestoreOne(t));
+                if (applied) Reg("lsw:" + t.Id, new RectangleF(sw.X - 10f, r.Y, sw.Width + 20f, r.Height), () => RestoreOne(t));
                 else if (offer) Reg("lsw:" + t.Id, new RectangleF(sw.X - 10f, r.Y, sw.Width + 20f, r.Height), () => ApplyOne(t));
                 else
                     Reg("lsw:" + t.Id, new RectangleF(sw.X - 10f, r.Y, sw.Width + 20f, r.Height), () =>
                         Toast("«" + t.Title + "» уже настроено в Windows — EvraBex ничего не менял", true));
-                if (journal && t.Note != null)
+                if (applied && t.Note != null)
                     Fx.Line(g, t.Note, Fx.Reg(12f), Fx.Muted, new RectangleF(r.Right - 260f, r.Y, 170f, r.Height), StringAlignment.Far);
             }
             else if (unav == null)

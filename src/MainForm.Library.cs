@@ -10,8 +10,6 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Web = System.Web;
-using Json = System.Web.Script.Serialization;
 namespace EvraBex
 {
     internal partial class MainForm : Form
@@ -22,23 +20,23 @@ namespace EvraBex
             bool sel = InRoute(app);
             // Hover also counts while the pointer is on this tile's delete button, so the tile
             // stays lifted while that button is used.
-            float hv = Anim("h:" + key, Hot(key) || Hot("rl:del:" + app.Id) ? 1f : 0f, 16f), a = Gap;
-            float ia = Anim("sel:" + key, sel ? 1f : 0f, 10f);
+            float hv = Anim("h:" + key, Hot(key) || Hot("rl:del:" + app.Id) ? 1f : 0f, 16f);
+            float selT = Anim("sel:" + key, sel ? 1f : 0f, 10f);
             // The tile is drawn lifted by up to 3 px on hover, but its hit region (registered
             // below) stays on r0. This keeps the hover area from moving away from the pointer as
             // the tile rises.
             RectangleF r = new RectangleF(r0.X, r0.Y - 3f * hv, r0.Width, r0.Height);
-            if (ia > 0.01f)
+            if (selT > 0.01f)
                 for (int i = 3; i >= 1; i--)
                     Fx.Fill(g, new RectangleF(r.X - i * 2, r.Y - i * 2 + 3, r.Width + i * 4, r.Height + i * 4),
-                        14 + i * 2, Fx.A(Fx.Accent, 0.035f * ia));
-            Fx.Fill(g, r, 14, Fx.Mix(Fx.A(Fx.Ink, 0.035f + 0.035f * hv), Fx.A(Fx.Accent, 0.13f), ia));
-            Fx.Stroke(g, r, 14, Fx.Mix(Fx.A(Fx.Ink, 0.07f + 0.07f * hv), Fx.A(Fx.Accent, 0.75f), ia), 1f + 0.6f * ia);
+                        14 + i * 2, Fx.A(Fx.Accent, 0.035f * selT));
+            Fx.Fill(g, r, 14, Fx.Mix(Fx.A(Fx.Ink, 0.035f + 0.035f * hv), Fx.A(Fx.Accent, 0.13f), selT));
+            Fx.Stroke(g, r, 14, Fx.Mix(Fx.A(Fx.Ink, 0.07f + 0.07f * hv), Fx.A(Fx.Accent, 0.75f), selT), 1f + 0.6f * selT);
 
-            RectangleF icon = new RectangleF(r.X + a, r.Y + a, 44, 44);
-            if (hv + ia > 0.02f)
+            RectangleF icon = new RectangleF(r.X + Gap, r.Y + Gap, 44, 44);
+            if (hv + selT > 0.02f)
                 Fx.Fill(g, new RectangleF(icon.X - 5, icon.Y - 3, icon.Width + 10, icon.Height + 10),
-                    a, Fx.A(Fx.Accent, 0.08f * Math.Max(hv, ia)));
+                    Gap, Fx.A(Fx.Accent, 0.08f * Math.Max(hv, selT)));
             Fx.Fill(g, icon, 12, Fx.Inset);
             DrawAppIcon(g, app, icon, 12);
 
@@ -54,9 +52,9 @@ namespace EvraBex
                 if (animOn) animating = true;
             }
 
-            if (ia > 0.01f)
+            if (selT > 0.01f)
             {
-                float cs = 20f * ia;
+                float cs = 20f * selT;
                 // The check badge grows from its centre, fixed at (Right−22, Y+22). At full size,
                 // cs = 20 gives a box at (Right−32, Y+12).
                 RectangleF chk = new RectangleF(r.Right - 12f - cs / 2f - 10, r.Y + 12f + 10f - cs / 2f, cs, cs);
@@ -64,14 +62,14 @@ namespace EvraBex
                 Fx.Fill(g, chk, cs / 2f, Fx.Accent);
                 // The check glyph appears only past half size so it is never squeezed into a tiny
                 // circle.
-                if (ia > 0.5f)
+                if (selT > 0.5f)
                     Icons.Draw(g, "check", new RectangleF(chk.X + cs * 0.22f, chk.Y + cs * 0.22f, cs * 0.56f, cs * 0.56f), Fx.OnAccent, 2.2f);
             }
 
-            Fx.Line(g, app.Name, Fx.Bold(14f), Fx.Text, new RectangleF(r.X + a, r.Bottom - 48f, r.Width - 26f, 20f), StringAlignment.Near);
+            Fx.Line(g, app.Name, Fx.Bold(14f), Fx.Text, new RectangleF(r.X + Gap, r.Bottom - 48f, r.Width - 26f, 20f), StringAlignment.Near);
             // "Running" replaces the network count. With zero networks, only the kind is shown.
             Fx.Line(g, app.KindText + (run ? " · запущена" : (app.Nets.Count > 0 ? " · сетей " + app.Nets.Count : "")),
-                Fx.Reg(11.5f), run ? Fx.SecondAccent : Fx.Muted2, new RectangleF(r.X + a, r.Bottom - 28f, r.Width - 26f, 18f), StringAlignment.Near);
+                Fx.Reg(11.5f), run ? Fx.SecondAccent : Fx.Muted2, new RectangleF(r.X + Gap, r.Bottom - 28f, r.Width - 26f, 18f), StringAlignment.Near);
 
             Reg(key, r0, () => { SelectApp(app); });
 
@@ -79,9 +77,9 @@ namespace EvraBex
             if (hv > 0.05f && bState == "off" && !sel)
             {
                 RectangleF d = new RectangleF(r.Right - 30, r.Y + 8, 22, 22);
-                bool dy = Hot("rl:del:" + app.Id);
-                Fx.Fill(g, d, 11, Fx.A(dy ? Fx.FailText : Fx.Ink, (dy ? 0.25f : 0.1f) * hv));
-                Icons.Draw(g, "x", new RectangleF(d.X + 6, d.Y + 6, 10, 10), Fx.A(dy ? Fx.FailText : Fx.Text2, hv), 1.8f);
+                bool delHot = Hot("rl:del:" + app.Id);
+                Fx.Fill(g, d, 11, Fx.A(delHot ? Fx.FailText : Fx.Ink, (delHot ? 0.25f : 0.1f) * hv));
+                Icons.Draw(g, "x", new RectangleF(d.X + 6, d.Y + 6, 10, 10), Fx.A(delHot ? Fx.FailText : Fx.Text2, hv), 1.8f);
                 Reg("rl:del:" + app.Id, d, () => { RemoveApp(app); });
             }
         }
@@ -263,8 +261,7 @@ namespace EvraBex
             if (bRouteBusy) { Spinner(g, mr.X - 34, mr.Y + 9, 18f, Fx.Muted2); animating = true; }
             else if (bSel != null && bState == "off")
             {
-                float aw = Fx.Width(g, "Проверить", Fx.Semi(13f));
-                float lw = aw + 19f;
+                float lw = Fx.Width(g, "Проверить", Fx.Semi(13f)) + 19f;
                 Link(g, "rl:check", mr.X - lw - 18, mr.Y + 9, "Проверить", () => StartRouteCheck(null));
             }
 
@@ -301,13 +298,13 @@ namespace EvraBex
                     if (isSel) Fx.Fill(g, rr, 12, Fx.A(Fx.Ink, 0.05f));
                     else if (!auto && Hot(key) && bState == "off") Fx.Fill(g, rr, 12, Fx.A(Fx.Ink, 0.03f));
 
-                    RectangleF rad = new RectangleF(x, yy + (rh - 6f) / 2f - 10, 20, 20);
+                    RectangleF radioRect = new RectangleF(x, yy + (rh - 6f) / 2f - 10, 20, 20);
                     if (isSel)
                     {
-                        Fx.Fill(g, rad, 10, Fx.Accent);
-                        Icons.Draw(g, "check", new RectangleF(rad.X + 4, rad.Y + 4, 12, 12), Fx.OnAccent, 2.2f);
+                        Fx.Fill(g, radioRect, 10, Fx.Accent);
+                        Icons.Draw(g, "check", new RectangleF(radioRect.X + 4, radioRect.Y + 4, 12, 12), Fx.OnAccent, 2.2f);
                     }
-                    else using (var pe = new Pen(Fx.A(Fx.Ink, 0.25f), 1.4f)) g.DrawEllipse(pe, rad.X + 1, rad.Y + 1, 18, 18);
+                    else using (var pe = new Pen(Fx.A(Fx.Ink, 0.25f), 1.4f)) g.DrawEllipse(pe, radioRect.X + 1, radioRect.Y + 1, 18, 18);
 
                     string title = r.Node == null ? "Напрямую" : r.Node.Title;
                     Fx.Line(g, title, Fx.Bold(14.5f), Fx.Text, new RectangleF(hx[0], yy + 6f, hx[1] - hx[0] - 10, 20f), StringAlignment.Near);

@@ -60,8 +60,7 @@ namespace EvraBex
             float top = cc.Y + 104f;
             if (netHere)
             {
-                NetRun nc = liveRun == null ? null : liveRun.Copy();
-                List<Stage> st = Stages(nc, true);
+                List<Stage> st = Stages(liveRun == null ? null : liveRun.Copy(), true);
                 Progress(g, new RectangleF(x, top, w, 4), NetProgress(), Fx.Accent);
                 top += 20f;
                 float px = x, sw = (w - 40f) / 3f;
@@ -156,19 +155,19 @@ namespace EvraBex
             float sumH = Compact ? 156f : 176f;
             RectangleF sum = new RectangleF(a.X, top, a.Width, sumH);
             Fx.Card(g, sum, 0f);
-            float pad = sum.X + 28f, innerW = sum.Width - 56f;
+            float innerX = sum.X + 28f, innerW = sum.Width - 56f;
             float btnW = Compact ? 190 : 210;
             RectangleF btn = new RectangleF(sum.Right - 28 - btnW, sum.Y + 26f, btnW, 50f);
             Verdict vd = live
                 ? new Verdict { Text = CancelRequested ? "Останавливаем тест…" : "Идёт проверка", C = Fx.Text, Level = "run" }
                 : NetVerdict(run);
-            float textX = pad;
+            float textX = innerX;
             // The status dot is hidden while a test runs and for the "none" level. The text only
             // shifts right by 26 px when the dot is drawn.
             if (!live && vd.Level != "none")
             {
-                Dot(g, pad + 2f, sum.Y + 44f, vd.C, 12f);   // цвет важен, поэтому не только подпись
-                textX = pad + 26f;
+                Dot(g, innerX + 2f, sum.Y + 44f, vd.C, 12f);   // цвет важен, поэтому не только подпись
+                textX = innerX + 26f;
             }
             Fx.Line(g, vd.Text, Fx.Semi(Compact ? 23f : 26f), Fx.Text, new RectangleF(textX, sum.Y + 24f, btn.X - textX - Gap, 38f), StringAlignment.Near);
             string sub;
@@ -184,7 +183,7 @@ namespace EvraBex
                 sub = warn != null
                     ? warn.Text : run.Time.ToString("dd.MM HH:mm") + " · тестовый хост " + (run.External != null ? run.External.Address : "—");
             }
-            Fx.Line(g, sub, Fx.Reg(13f), Fx.Muted2, new RectangleF(pad, sum.Y + 62f, btn.X - pad - Gap, 20f), StringAlignment.Near);
+            Fx.Line(g, sub, Fx.Reg(13f), Fx.Muted2, new RectangleF(innerX, sum.Y + 62f, btn.X - innerX - Gap, 20f), StringAlignment.Near);
 
             // общая кнопка: запускает ту же проверку, что на главной, и не может быть второй
             if (netBusy && netOrigin == "home")
@@ -198,7 +197,7 @@ namespace EvraBex
             // три стадии
             List<Stage> st = Stages(run, live);
             // Three columns with two 24 px gaps: innerW = 900 gives sw = 284.
-            float sy = sum.Bottom - (Compact ? 54f : 62f), sw = (innerW - 48f) / 3f, sx = pad;
+            float sy = sum.Bottom - (Compact ? 54f : 62f), sw = (innerW - 48f) / 3f, sx = innerX;
             for (int i = 0; i < 3; i++)
             {
                 StageIcon(g, st[i].State, sx, sy + 2f, 28f);
@@ -214,13 +213,13 @@ namespace EvraBex
             float cardTop = sum.Bottom + Gap;
             RectangleF card = new RectangleF(a.X, cardTop, a.Width, a.Bottom - cardTop);
             Fx.Card(g, card, 0f);
-            BlockTitle(g, pad, card.Y + 22f, innerW - 160,
+            BlockTitle(g, innerX, card.Y + 22f, innerW - 160,
                 run == null ? "Маршрут" : (live ? "Текущий тест" : "Последний тест · " + run.Time.ToString("dd.MM HH:mm")), null);
             if (!live)
                 Link(g, "net:details", card.Right - 28 - (Fx.Width(g, "Детали теста", Fx.Semi(13f)) + 22f), card.Y + 26f, "Детали теста", delegate { netDetails = true; });
             Probe gw = run == null ? null : run.Gateway;
             Probe ext = run == null ? null : run.External;
-            float hopY = card.Y + (Compact ? 62f : 70f), nr = Compact ? 40 : 46;
+            float hopY = card.Y + (Compact ? 62f : 70f), nodeD = Compact ? 40 : 46;
             string[] path = { "pc", "router", "globe" };
             string[] pathLbl = { "Этот ПК", "Шлюз", "Тестовый хост" };
             // Fallbacks run from the run's adapter, to the current link name, to generic text. A
@@ -232,13 +231,13 @@ namespace EvraBex
             PointF[] ctr = new PointF[3];
             for (int i = 0; i < 3; i++)
             {
-                float cx2 = pad + colW * i + colW / 2f;
-                ctr[i] = new PointF(cx2, hopY + nr / 2f);
-                RectangleF nr0 = new RectangleF(cx2 - nr / 2f, hopY, nr, nr);
-                Fx.Fill(g, nr0, nr / 2f, Fx.Inset);
-                Icons.Draw(g, path[i], new RectangleF(nr0.X + nr * 0.24f, nr0.Y + nr * 0.24f, nr * 0.52f, nr * 0.52f), i == 0 ? Fx.Text : Fx.Text2, 1.7f);
-                Fx.Center(g, pathLbl[i], Fx.Semi(13.5f), Fx.Text, new RectangleF(cx2 - colW / 2f, nr0.Bottom + 6, colW, 20));
-                Fx.Center(g, pathSub[i], Fx.Reg(12f), Fx.Muted2, new RectangleF(cx2 - colW / 2f + 8f, nr0.Bottom + 25f, colW - Gap, 18));
+                float cx = innerX + colW * i + colW / 2f;
+                ctr[i] = new PointF(cx, hopY + nodeD / 2f);
+                RectangleF node = new RectangleF(cx - nodeD / 2f, hopY, nodeD, nodeD);
+                Fx.Fill(g, node, nodeD / 2f, Fx.Inset);
+                Icons.Draw(g, path[i], new RectangleF(node.X + nodeD * 0.24f, node.Y + nodeD * 0.24f, nodeD * 0.52f, nodeD * 0.52f), i == 0 ? Fx.Text : Fx.Text2, 1.7f);
+                Fx.Center(g, pathLbl[i], Fx.Semi(13.5f), Fx.Text, new RectangleF(cx - colW / 2f, node.Bottom + 6, colW, 20));
+                Fx.Center(g, pathSub[i], Fx.Reg(12f), Fx.Muted2, new RectangleF(cx - colW / 2f + 8f, node.Bottom + 25f, colW - Gap, 18));
             }
             for (int i = 0; i < 2; i++)
             {
@@ -248,7 +247,7 @@ namespace EvraBex
                 // faint ink colour.
                 Color lc = state == "ok" ? Fx.A(Fx.SecondAccent, 0.7f) : state == "warn" ? Fx.A(Fx.Amber, 0.8f) :
                     state == "fail" ? Fx.A(Fx.Accent, 0.8f) : state == "run" ? Fx.A(Fx.Ink, 0.35f) : Fx.A(Fx.Ink, 0.12f);
-                float l1 = ctr[i].X + nr / 2f + 10f, l2 = ctr[i + 1].X - nr / 2f - 10f;
+                float l1 = ctr[i].X + nodeD / 2f + 10f, l2 = ctr[i + 1].X - nodeD / 2f - 10f;
                 using (Pen lp = new Pen(lc, 2f))
                 {
                     // Stages that did not complete get a dashed link, so the state reads without
@@ -264,7 +263,7 @@ namespace EvraBex
             }
 
             // ряд метрик по столбцам (медиана / p95 / джиттер / без ответа)
-            float rowTop = ctr[0].Y + nr / 2f + (Compact ? 48f : 60f);
+            float rowTop = ctr[0].Y + nodeD / 2f + (Compact ? 48f : 60f);
             string[] cl = { "Медиана", "p95", "Джиттер", "Без ответа" };
             // With no external probe, or nothing sent, all four cells show dashes instead of zeros
             // that would look like a perfect result.
@@ -276,20 +275,20 @@ namespace EvraBex
                 // The loss column is amber for partial loss and A1 when every sent packet was
                 // lost.
                 Color vc = i == 3 && ext != null && ext.Lost > 0 ? (ext.Lost == ext.Sent ? Fx.Accent : Fx.Amber) : Fx.Text;
-                Fx.Line(g, cv[i], Fx.Semi(Compact ? 19f : 22f), vc, new RectangleF(pad + cw * i, rowTop, cw - 12, 30), StringAlignment.Near);
-                Fx.Line(g, cl[i] + (i == 0 && !Compact ? " · до тестового хоста" : ""), Fx.Reg(12.5f), Fx.Muted2, new RectangleF(pad + cw * i, rowTop + 30, cw - 12, 18), StringAlignment.Near);
+                Fx.Line(g, cv[i], Fx.Semi(Compact ? 19f : 22f), vc, new RectangleF(innerX + cw * i, rowTop, cw - 12, 30), StringAlignment.Near);
+                Fx.Line(g, cl[i] + (i == 0 && !Compact ? " · до тестового хоста" : ""), Fx.Reg(12.5f), Fx.Muted2, new RectangleF(innerX + cw * i, rowTop + 30, cw - 12, 18), StringAlignment.Near);
             }
 
             float graphTop = rowTop + (Compact ? 66f : 80f);
-            RectangleF gr2 = new RectangleF(pad + 48, graphTop + 6f, innerW - 48, card.Bottom - graphTop - 22f);
+            RectangleF graph = new RectangleF(innerX + 48, graphTop + 6f, innerW - 48, card.Bottom - graphTop - 22f);
             // The graph and legend are skipped when less than 30 px of height remains.
-            if (gr2.Height >= 30f)
+            if (graph.Height >= 30f)
             {
                 // The x returned by the first Legend call places the second entry.
                 if (ext != null && ext.Sent > 0) { float lx = card.Right - 28f; lx = Legend(g, lx, graphTop - 14f, "шлюз", Fx.Gateway, false); Legend(g, lx, graphTop - 14f, "тестовый хост", Fx.Accent, false); }
                 // The placeholder tells an offline run apart from the case where no test has run
                 // yet.
-                DrawLatency(g, gr2, run, null, (ext == null || ext.Sent == 0) ? (run != null && run.Offline ? "Нет подключения к сети" : "График появится после теста") : null);
+                DrawLatency(g, graph, run, null, (ext == null || ext.Sent == 0) ? (run != null && run.Offline ? "Нет подключения к сети" : "График появится после теста") : null);
             }
         }
     }

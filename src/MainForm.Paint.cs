@@ -214,20 +214,20 @@ namespace EvraBex
 
             float x = NavW + PadX;
 
-            float headerH = 80;
+            float contentTop = 80;
             viewport = new RectangleF(NavW, HeaderH, W - NavW, H - HeaderH);
             // contentH still holds the previous frame's height, so the scroll limit lags one frame
             // after a page changes size. With contentH 1000 and H 700, the visible height is 596
             // and maxScroll is 404.
-            float maxScroll = Math.Max(0, contentH - (H - headerH - 24));
+            float maxScroll = Math.Max(0, contentH - (H - contentTop - 24));
             scrollY = Math.Max(0, Math.Min(scrollY, maxScroll));
-            RectangleF a = new RectangleF(x, headerH, W - x - PadX, H - headerH - 24);
+            RectangleF a = new RectangleF(x, contentTop, W - x - PadX, H - contentTop - 24);
 
             BeginFrame();
             float pageA = Anim("page", 1f, 9);
             // Content starts 18 logical px lower on page entry and eases up to 0.
             float slide = (1 - Ease(pageA)) * 18;
-            GraphicsState sc = g.Save();
+            GraphicsState pageState = g.Save();
             g.SetClip(viewport);
             g.TranslateTransform(0, -scrollY + slide);
             // Mirror the translation and clip applied to g, for regions registered while the page
@@ -253,15 +253,15 @@ namespace EvraBex
             // Reset before chrome and overlays so their regions are not shifted by scroll or
             // clipped.
             regDy = 0; regClipOn = false;
-            g.Restore(sc);
+            g.Restore(pageState);
             if (pageA < 0.999f)                                // затенение при входе в страницу, не в конце
                 using (SolidBrush sb = new SolidBrush(Fx.A(Fx.Content, (1f - Ease(pageA)) * 0.95f)))
                     g.FillRectangle(sb, viewport);
             // Height is measured from the 80 px content top, matching the maxScroll formula above.
-            contentH = end - headerH;
+            contentH = end - contentTop;
 
             // полоса прокрутки
-            if (contentH > H - headerH - 24 + 1)
+            if (contentH > H - contentTop - 24 + 1)
             {
                 float trackH = H - HeaderH;
                 // Thumb length is proportional to the visible share, with a minimum of 40. For
@@ -525,10 +525,10 @@ namespace EvraBex
             List<JournalEntry> left = Journal.Load();
             string what = (Journal.PreviousSessionCrashed ? "Прошлая сессия завершилась аварийно. " : "") + "Не возвращено: " + string.Join(", ", left.Select(j => j.Title).ToArray());
 
-            float rb = 132, later = 76;                                // ОБЕ — от правого края, рядом: иначе справа пустота, а разметка всё тесная
-            Fx.Line(g, what, Fx.Reg(13), Fx.Text, new RectangleF(r.X + 48, r.Y, r.Width - 48 - rb - later - 24, r.Height), StringAlignment.Near);
-            Button(g, "banner:restore", new RectangleF(r.Right - rb - later - 14, r.Y + 8, rb, 36), "Вернуть всё", "restore", 0, true, () => RestoreAllAsync());
-            Button(g, "banner:later", new RectangleF(r.Right - later - 8, r.Y + 8, later, 36), "Позже", null, 2, true, () => crashBanner = false);
+            float restoreW = 132, laterW = 76;                                // ОБЕ — от правого края, рядом: иначе справа пустота, а разметка всё тесная
+            Fx.Line(g, what, Fx.Reg(13), Fx.Text, new RectangleF(r.X + 48, r.Y, r.Width - 48 - restoreW - laterW - 24, r.Height), StringAlignment.Near);
+            Button(g, "banner:restore", new RectangleF(r.Right - restoreW - laterW - 14, r.Y + 8, restoreW, 36), "Вернуть всё", "restore", 0, true, () => RestoreAllAsync());
+            Button(g, "banner:later", new RectangleF(r.Right - laterW - 8, r.Y + 8, laterW, 36), "Позже", null, 2, true, () => crashBanner = false);
 
             // Returns the remaining area below the banner with a 14 px gap.
             return new RectangleF(a.X, a.Y + r.Height + 14, a.Width, a.Height - r.Height - 14);

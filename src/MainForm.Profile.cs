@@ -315,10 +315,10 @@ namespace EvraBex
             regionDone = 0; regionTotal = 0;
             // Captures the game so that results are tagged with the game they were measured for,
             // even if the user switches during the measurement.
-            var g = game;
+            var measuredGame = game;
             new Thread(() =>
             {
-                var list = GamePing.Regions(g);
+                var list = GamePing.Regions(measuredGame);
                 regionTotal = list.Count;
                 GamePing.Measure(list, 4, () => false);
                 regionDone = list.Count;
@@ -327,13 +327,13 @@ namespace EvraBex
                     regions = list;
                     // HomeRegion, RouteRegion and RegionTick treat the list as stale whenever this
                     // differs from the current game id.
-                    regionsFor = g.Id;
+                    regionsFor = measuredGame.Id;
                     regionsAt = DateTime.Now;
                     regionBusy = false;
                     pingHist.Clear();
                     var hr = HomeRegion();
                     if (hr != null && hr.Ok) pingHist.Add(hr.Median);
-                    if (monPending && game == g) { monPending = false; StartMonitor(); }
+                    if (monPending && game == measuredGame) { monPending = false; StartMonitor(); }
                     Invalidate();
                 });
             }) { IsBackground = true }.Start();
@@ -447,10 +447,10 @@ namespace EvraBex
             {
                 SafeInvoke(() => { if (gen == monGen) { monError = "адрес не найден"; Invalidate(); } });
             }
-            var pg = ip?.ToString();
-            SafeInvoke(() => { if (gen == monGen) { monIp = pg; Invalidate(); } });
+            var ipText = ip?.ToString();
+            SafeInvoke(() => { if (gen == monGen) { monIp = ipText; Invalidate(); } });
             // 1 с между замерами: по одному пакету — сессия не грузит ни сеть, ни локальный ПК.
-            using (var png = new Ping())
+            using (var ping = new Ping())
             {
                 // StopMonitor and a new StartMonitor both bump monGen. This loop, and every
                 // callback it posts, checks its own gen against monGen, so a superseded thread
@@ -460,14 +460,14 @@ namespace EvraBex
                     var t = DateTime.Now;
                     // NaN stands for a lost or failed probe: a timeout, a non-success status or an
                     // exception.
-                    double lost = double.NaN;
+                    double rtt = double.NaN;
                     try
                     {
-                        var reply = png.Send(ip, 1000);
-                        if (reply.Status == IPStatus.Success) lost = reply.RoundtripTime;
+                        var reply = ping.Send(ip, 1000);
+                        if (reply.Status == IPStatus.Success) rtt = reply.RoundtripTime;
                     }
                     catch { }
-                    SafeInvoke(() => { if (gen == monGen) OnSample(lost); });
+                    SafeInvoke(() => { if (gen == monGen) OnSample(rtt); });
                     // Keeps one probe per second whatever the reply time. Example: a 40 ms reply
                     // sleeps 960 ms. A full 1000 ms timeout sleeps not at all.
                     int wait = 1000 - (int)(DateTime.Now - t).TotalMilliseconds;

@@ -74,10 +74,10 @@ namespace EvraBex
             float ly = bar.Bottom + Gap;
             using (var d1 = new SolidBrush(hot ? Fx.Amber : Fx.Accent))
             using (var p1 = Fx.Round(new RectangleF(x, ly + 4, 12, 12), 3)) g.FillPath(d1, p1);
-            string busy = "Использовано  " + Gb(used) + " · " + load + " %";
-            Fx.Line(g, busy, Fx.Semi(13), Fx.Text, new RectangleF(x + 20, ly, 320, 20), StringAlignment.Near);
+            string usedText = "Использовано  " + Gb(used) + " · " + load + " %";
+            Fx.Line(g, usedText, Fx.Semi(13), Fx.Text, new RectangleF(x + 20, ly, 320, 20), StringAlignment.Near);
             // The free-memory legend is placed after the measured width of the used-memory text.
-            float f2 = x + 20 + Fx.Width(g, busy, Fx.Semi(13)) + 28;
+            float f2 = x + 20 + Fx.Width(g, usedText, Fx.Semi(13)) + 28;
             using (var d2 = new SolidBrush(Fx.A(Fx.Ink, 0.16f)))
             using (var p2 = Fx.Round(new RectangleF(f2, ly + 4, 12, 12), 3)) g.FillPath(d2, p2);
             Fx.Line(g, "Свободно  " + Gb(free), Fx.Semi(13), Fx.Text2, new RectangleF(f2 + 20, ly, 220, 20), StringAlignment.Near);

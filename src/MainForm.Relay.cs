@@ -175,17 +175,17 @@ namespace EvraBex
                 ThreadPool.QueueUserWorkItem(delegate
                 {
                     // какие ещё приложения из списка сейчас запущены, кроме наших
-                    List<string> pame = null;
+                    List<string> foreignProcs = null;
                     // The process scan runs only while boosting with more than one active app.
                     if (on && act.Count > 1)
                     {
-                        var mines = new List<HashSet<string>>();
+                        var ownProcSets = new List<HashSet<string>>();
                         foreach (BoostApp a in apps.Where(act.Contains))
-                            mines.Add(new HashSet<string>(a.Procs, StringComparer.OrdinalIgnoreCase));
+                            ownProcSets.Add(new HashSet<string>(a.Procs, StringComparer.OrdinalIgnoreCase));
                         var others = new List<string>();
                         foreach (BoostApp a in apps.Where(x => !act.Contains(x)))
                             foreach (string p in a.Procs) others.Add(p.ToLowerInvariant());
-                        pame = new List<string>();
+                        foreignProcs = new List<string>();
                         foreach (Process pr in Process.GetProcesses())
                         {
                             try
@@ -193,11 +193,11 @@ namespace EvraBex
                                 // Names are lowercased and, like the list entries (Procs), have
                                 // no ".exe"; the sets for our own apps also ignore case.
                                 string name = pr.ProcessName.ToLowerInvariant();
-                                bool ours = mines.Any(s => s.Contains(name));
+                                bool ours = ownProcSets.Any(s => s.Contains(name));
                                 // Matching is loose: a substring in either direction, or an entry
                                 // that contains "_" plus the name.
                                 bool other = others.Any(q => name.Contains(q) || q.Contains("_" + name));
-                                if (other && !ours) pame.Add(name);
+                                if (other && !ours) foreignProcs.Add(name);
                             }
                             catch { }
                             // Dispose sits outside the try so it runs even when ProcessName throws
@@ -218,12 +218,12 @@ namespace EvraBex
                         bLearnBusy = false;
                         bRunning = running;
                         if (page == "booster") Invalidate();
-                        if (pame != null && pame.Count > 0)
+                        if (foreignProcs != null && foreignProcs.Count > 0)
                         {
                             bool shown = bState == "on";
                             string mine = bActive != null && bActive.Node != null ? BoostLib.ProcsIn(bActive.Node.ConnectionLines()).FirstOrDefault() : null;
                             // Distinct because several processes can share a name.
-                            bMsg = "Другое приложение через WARP: " + string.Join(", ", pame.Distinct().ToArray())
+                            bMsg = "Другое приложение через WARP: " + string.Join(", ", foreignProcs.Distinct().ToArray())
                                    + (shown ? ". Расчёт трафика этого ПК — по изменению счётчиков." : ((mine != null ? " Наш экземпляр: " + mine : "."))
                                    + " Пинг этого приложения идёт по его маршруту.");
                         }
@@ -413,11 +413,11 @@ namespace EvraBex
             ty2 += 26;
 
             // Null probes are skipped, so a run can show one row or none.
-            List<Probe> show = shown == null ? new List<Probe>() : new Probe[] { shown.Gateway, shown.External }.Where(p => p != null).ToList();
-            if (show.Count == 0)
+            List<Probe> probes = shown == null ? new List<Probe>() : new Probe[] { shown.Gateway, shown.External }.Where(p => p != null).ToList();
+            if (probes.Count == 0)
                 Fx.Line(g, "Тестов ещё не было.", Fx.Reg(13f), Fx.Muted2,
                         new RectangleF(x, ty2, tw, 22f), StringAlignment.Near);
-            foreach (Probe p in show)
+            foreach (Probe p in probes)
             {
                 var cells = new List<string>
                 {
@@ -426,23 +426,23 @@ namespace EvraBex
                 if (wide) cells.Add("ICMP echo");
                 // A probe with an error shows dashes and prints its error across columns 1 to the
                 // end.
-                bool lost = p.Error != null;
-                cells.Add(lost ? "—" : p.Sent.ToString());
-                cells.Add(lost ? "—" : Ms(p.Median));
-                cells.Add(lost ? "—" : Ms(p.P95));
-                cells.Add(lost ? "—" : Ms(p.Jitter));
-                cells.Add(lost ? "—" : Num(p.LossPct, 1) + " %");
+                bool failed = p.Error != null;
+                cells.Add(failed ? "—" : p.Sent.ToString());
+                cells.Add(failed ? "—" : Ms(p.Median));
+                cells.Add(failed ? "—" : Ms(p.P95));
+                cells.Add(failed ? "—" : Ms(p.Jitter));
+                cells.Add(failed ? "—" : Num(p.LossPct, 1) + " %");
                 for (int i = 0; i < cells.Count; i++)
                 {
                     Color c = i == 0 ? Fx.Text : Fx.Body;
                     // Only the loss cell is coloured: A1 when every request went unanswered, amber
                     // when some did.
-                    if (i == cells.Count - 1 && !lost && p.Lost > 0) c = p.Lost == p.Sent ? Fx.Accent : Fx.Amber;
+                    if (i == cells.Count - 1 && !failed && p.Lost > 0) c = p.Lost == p.Sent ? Fx.Accent : Fx.Amber;
                     Fx.Line(g, cells[i], i == 0 ? Fx.Semi(13f) : Fx.Reg(13f), c,
                             new RectangleF(xs[i], ty2, xs[i + 1] - xs[i] - 6f, 22f),
                             i == 0 ? StringAlignment.Near : StringAlignment.Far);
                 }
-                if (lost)
+                if (failed)
                     Fx.Line(g, p.Error, Fx.Reg(12f), Fx.Amber,
                             new RectangleF(xs[1], ty2, xs[xs.Length - 1] - xs[1], 22f), StringAlignment.Far);
                 ty2 += 30;
@@ -452,10 +452,10 @@ namespace EvraBex
                     Fx.Reg(11.5f), Fx.Muted, new RectangleF(x, card.Bottom - 40, tw, 34), 2);
 
             // выводы
-            RectangleF read = new RectangleF(left.X, card.Bottom + Gap, left.Width, left.Bottom - card.Bottom - Gap);
-            Fx.Card(g, read, 0f);
-            BlockTitle(g, x, read.Y + 20, read.Width - 48, "Выводы по этому тесту", null);
-            float ry = read.Y + 56;
+            RectangleF conclusionsCard = new RectangleF(left.X, card.Bottom + Gap, left.Width, left.Bottom - card.Bottom - Gap);
+            Fx.Card(g, conclusionsCard, 0f);
+            BlockTitle(g, x, conclusionsCard.Y + 20, conclusionsCard.Width - 48, "Выводы по этому тесту", null);
+            float ry = conclusionsCard.Y + 56;
             if (shown == null)
                 Fx.Line(g, "Появятся после теста.", Fx.Reg(13f), Fx.Muted2,
                         new RectangleF(x, ry, tw, 20f), StringAlignment.Near);
@@ -464,13 +464,13 @@ namespace EvraBex
                 {
                     // Stop when the next finding cannot fit: 20 px of title plus at least 18 px of
                     // text.
-                    if (ry + 38 > read.Bottom - 8) break;
+                    if (ry + 38 > conclusionsCard.Bottom - 8) break;
                     Dot(g, x + 2, ry + 9, LevelColor(f.Level), 8f);
                     Fx.Line(g, f.Title, Fx.Semi(13.5f), Fx.Text,
                             new RectangleF(x + 22, ry, tw - 22, 20f), StringAlignment.Near);
                     ry += 20;
                     ry += Fx.Wrap(g, f.Text, Fx.Reg(12.5f), Fx.Muted2,
-                                  new RectangleF(x + 22, ry, tw - 22, Math.Max(18f, Math.Min(52f, read.Bottom - ry - 6f))), 3) + 10;
+                                  new RectangleF(x + 22, ry, tw - 22, Math.Max(18f, Math.Min(52f, conclusionsCard.Bottom - ry - 6f))), 3) + 10;
                 }
 
             // правая колонка: сравнение (если два теста отмечены) и история
@@ -484,10 +484,10 @@ namespace EvraBex
                 Fx.Card(g, cmp, 0f);
                 float hx = cmp.X + 22; float hw = cmp.Width - 44;
                 BlockTitle(g, hx, cmp.Y + 18, hw - 30, "Сравнение", "compare");
-                RectangleF cx = new RectangleF(cmp.Right - Gap - 30, cmp.Y + 14, 30, 30);
-                if (Hot("cmp:close")) Fx.Fill(g, cx, 8f, Fx.A(Fx.Ink, .07f));
-                Icons.Draw(g, "close", new RectangleF(cx.X + 10, cx.Y + 10, 10, 10), Hot("cmp:close") ? Fx.Text : Fx.Muted2, 1.5f);
-                Reg("cmp:close", cx, delegate { compareA = compareB = null; });
+                RectangleF closeRect = new RectangleF(cmp.Right - Gap - 30, cmp.Y + 14, 30, 30);
+                if (Hot("cmp:close")) Fx.Fill(g, closeRect, 8f, Fx.A(Fx.Ink, .07f));
+                Icons.Draw(g, "close", new RectangleF(closeRect.X + 10, closeRect.Y + 10, 10, 10), Hot("cmp:close") ? Fx.Text : Fx.Muted2, 1.5f);
+                Reg("cmp:close", closeRect, delegate { compareA = compareB = null; });
                 Fx.Line(g, a.Time.ToString("dd.MM HH:mm") + " → " + b.Time.ToString("dd.MM HH:mm"),
                         Fx.Reg(12.5f), Fx.Muted2, new RectangleF(hx, cmp.Y + 44, hw, 18f), StringAlignment.Near);
                 // A non-null result is the reason the two tests cannot be compared, and it
@@ -524,21 +524,21 @@ namespace EvraBex
 
             RectangleF hist = new RectangleF(right.X, rpos, right.Width, right.Bottom - rpos);
             Fx.Card(g, hist, 0f);
-            float hxx = hist.X + 22, hww = hist.Width - 44, hy = hist.Y + 18;
-            BlockTitle(g, hxx, hy, hww, "История", "history");
+            float histX = hist.X + 22, histW = hist.Width - 44, histY = hist.Y + 18;
+            BlockTitle(g, histX, histY, histW, "История", "history");
             Fx.Line(g, history.Count > 0
                         ? history.Count + " " + Plural(history.Count, "тест", "теста", "тестов") + " · отметьте два для сравнения"
                         : "Хранится на этом ПК",
-                    Fx.Reg(12.5f), Fx.Muted2, new RectangleF(hxx, hy + 26, hww, 18f), StringAlignment.Near);
-            hy += 56;
+                    Fx.Reg(12.5f), Fx.Muted2, new RectangleF(histX, histY + 26, histW, 18f), StringAlignment.Near);
+            histY += 56;
             // место под кнопку «Сравнить выбранные» внизу карточки
             float hbound = hist.Bottom - Gap - 40 - 8;
             // Rows are listed in reverse stored order, and rows that would cross hbound are not
             // drawn.
             foreach (NetRun h in history.AsEnumerable().Reverse())
             {
-                if (hy + 44 > hbound) break;
-                RectangleF rr = new RectangleF(hxx - 8, hy, hww + 16, 44f);
+                if (histY + 44 > hbound) break;
+                RectangleF rr = new RectangleF(histX - 8, histY, histW + 16, 44f);
                 string key = "hist:" + h.Id;
                 bool sel = picked.Contains(h.Id);
                 // With nothing chosen for viewing, the latest run counts as current.
@@ -558,7 +558,7 @@ namespace EvraBex
                 });
                 Probe ext = h.External;
                 Fx.Line(g, h.Time.ToString("dd.MM HH:mm") + " · " + (ext != null ? ext.Address : "—"),
-                        Fx.Semi(13f), Fx.Text, new RectangleF(box.Right + 12, rr.Y + 3, hww - 40, 20f), StringAlignment.Near);
+                        Fx.Semi(13f), Fx.Text, new RectangleF(box.Right + 12, rr.Y + 3, histW - 40, 20f), StringAlignment.Near);
                 // Offline runs are checked first; a run with zero sent requests shows no data
                 // instead of zero values.
                 string st = h.Offline ? "без сети"
@@ -566,14 +566,14 @@ namespace EvraBex
                                 ? Ms(ext.Median) + " · p95 " + Ms(ext.P95) + " · без ответа " + Num(ext.LossPct, 0) + " % · " + ext.Sent + " запр."
                                 : "нет данных";
                 Fx.Line(g, st, Fx.Reg(12f), Fx.Muted2,
-                        new RectangleF(box.Right + 12, rr.Y + 22, hww - 40, 18f), StringAlignment.Near);
-                hy += 46;
+                        new RectangleF(box.Right + 12, rr.Y + 22, histW - 40, 18f), StringAlignment.Near);
+                histY += 46;
             }
             if (history.Count == 0)
                 Fx.Wrap(g, "Каждый тест сохраняется: цель, тип проб и все ответы.",
-                        Fx.Reg(13f), Fx.Muted2, new RectangleF(hxx, hy, hww, 40f), 2);
+                        Fx.Reg(13f), Fx.Muted2, new RectangleF(histX, histY, histW, 40f), 2);
             bool canCmp = picked.Count == 2;
-            Button(g, "hist:compare", new RectangleF(hxx, hist.Bottom - Gap - 40, hww, 40f),
+            Button(g, "hist:compare", new RectangleF(histX, hist.Bottom - Gap - 40, histW, 40f),
                    canCmp ? "Сравнить выбранные" : "Отметьте два теста", "compare", 1, canCmp,
                    delegate
                    {

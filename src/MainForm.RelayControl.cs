@@ -132,13 +132,13 @@ namespace EvraBex
                         row.Err = err;
                         return;
                     }
-                    List<double> ok = legs.Where(delegate (double x) { return !double.IsNaN(x); }).ToList();
-                    if (ok.Count == 0)
+                    List<double> answered = legs.Where(delegate (double x) { return !double.IsNaN(x); }).ToList();
+                    if (answered.Count == 0)
                     {
                         row.Err = "цель не отвечает узлу";
                         return;
                     }
-                    row.Leg = ok.Average();
+                    row.Leg = answered.Average();
                     // For example, 12 ms to the node plus 25 ms from the node to the targets gives
                     // a 37 ms total, which is compared with the direct total.
                     row.Total = row.ToNode + row.Leg;

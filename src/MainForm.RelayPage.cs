@@ -25,11 +25,11 @@ namespace EvraBex {
       ShownRoute();
 
       // карточка состояния
-      float appear0 = Appear(0);
+      float cardAppear = Appear(0);
       float cardH = Compact ? 156 : 170;
-      // Slide-in: appear0 runs from 0 to 1, so the card starts 18 px low and settles. At appear0 =
+      // Slide-in: cardAppear runs from 0 to 1, so the card starts 18 px low and settles. At cardAppear =
       // 0.5 it is 9 px low.
-      RectangleF card = new RectangleF(a.X, y + (1f - appear0) * 18f, a.Width, cardH);
+      RectangleF card = new RectangleF(a.X, y + (1f - cardAppear) * 18f, a.Width, cardH);
       Glass(g, card, 0f);
       float onT = Anim("rl:onT", on ? 1f : 0f, 6f);
       float stT = Anim("rl:stT", starting ? 1f : 0f, 6f);
@@ -201,9 +201,9 @@ namespace EvraBex {
 
       // карточка маршрута
       y = card.Bottom + Gap;
-      float appear1 = Appear(1);
+      float routeAppear = Appear(1);
       float routeH = Compact ? 452 : 476;
-      RectangleF route = new RectangleF(a.X, y + (1f - appear1) * 18f, a.Width, routeH);
+      RectangleF route = new RectangleF(a.X, y + (1f - routeAppear) * 18f, a.Width, routeH);
       Glass(g, route, 0f);
       RectangleF badge = new RectangleF(left, route.Y + 22f, 40f, 40f);
       Fx.Fill(g, badge, 10f, Fx.Inset);
@@ -256,11 +256,11 @@ namespace EvraBex {
       float hubOut = hub.Right + 6f;
       // This reads as on || (starting && !bRouteBusy). The first line grows only after route
       // comparison has finished.
-      float seg1 = Anim("rl:seg1", on || starting && !bRouteBusy ? 1f : 0f, 4f);
+      float lineProgress = Anim("rl:seg1", on || starting && !bRouteBusy ? 1f : 0f, 4f);
       using (Pen track = new Pen(Fx.A(Fx.Ink, 0.12f), 2f))
         g.DrawLine(track, lineFrom, midY, lineTo, midY);
-      if (seg1 > 0.01f)
-        GlowLine(g, lineFrom, lineFrom + (lineTo - lineFrom) * seg1, midY, flow);
+      if (lineProgress > 0.01f)
+        GlowLine(g, lineFrom, lineFrom + (lineTo - lineFrom) * lineProgress, midY, flow);
 
       // кривые «узел → слоты»
       PointF[][] curves = new PointF[3][];
@@ -290,7 +290,7 @@ namespace EvraBex {
         // While the first line is still growing, a single comet runs along it. After that, comets
         // run on the curves of the enabled slots. The sin(πt) alpha is 0 at both ends and 1 at t =
         // 0.5.
-        if (seg1 < 0.98f) {
+        if (lineProgress < 0.98f) {
           Comet(g, lineFrom + (lineTo - lineFrom) * t0, midY, 1, Fx.Amber, (float)Math.Sin(Math.PI * t0));
         } else {
           for (int i = 0; i < 3; i++) {
@@ -303,14 +303,14 @@ namespace EvraBex {
         animating = true;
       }
       if (on && animOn) {
-        Color back = Fx.Mix(Fx.SecondAccent, Color.White, 0.35f);
+        Color returnColor = Fx.Mix(Fx.SecondAccent, Color.White, 0.35f);
         for (int k = 0; k < 3; k++) {
           // Three comets, 1/3 of a cycle apart. Outgoing ones run 3.5 px above the line and return
           // traffic 3.5 px below in the opposite direction, more slowly and dimmer.
           float tOut = (float)((now * 0.75 + k / 3d) % 1d);
           Comet(g, lineFrom + (lineTo - lineFrom) * tOut, midY - 3.5f, 1, Fx.SecondAccent, (float)Math.Sin(Math.PI * tOut));
           float tIn = (float)((now * 0.55 + k / 3d + 0.2) % 1d);
-          Comet(g, lineTo - (lineTo - lineFrom) * tIn, midY + 3.5f, -1, back, 0.8f * (float)Math.Sin(Math.PI * tIn));
+          Comet(g, lineTo - (lineTo - lineFrom) * tIn, midY + 3.5f, -1, returnColor, 0.8f * (float)Math.Sin(Math.PI * tIn));
         }
         for (int i = 0; i < 3; i++) {
           if (slotIds[i] == null || !slotOn[i])
@@ -323,7 +323,7 @@ namespace EvraBex {
             Comet(g, pOut.X, pOut.Y - 2.5f, 1, Fx.SecondAccent, (float)Math.Sin(Math.PI * tOut));
             float tIn = (float)((now * 0.5 + k / 2d + i * 0.37) % 1d);
             PointF pIn = Bez(curves[i], 1f - tIn);
-            Comet(g, pIn.X, pIn.Y + 2.5f, -1, back, 0.8f * (float)Math.Sin(Math.PI * tIn));
+            Comet(g, pIn.X, pIn.Y + 2.5f, -1, returnColor, 0.8f * (float)Math.Sin(Math.PI * tIn));
           }
         }
         for (int k = 0; k < 2; k++) {
@@ -451,7 +451,7 @@ namespace EvraBex {
 
       // библиотека
       y = route.Bottom + Gap;
-      float appear2 = Appear(2);
+      float libAppear = Appear(2);
       float tileW = Compact ? 136 : 150;
       float tileH = Compact ? 112 : 120;
       float tileGap = 12f;
@@ -463,7 +463,7 @@ namespace EvraBex {
       // Ceiling division: 5 tiles at 4 per row gives 2 rows. The card height is the 74 px header,
       // plus rows·(tileH + gap), plus 12.
       int rows = (tiles + perRow - 1) / perRow;
-      RectangleF lib = new RectangleF(a.X, y + (1f - appear2) * 18f, a.Width, 74f + rows * (tileH + tileGap) + 12f);
+      RectangleF lib = new RectangleF(a.X, y + (1f - libAppear) * 18f, a.Width, 74f + rows * (tileH + tileGap) + 12f);
       Glass(g, lib, 0f);
       Fx.Line(g, "Библиотека", Fx.Bold(17f), Fx.Text, new RectangleF(lib.X + 24f, lib.Y + 20f, 300f, 24f), StringAlignment.Near);
       Fx.Line(g, "Игры, программы и браузеры, которые ускоряет EvraBex", Fx.Reg(12.5f), Fx.Muted2, new RectangleF(lib.X + 24f, lib.Y + 44f, lib.Width - 48f, 18f), StringAlignment.Near);

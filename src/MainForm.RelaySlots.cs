@@ -78,8 +78,8 @@ namespace EvraBex {
       var rr = Pressed("rl:go", r, !busy && bSel != null);
       // мягкое зелёное «дыхание» у основной кнопки, когда она не нажата
       if (prim) for (int i = 3; i >= 1; i--)
-        using (var path2 = Fx.Round(new RectangleF(rr.X - i * 3, rr.Y - i * 2 + 4, rr.Width + i * 6, rr.Height + i * 4), 16 + i * 3))
-          using (var br = new SolidBrush(Fx.A(Fx.SecondAccent, 0.05f + 0.03f * mh))) g.FillPath(br, path2);
+        using (var haloPath = Fx.Round(new RectangleF(rr.X - i * 3, rr.Y - i * 2 + 4, rr.Width + i * 6, rr.Height + i * 4), 16 + i * 3))
+          using (var br = new SolidBrush(Fx.A(Fx.SecondAccent, 0.05f + 0.03f * mh))) g.FillPath(br, haloPath);
       Fx.Fill(g, rr, 14, bSel == null && prim ? Fx.A(Fx.SecondAccent, 0.4f) : bg);
       if (on) Fx.Stroke(g, rr, 14, Fx.A(red, 0.28f), 1f);
       if (mh > 0.01f) using (var path = Fx.Round(new RectangleF(rr.X, rr.Y, rr.Width - sideW, rr.Height), 14f))
@@ -106,8 +106,8 @@ namespace EvraBex {
       var shown = ShownRoute();
       // While stopped in auto mode the label reads АВТО. Otherwise it shows the route's code, or a
       // dash when there is none.
-      string right = cfg.Get("relay.mode", "auto") == "auto" && bState == "off" ? "АВТО" : shown == null ? "—" : NodeCode(shown.Node);
-      Fx.Line(g, right, Fx.Bold(14f), fgc, new RectangleF(side.X + Gap, rr.Y, side.Width - 40, rr.Height), StringAlignment.Near);
+      string sideLabel = cfg.Get("relay.mode", "auto") == "auto" && bState == "off" ? "АВТО" : shown == null ? "—" : NodeCode(shown.Node);
+      Fx.Line(g, sideLabel, Fx.Bold(14f), fgc, new RectangleF(side.X + Gap, rr.Y, side.Width - 40, rr.Height), StringAlignment.Near);
       Icons.Draw(g, "chevdown", new RectangleF(side.Right - 28f, rr.Y + rr.Height / 2f - 6f, 12f, 12f), fgc, 1.8f);
       // The menu opens only while stopped with an app chosen. A check starts only if there are no
       // results and none is running.
@@ -127,7 +127,7 @@ namespace EvraBex {
       // loading line.
       float h = 12f + rh + (list.Count == 0 ? rh : list.Count * rh) + 9f;  // «Авто» + разделитель + варианты/загрузка
       var m = new RectangleF(anchor.X + anchor.Width / 2f - rw / 2f, anchor.Bottom + 8, rw, h);
-      using (var toolShadow = Fx.Round(new RectangleF(m.X, m.Y + 8, m.Width, m.Height), 14f)) using (var sh = new SolidBrush(Color.FromArgb(Fx.Light ? 30 : 120, 0, 0, 0))) g.FillPath(sh, toolShadow);
+      using (var shadowPath = Fx.Round(new RectangleF(m.X, m.Y + 8, m.Width, m.Height), 14f)) using (var sh = new SolidBrush(Color.FromArgb(Fx.Light ? 30 : 120, 0, 0, 0))) g.FillPath(sh, shadowPath);
       Fx.Fill(g, m, 14, Fx.CardHi); Fx.Stroke(g, m, 14, Fx.A(Fx.Ink, 0.1f), 1f);
       bool auto = cfg.Get("relay.mode", "auto") == "auto"; string chosen = cfg.Get("relay.node", "");
 

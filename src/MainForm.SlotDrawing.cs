@@ -66,8 +66,8 @@ namespace EvraBex
             {
                 // The ring grows from 2 to 20 px outside the slot over 0.6 s while its alpha falls
                 // from 0.55 to 0.
-                float k = (float)(dt / 0.6), s2 = 2 + k * 18;
-                Fx.Stroke(g, new RectangleF(r.X - s2, r.Y - s2, r.Width + 2 * s2, r.Height + 2 * s2), 15 + s2,
+                float k = (float)(dt / 0.6), spread = 2 + k * 18;
+                Fx.Stroke(g, new RectangleF(r.X - spread, r.Y - spread, r.Width + 2 * spread, r.Height + 2 * spread), 15 + spread,
                           Fx.A(Fx.SecondAccent, 0.55f * (1 - k)), 2f);
             }
             var state = g.Save();
@@ -274,10 +274,10 @@ namespace EvraBex
         {
             key = null;
             if (app == null) return null;
-            var g0 = app.GameId == null ? null : GameDef.BuiltIn.FirstOrDefault(q => q.Id == app.GameId);
+            var gameDef = app.GameId == null ? null : GameDef.BuiltIn.FirstOrDefault(q => q.Id == app.GameId);
             // The logo key is kept only if the asset loads; otherwise it falls back to the exe
             // icon with a null key.
-            if (g0 != null && g0.Logo != null) { key = g0.Logo; var b = Fx.Asset(g0.Logo); if (b != null) return b; }
+            if (gameDef != null && gameDef.Logo != null) { key = gameDef.Logo; var b = Fx.Asset(gameDef.Logo); if (b != null) return b; }
             key = null;
             return BoostLib.Icon(app.Exe);
         }
@@ -360,7 +360,7 @@ namespace EvraBex
             { Icons.Draw(g, "target", new RectangleF(r.X + r.Width * .28f, r.Y + r.Height * .28f, r.Width * .44f, r.Height * .44f), Fx.A(Fx.Muted2, alpha), 1.7f); return; }
             var bmp = RoundIcon(app, r, rad, gray);
             // серое рисуем чуть приглушённым
-            float a2 = gray ? alpha * .62f : alpha;
+            float drawAlpha = gray ? alpha * .62f : alpha;
             if (bmp == null)
             { Icons.Draw(g, app.Kind == "browser" ? "globe" : "apps", new RectangleF(r.X + r.Width * .3f, r.Y + r.Height * .3f, r.Width * .4f, r.Height * .4f), Fx.A(gray ? Fx.Muted2 : Fx.Text2, alpha), 1.7f); return; }
             // bmp сам размером r*Scale — вписывается в ту же плоскость
@@ -368,12 +368,12 @@ namespace EvraBex
             g.InterpolationMode = InterpolationMode.Bilinear;
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
             // At full opacity the plain overload is used and no attributes are needed.
-            if (a2 >= .999f) g.DrawImage(bmp, r);
+            if (drawAlpha >= .999f) g.DrawImage(bmp, r);
             else
                 using (var ia = new System.Drawing.Imaging.ImageAttributes())
                 {
                     // Matrix33 scales alpha only, since a new ColorMatrix starts as identity.
-                    ia.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = a2 });
+                    ia.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = drawAlpha });
                     g.DrawImage(bmp, new[] { r.Location, new PointF(r.Right, r.Y), new PointF(r.X, r.Bottom) },
                                 new RectangleF(0, 0, bmp.Width, bmp.Height), GraphicsUnit.Pixel, ia);
                 }

@@ -35,16 +35,16 @@ namespace EvraBex
                     : "Запустите " + (game != null ? game.Name : "игру") + " — замер привязывается к её процессу";
                 // Width reserved on the right for the action button. It is 0 when no button is
                 // drawn, so the text takes the full row.
-                float w3 = bad == "PresentMon не найден" ? 200 : bad == "Нет прав на захват ETW" ? 224 : 0;
+                float actionW = bad == "PresentMon не найден" ? 200 : bad == "Нет прав на захват ETW" ? 224 : 0;
                 Dot(g, x + 2, y + 12, Fx.Amber, 9);
-                Fx.Line(g, msg, Fx.Semi(14), Fx.Text, new RectangleF(x + 24, y, w - 24 - w3 - Gap, 24), StringAlignment.Near);
+                Fx.Line(g, msg, Fx.Semi(14), Fx.Text, new RectangleF(x + 24, y, w - 24 - actionW - Gap, 24), StringAlignment.Near);
                 var last = LastFps();
                 Fx.Line(g, last != null ? "Последний прогон: " + Num(last.AvgFps, 0) + " FPS · p95 кадра " + Num(last.P95Ms, 1) + " мс" : "Остальные функции работают без захвата кадров",
-                    Fx.Reg(12.5f), Fx.Muted2, new RectangleF(x + 24, y + 24, w - 24 - w3 - Gap, 18), StringAlignment.Near);
+                    Fx.Reg(12.5f), Fx.Muted2, new RectangleF(x + 24, y + 24, w - 24 - actionW - Gap, 18), StringAlignment.Near);
                 if (bad == "PresentMon не найден")
-                    Button(g, "fps:pm", new RectangleF(r.Right - 24 - w3, y, w3, 40), "Указать PresentMon…", "folder", 1, true, PickPresentMon);
+                    Button(g, "fps:pm", new RectangleF(r.Right - 24 - actionW, y, actionW, 40), "Указать PresentMon…", "folder", 1, true, PickPresentMon);
                 else if (bad == "Нет прав на захват ETW")
-                    Button(g, "fps:admin", new RectangleF(r.Right - 24 - w3, y, w3, 40), "Перезапустить от админа", null, 1, true, RestartElevated);
+                    Button(g, "fps:admin", new RectangleF(r.Right - 24 - actionW, y, actionW, 40), "Перезапустить от админа", null, 1, true, RestartElevated);
                 return r.Bottom;
             }
 

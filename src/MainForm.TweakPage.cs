@@ -88,12 +88,12 @@ namespace EvraBex {
         delegate() { RestoreOne(t); });
         else {
           Font sf = Fx.Semi(13.5f);
-          const string seen = "Применено";
-          float cw = Fx.Width(g, seen, sf);
+          const string appliedLabel = "Применено";
+          float cw = Fx.Width(g, appliedLabel, sf);
           float right = ar.Right - 8;
           Icons.Draw(g, "check", new RectangleF(right - cw - 22, ar.Y + 10, 15, 15),
           Fx.SecondAccent, 2.2f);
-          Fx.Line(g, seen, sf, Fx.SecondAccent,
+          Fx.Line(g, appliedLabel, sf, Fx.SecondAccent,
           new RectangleF(right - cw, ar.Y, cw + 6, bh), StringAlignment.Near);
           if (applied && t.Note != null && !Compact)
             Fx.Line(g, t.Note, Fx.Reg(11.5f), Fx.Muted2,
@@ -285,12 +285,12 @@ namespace EvraBex {
         }
 
         if (sec == "power") {
-          string na;
-          tweakNow.TryGetValue("power.high", out na);
+          string schemeNow;
+          tweakNow.TryGetValue("power.high", out schemeNow);
           Tweak hi = Catalog.All.FirstOrDefault(
           delegate(Tweak t) { return t.Id == "power.high"; });
-          Fx.Line(g, "Активная схема: " + (na == null || hi == null ? "…"
-          : hi.Describe(na)) + " · параметры ниже меняются внутри активной схемы",
+          Fx.Line(g, "Активная схема: " + (schemeNow == null || hi == null ? "…"
+          : hi.Describe(schemeNow)) + " · параметры ниже меняются внутри активной схемы",
           Fx.Reg(13f), Fx.Muted2, new RectangleF(a.X + 4, y, a.Width, 20),
           StringAlignment.Near);
           y += 30;
@@ -367,7 +367,7 @@ namespace EvraBex {
             viewRunId = null; StartNet("net");
           });
 
-        // 3. Стадии
+        // Стадии
         var stages = Stages(run, live);
         float ty = card.Y + 92;
         // Three stage columns share the width minus two 24 px gaps for the chevrons, matching the
@@ -388,7 +388,7 @@ namespace EvraBex {
           sx += cw3 + 24;
         }
 
-        // 4. Показатели до внешнего хоста
+        // Показатели до внешнего хоста
         var p = run == null ? null : run.External;
         float ty2 = card.Bottom - (Compact ? 62 : 66);
         using (var pen = new Pen(Fx.A(Fx.Ink, 0.05f)))
@@ -399,8 +399,8 @@ namespace EvraBex {
         string[] vals = p == null || p.Sent == 0
         ? new[] { "—", "—", "—", "—" }
         : new[] { Ms(p.Median), Ms(p.P95), Ms(p.Jitter), Num(p.LossPct, 1) + " %" };
-        float links = Fx.Width(g, "Детали теста", Fx.Semi(13f)) + 22;
-        float w = (cw - links - 20) / 4;
+        float linkW = Fx.Width(g, "Детали теста", Fx.Semi(13f)) + 22;
+        float w = (cw - linkW - 20) / 4;
         for (int i = 0; i < 4; i++) {
           Fx.Line(g, vals[i], Fx.Semi(Compact ? 17 : 19), Fx.Text,
           new RectangleF(cx + w * i, ty2, w - 10, 26), StringAlignment.Near);
@@ -410,7 +410,7 @@ namespace EvraBex {
           StringAlignment.Near);
         }
         // The details link is hidden while a test is running.
-        if (!live) Link(g, "net:details", card.Right - 28 - links, ty2 + 10,
+        if (!live) Link(g, "net:details", card.Right - 28 - linkW, ty2 + 10,
           "Детали теста",
         delegate() { netDetails = true; scrollY = 0; });
         return card.Bottom;

@@ -142,37 +142,36 @@ partial class MainForm : Form
             using (GraphicsPath tp = Fx.Round(tile, 13f))
             {
                 using (var tb = new SolidBrush(Fx.A(Fx.Ink, 0.07f * off))) g.FillPath(tb, tp);
-                using (var tp2 = new Pen(Fx.A(Fx.Ink, 0.1f * off), 1f)) g.DrawPath(tp2, tp);
+                using (var tilePen = new Pen(Fx.A(Fx.Ink, 0.1f * off), 1f)) g.DrawPath(tilePen, tp);
             }
         }
         Color ic = Fx.Mix(Fx.Mix(Fx.Text, Fx.SecondAccent, onA), Fx.Amber, paA);
         Icons.Draw(g, TweakIcon(t), new RectangleF(tile.X + 12, tile.Y + 12, 22, 22), ic, 1.9f);
 
         // ⓘ о последствиях
-        RectangleF ii = new RectangleF(r.Right - 38, r.Y + 20, 18, 18);
-        Icons.Draw(g, "info", ii, Hot("ti:" + t.Id) ? Fx.Text : Fx.Muted, 1.6f);
-        var tCap = t;
-        Reg("ti:" + t.Id, new RectangleF(ii.X - 6, ii.Y - 6, 30, 30), delegate { ShowTweakInfo(tCap); });
+        RectangleF infoRect = new RectangleF(r.Right - 38, r.Y + 20, 18, 18);
+        Icons.Draw(g, "info", infoRect, Hot("ti:" + t.Id) ? Fx.Text : Fx.Muted, 1.6f);
+        Reg("ti:" + t.Id, new RectangleF(infoRect.X - 6, infoRect.Y - 6, 30, 30), delegate { ShowTweakInfo(t); });
 
         // заголовок
         float wd = r.Width - 40;
-        Font tt = Fx.Semi(15f);
+        Font titleFont = Fx.Semi(15f);
         // A title that wraps takes two lines. The description then gets one line and loses the
         // "сейчас:" suffix.
-        bool tWrap = Fx.Width(g, t.Title, tt) > wd;
-        Fx.Wrap(g, t.Title, tt, Fx.Text, new RectangleF(r.X + 20, r.Y + 76, wd, tWrap ? 42 : 22), tWrap ? 2 : 1);
-        float dy = r.Y + (tWrap ? 120 : 101);
+        bool tWrap = Fx.Width(g, t.Title, titleFont) > wd;
+        Fx.Wrap(g, t.Title, titleFont, Fx.Text, new RectangleF(r.X + 20, r.Y + 76, wd, tWrap ? 42 : 22), tWrap ? 2 : 1);
+        float descY = r.Y + (tWrap ? 120 : 101);
         string desc = unav != null && !applied ? unav : t.Desc;
         if (unav == null && offer && cur != null && !tWrap) desc = desc + " · сейчас: " + t.Describe(cur);
         // Without a wrap the description gets 2 lines, minus 1 when there is a warning. Example:
         // an unwrapped title with a warning gives 1 line. With a wrap it always gets 1 line.
         int dlines = (tWrap ? 1 : 2) - (t.Warn != null && !tWrap ? 1 : 0);
-        if (dlines > 0) Fx.Wrap(g, desc, Fx.Reg(12.5f), unav != null && !applied ? Fx.Muted : Fx.Muted2, new RectangleF(r.X + 20, dy, wd, 18 * dlines + 2), dlines);
+        if (dlines > 0) Fx.Wrap(g, desc, Fx.Reg(12.5f), unav != null && !applied ? Fx.Muted : Fx.Muted2, new RectangleF(r.X + 20, descY, wd, 18 * dlines + 2), dlines);
 
         // предупреждение — посредине плитки, не у нижней кромки
         if (t.Warn != null)
         {
-            float wy = dy + 18 * Math.Max(0, dlines) + 2;
+            float wy = descY + 18 * Math.Max(0, dlines) + 2;
             // The warning is drawn only if it ends above the status row, which sits 56 px from the
             // bottom.
             if (wy < r.Bottom - 74)
@@ -191,20 +190,20 @@ partial class MainForm : Form
         }
         // The switch is live only to restore an applied tweak or to apply an offered one. In every
         // other state it is dimmed and has no click handler.
-        string status; Color sc0; bool toggleOn = applied || offer;
+        string status; Color statusColor; bool toggleOn = applied || offer;
         // Precedence runs applied → already → partial → offer → unavailable. A null cur with
         // nothing else known shows "checking".
-        if (applied) { status = "Включено" + (t.Note != null ? " · " + t.Note : ""); sc0 = Fx.SecondAccent; }
-        else if (already) { status = "Уже так в Windows"; sc0 = Fx.SecondAccent; }
-        else if (partial) { status = "Включено частично"; sc0 = Fx.Amber; }
-        else if (offer) { status = needsAdmin ? "Нужен админ" : "Выключено"; sc0 = Fx.Muted2; }
-        else if (unav != null) { status = "Недоступно"; sc0 = Fx.Muted; }
-        else { status = "Проверяем…"; sc0 = Fx.Muted; }
-        float ond = Anim("dot:" + t.Id, on ? 1f : 0f, 10f);
-        Color dotC = partial ? Fx.Amber : Fx.Mix(Fx.Muted, Fx.SecondAccent, ond);
-        if (ond > 0.05f) using (var glow = new SolidBrush(Fx.A(dotC, 0.22f * ond))) g.FillEllipse(glow, sr.X + 12, sr.Y + 12, 18, 18);
+        if (applied) { status = "Включено" + (t.Note != null ? " · " + t.Note : ""); statusColor = Fx.SecondAccent; }
+        else if (already) { status = "Уже так в Windows"; statusColor = Fx.SecondAccent; }
+        else if (partial) { status = "Включено частично"; statusColor = Fx.Amber; }
+        else if (offer) { status = needsAdmin ? "Нужен админ" : "Выключено"; statusColor = Fx.Muted2; }
+        else if (unav != null) { status = "Недоступно"; statusColor = Fx.Muted; }
+        else { status = "Проверяем…"; statusColor = Fx.Muted; }
+        float dotT = Anim("dot:" + t.Id, on ? 1f : 0f, 10f);
+        Color dotC = partial ? Fx.Amber : Fx.Mix(Fx.Muted, Fx.SecondAccent, dotT);
+        if (dotT > 0.05f) using (var glow = new SolidBrush(Fx.A(dotC, 0.22f * dotT))) g.FillEllipse(glow, sr.X + 12, sr.Y + 12, 18, 18);
         using (var dot = new SolidBrush(dotC)) g.FillEllipse(dot, sr.X + Gap, sr.Y + Gap, 10, 10);
-        Fx.Line(g, status, Fx.Semi(13f), on || partial ? Fx.Text : sc0, new RectangleF(sr.X + 36, sr.Y, sr.Width - 36 - 64, sr.Height), StringAlignment.Near);
+        Fx.Line(g, status, Fx.Semi(13f), on || partial ? Fx.Text : statusColor, new RectangleF(sr.X + 36, sr.Y, sr.Width - 36 - 64, sr.Height), StringAlignment.Near);
         RectangleF sw = new RectangleF(sr.Right - 58, sr.Y + 10, 44, 22);
         // A partial state parks the switch knob halfway (0.5).
         float tg = Anim("tg:" + t.Id, on ? 1f : partial ? 0.5f : 0f, 14f);
@@ -215,8 +214,8 @@ partial class MainForm : Form
             using (GraphicsPath dp = Fx.Round(sw, 11)) using (var hide = new SolidBrush(Fx.A(Fx.CardC, 0.45f))) g.FillPath(hide, dp);
         }
 
-        if (applied) { var t2 = t; Reg("tt:" + t.Id, sr, delegate { RestoreOne(t2); }); }
-        else if (offer) { var t3 = t; Reg("tt:" + t.Id, sr, delegate { ApplyOne(t3); }); }
+        if (applied) { Reg("tt:" + t.Id, sr, delegate { RestoreOne(t); }); }
+        else if (offer) { Reg("tt:" + t.Id, sr, delegate { ApplyOne(t); }); }
     }
 
     void ActionTile(Graphics g, QuickAction qa, RectangleF r0)
@@ -247,9 +246,8 @@ partial class MainForm : Form
         Fx.Line(g, actionBusy == qa.Id ? "Выполняется…" : (needsAdmin ? "Разовое действие · нужен админ" : "Разовое действие"),
             Fx.Semi(13f), Fx.Muted2, new RectangleF(sr.X + 18, sr.Y, sr.Width - 130, sr.Height), StringAlignment.Near);
         RectangleF br = new RectangleF(sr.Right - 112, sr.Y + 5, 106, 32);
-        QuickAction qa2 = qa;
         if (actionBusy == qa.Id) Spinner(g, br.X + 44, br.Y + 7, 18, Fx.Accent);
-        else Button(g, "qa:" + qa.Id, br, qa.Button, null, 0, actionBusy == null, delegate { RunAction(qa2); });
+        else Button(g, "qa:" + qa.Id, br, qa.Button, null, 0, actionBusy == null, delegate { RunAction(qa); });
     }
 
     HashSet<string> RamKeep()

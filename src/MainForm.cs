@@ -369,7 +369,7 @@ namespace EvraBex
             {
                 lan.State = stopping ? "cancel" : "run";
                 // The gateway counter is capped at 12, so it never reads past "12 из 12".
-                lan.Note = "Шлюз " + gw.Address + " · " + Math.Min(gw.Sent, 12) + " из " + 12;
+                lan.Note = "Шлюз " + gw.Address + " · " + Math.Min(gw.Sent, NetProbe.LocalRequests) + " из " + NetProbe.LocalRequests;
             }
             else if (gw.Sent == 0) { lan.State = stopping ? "cancel" : "warn"; lan.Note = "Нет данных"; }
             else if (gw.Lost == gw.Sent) { lan.State = "warn"; lan.Note = "Шлюз не отвечает на ICMP"; }

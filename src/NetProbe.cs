@@ -118,14 +118,14 @@ namespace EvraBex
 			DateTime t0 = DateTime.UtcNow;
 
 			var gw = probes.FirstOrDefault(p => p.Role == "gateway");
-			var ex = probes.First(p => p.Role == "external");
+			var ext = probes.First(p => p.Role == "external");
 			// Starts already set when there is no usable gateway probe, so the external probe
 			// begins at once.
 			var startExternal = new ManualResetEvent(gw == null || gw.Error != null);
-			Thread th1 = null;
+			Thread gatewayThread = null;
 			if (gw != null && gw.Error == null)
 			{
-				th1 = new Thread(() =>
+				gatewayThread = new Thread(() =>
 				{
 					Loop(gw, LocalRequests + count, cancelled, () =>
 					{
@@ -137,27 +137,27 @@ namespace EvraBex
 					// wait until cancellation.
 					startExternal.Set();
 				});
-				th1.IsBackground = true;
-				th1.Name = "probe-gateway";
-				th1.Start();
+				gatewayThread.IsBackground = true;
+				gatewayThread.Name = "probe-gateway";
+				gatewayThread.Start();
 			}
-			var th2 = new Thread(() =>
+			var externalThread = new Thread(() =>
 			{
 				while (!startExternal.WaitOne(50)) if (cancelled()) return;
 				if (cancelled()) return;
 				r.Stage = 2;
 				if (progress != null) progress(r);
-				Loop(ex, count, cancelled, () => { if (progress != null) progress(r); });
+				Loop(ext, count, cancelled, () => { if (progress != null) progress(r); });
 			});
-			th2.IsBackground = true;
-			th2.Name = "probe-external";
-			th2.Start();
+			externalThread.IsBackground = true;
+			externalThread.Name = "probe-external";
+			externalThread.Start();
 
-			th2.Join();
+			externalThread.Join();
 			// The gateway loop may still have requests left once the external probe finishes. This
 			// flag cuts it short. It is reset after the join so the next run starts clean.
 			stopGateway = true;
-			if (th1 != null) th1.Join();
+			if (gatewayThread != null) gatewayThread.Join();
 			stopGateway = false;
 			startExternal.Close();
 
@@ -242,7 +242,7 @@ namespace EvraBex
 			public string Level;
 			public string Title;
 			public string Text;
-			public Finding(string l, string t, string x) { Level = l; Title = t; Text = x; }
+			public Finding(string level, string title, string text) { Level = level; Title = title; Text = text; }
 		}
 
 		/// <summary>
@@ -253,7 +253,7 @@ namespace EvraBex
 		{
 			var f = new List<Finding>();
 			var gw = run.Gateway;
-			var ex = run.External;
+			var ext = run.External;
 
 			if (run.Offline)
 			{
@@ -261,25 +261,25 @@ namespace EvraBex
 					"Сетевой тест не выполнен: Windows не видит активного подключения. Локальные функции EvraBex работают."));
 				return f;
 			}
-			if (ex != null && ex.Error != null) f.Add(new Finding("bad", "Внешняя цель недоступна", ex.Error + "."));
+			if (ext != null && ext.Error != null) f.Add(new Finding("bad", "Внешняя цель недоступна", ext.Error + "."));
 			if (gw != null && gw.Error != null) f.Add(new Finding("warn", "Шлюз не проверен", gw.Error + "."));
 
 			// Counts as down only when every request went unanswered, not when the probe has an
 			// error.
-			bool extDown = ex != null && ex.Error == null && ex.Sent > 0 && ex.Lost == ex.Sent;
+			bool extDown = ext != null && ext.Error == null && ext.Sent > 0 && ext.Lost == ext.Sent;
 			bool gwDown = gw != null && gw.Error == null && gw.Sent > 0 && gw.Lost == gw.Sent;
 
 			if (extDown && gw != null && gw.Error == null && !gwDown) f.Add(new Finding("bad", "Внешняя цель не ответила ни на один запрос",
-				"Шлюз отвечает, значит локальная сеть работает. Нет выхода в интернет, либо цель " + ex.Address + " не отвечает на ICMP. Попробуйте другую цель."));
-			else if (extDown) f.Add(new Finding("bad", "Ни одного ответа от " + ex.Address,
-				"Все " + ex.Sent + " запросов остались без ответа за " + TimeoutMs + " мс."));
+				"Шлюз отвечает, значит локальная сеть работает. Нет выхода в интернет, либо цель " + ext.Address + " не отвечает на ICMP. Попробуйте другую цель."));
+			else if (extDown) f.Add(new Finding("bad", "Ни одного ответа от " + ext.Address,
+				"Все " + ext.Sent + " запросов остались без ответа за " + TimeoutMs + " мс."));
 
 			if (gwDown) f.Add(new Finding("warn", "Шлюз не отвечает на ICMP",
 				"Некоторые роутеры не отвечают на пинг. Сравнить локальный участок по этому тесту нельзя."));
 
-			if (!extDown && Stable(gw) && Jumpy(ex))
+			if (!extDown && Stable(gw) && Jumpy(ext))
 				f.Add(new Finding("warn", "Скачки за пределами локального участка",
-					"До шлюза задержка ровная, а до " + ex.Address + " скачет. Скачки видны за пределами локального участка; по этому тесту их точную причину определить нельзя."));
+					"До шлюза задержка ровная, а до " + ext.Address + " скачет. Скачки видны за пределами локального участка; по этому тесту их точную причину определить нельзя."));
 
 			if (!gwDown && gw != null && gw.Error == null && Jumpy(gw))
 				f.Add(new Finding("warn", "Нестабильно уже до роутера",
@@ -289,12 +289,12 @@ namespace EvraBex
 				f.Add(new Finding("warn", "Соединение загружено",
 					"Во время теста через адаптер шло " + Store.F(run.ThroughputMbps, 1) + " Мбит/с. Проверьте активные загрузки (Steam, браузер, торренты, обновления) и повторите тест после паузы."));
 
-			if (f.Count == 0 && Stable(ex))
+			if (f.Count == 0 && Stable(ext))
 				f.Add(new Finding("good", "Соединение стабильно по этому тесту", "Потерь нет, разброс задержки небольшой."));
 			else if (f.Count == 0) f.Add(new Finding("info", "Заметных проблем не найдено", "Отдельные отклонения есть, но они не выходят за пороги EvraBex."));
 
 			if (run.Cancelled)
-				f.Insert(0, new Finding("info", "Тест остановлен", "Показаны результаты до отмены: " + (ex != null ? ex.Sent : 0) + " запросов."));
+				f.Insert(0, new Finding("info", "Тест остановлен", "Показаны результаты до отмены: " + (ext != null ? ext.Sent : 0) + " запросов."));
 			return f;
 		}
 
@@ -352,10 +352,9 @@ namespace EvraBex
 				D("Джиттер", "мс", ea.Jitter, eb.Jitter, 2, 0.30)
 			};
 			var loss = new Delta { Metric = "Без ответа", Unit = "%", A = ea.LossPct, B = eb.LossPct };
-			int dl = Math.Abs(ea.Lost - eb.Lost);
 			// Both a 1-point change and at least 2 lost replies of difference are required, so one
 			// stray loss in a short run does not flip the verdict.
-			loss.Verdict = Math.Abs(eb.LossPct - ea.LossPct) >= 1.0 && dl >= 2
+			loss.Verdict = Math.Abs(eb.LossPct - ea.LossPct) >= 1.0 && Math.Abs(ea.Lost - eb.Lost) >= 2
 				? (eb.LossPct < ea.LossPct ? "better" : "worse") : "same";
 			res.Add(loss);
 			return res;

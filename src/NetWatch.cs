@@ -119,7 +119,7 @@ namespace EvraBex
 				Zero(lf, 448);
 				IntPtr nm = Marshal.StringToHGlobalUni(SessionName);
 				Marshal.WriteIntPtr(lf, 8, nm);                                    // LoggerName
-				Marshal.WriteInt32(lf, 28, unchecked((int)0x10000100));            // PROCESS_TRACE_MODE_EVENT_RECORD | REAL_TIME
+				Marshal.WriteInt32(lf, 28, 0x10000100);            // PROCESS_TRACE_MODE_EVENT_RECORD | REAL_TIME
 				Marshal.WriteIntPtr(lf, 424, Marshal.GetFunctionPointerForDelegate(callback));  // EventRecordCallback
 				trace = OpenTrace(lf);
 				Marshal.FreeHGlobal(lf); Marshal.FreeHGlobal(nm);

@@ -70,7 +70,7 @@ namespace EvraBex
                 try { using (var op = Process.GetProcessById(pid)) op.WaitForExit(10000); } catch { }
 
             bool created;
-            int ai = Array.IndexOf(args, "--apply-all");
+            int applyAllAt = Array.IndexOf(args, "--apply-all");
             using (var mutex = new Mutex(true, "EvraBex_SingleInstance" +
                 (slot == null ? "" : "_" + ((uint)Store.Dir.ToLowerInvariant().GetHashCode()).ToString("x8")) +
                 (demo ? "_demo" : ""), out created))
@@ -86,13 +86,13 @@ namespace EvraBex
                 if (!demo) Journal.BeginSession();
                 var form = new MainForm();
                 form.startHidden = Array.IndexOf(args, "--tray") >= 0;
-                if (ai >= 0)
+                if (applyAllAt >= 0)
                 {
                     form.applyAllOnStart = true;
                     // The word after --apply-all is taken as a section only if Catalog.Sections
                     // lists it. Otherwise every section is applied.
-                    if (ai + 1 < args.Length && Array.IndexOf(Catalog.Sections, args[ai + 1]) >= 0)
-                        form.applyAllSection = args[ai + 1];
+                    if (applyAllAt + 1 < args.Length && Array.IndexOf(Catalog.Sections, args[applyAllAt + 1]) >= 0)
+                        form.applyAllSection = args[applyAllAt + 1];
                 }
                 // EndSession sits in finally so the journal session is closed even when Run
                 // throws.

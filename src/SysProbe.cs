@@ -71,12 +71,12 @@ namespace EvraBex
             int mine = Process.GetCurrentProcess().Id;
             int session = Process.GetCurrentProcess().SessionId;
 
-            var snap1 = new Dictionary<int, TimeSpan>();
+            var cpuBefore = new Dictionary<int, TimeSpan>();
             foreach (var p in Process.GetProcesses())
             {
                 // Processes that can't be read here get no first sample, so their Cpu is left
                 // unset later.
-                try { if (p.SessionId == session) snap1[p.Id] = p.TotalProcessorTime; } catch { }
+                try { if (p.SessionId == session) cpuBefore[p.Id] = p.TotalProcessorTime; } catch { }
                 p.Dispose();
             }
 
@@ -108,7 +108,7 @@ namespace EvraBex
                     try
                     {
                         TimeSpan a;
-                        if (snap1.TryGetValue(p.Id, out a))
+                        if (cpuBefore.TryGetValue(p.Id, out a))
                             info.Cpu = Math.Max(0, (p.TotalProcessorTime - a).TotalSeconds / elapsed / cores * 100.0);
                     }
                     catch { }
@@ -162,9 +162,7 @@ namespace EvraBex
                 // After the first failure, GpuAvailable stays false and later reads return null at
                 // once.
                 if (!PerformanceCounterCategory.Exists("GPU Engine")) { GpuAvailable = false; GpuNote = "Счётчики «GPU Engine» отсутствуют"; return null; }
-                var cat = new PerformanceCounterCategory("GPU Engine");
-                var ic = cat.ReadCategory();
-                return ic["Utilization Percentage"];
+                return new PerformanceCounterCategory("GPU Engine").ReadCategory()["Utilization Percentage"];
             }
             catch (Exception e) { GpuAvailable = false; GpuNote = "Счётчики GPU недоступны: " + e.Message; return null; }
         }
@@ -175,23 +173,23 @@ namespace EvraBex
             if (ca == null || cb == null) return null;
             // instance: pid_1234_luid_0x..._phys_0_eng_0_engtype_3D -> суммируем по pid и типу движка
             var per = new Dictionary<string, double>();
-            foreach (InstanceData kv in cb.Values)
+            foreach (InstanceData item in cb.Values)
             {
-                string inst = kv.InstanceName;
+                string inst = item.InstanceName;
                 // A utilisation rate needs a sample from both reads, so instances that appear only
                 // in the second read are skipped.
                 if (!ca.Contains(inst)) continue;
                 var prev = ca[inst];
                 float v;
-                try { v = CounterSample.Calculate(prev.Sample, kv.Sample); } catch { continue; }
+                try { v = CounterSample.Calculate(prev.Sample, item.Sample); } catch { continue; }
                 int pi = inst.IndexOf("pid_", StringComparison.Ordinal);
                 int li = inst.IndexOf('_', pi + 4);
                 int engIdx = inst.IndexOf("engtype_", StringComparison.Ordinal);
                 if (pi < 0 || li < 0) continue;
                 // The key is the pid plus the engine type, so several engines of the same type are
                 // added together.
-                string pid = inst.Substring(pi + 4, li - pi - 4) + "|" + (engIdx >= 0 ? inst.Substring(engIdx + 8) : "");
-                double cur; per.TryGetValue(pid, out cur); per[pid] = cur + v;
+                string key = inst.Substring(pi + 4, li - pi - 4) + "|" + (engIdx >= 0 ? inst.Substring(engIdx + 8) : "");
+                double cur; per.TryGetValue(key, out cur); per[key] = cur + v;
             }
             // Ключи — pid|engtype; для одного pid берём максимум по engtype
             var byPid = new Dictionary<int, double>();
